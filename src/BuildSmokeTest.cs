@@ -90,7 +90,7 @@ public class BuildSmokeTest : MonoBehaviour
             {
                 // Retries every 3 s while still spectating.
                 nextEnter = Time.realtimeSinceStartup + 3f;
-                me.RequestEnterBattleServerRpc();
+                me.RequestEnterBattleServerRpc(1);
                 Debug.Log("[SmokeTest] asked to enter the game");
             }
 

@@ -557,6 +557,8 @@ public partial class GameManager : NetworkBehaviour
     [ObserversRpc(ExcludeServer = true)]
     private void AnnouncePlayerJoinedObserversRpc(string message, int joiningClientId)
     {
+        // The joining player is skipped so they do not see their own join announcement.
+        if (InstanceFinder.ClientManager.Connection.ClientId == joiningClientId) return;
         AnnouncementUI.Instance?.Show(message, 4f, coexistWithClock: false);
         AnnouncementUI.Instance?.PlaySfx(playerJoinLeaveSound);
     }

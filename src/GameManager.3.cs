@@ -80,15 +80,15 @@ public partial class GameManager : NetworkBehaviour
         // Grace is granted after the shield reset so the new carrier starts with both a full hit
         // budget and a fresh grace window.
         newCarrier.GrantJuggernautCrownGrace(juggernautCrownGraceSeconds);
-        // RQ acquire = pickup-style spawn shield, stacked on top of any
-        // residual shield.
+        // RQ acquire = pickup-style spawn shield that persists through
+        // up to maxHits hits.
         newCarrier.GrantShield(juggernautCrownShieldSeconds,
-                                stackOnTop: true,
+                                persistThroughHits: true,
                                 maxHits:    juggernautCrownShieldMaxHits);
 
         if (announce)
             BroadcastAnnouncement($"{newCarrier.PlayerName.Value} is now the Rocket Queen!",
-                                  warning: false);
+                                  coexistWithClock: false);
 
         // Taunt aimed at the player who lost the crown.
         if (prev != null)
@@ -273,7 +273,7 @@ public partial class GameManager : NetworkBehaviour
 
         // Mid-attempt departure: this is identical to someone giving up
         // mid-attempt. Record DNF.
-        OnGauntletRunEnded(p, climbed: false);
+        OnGauntletRunEnded(p, false, 0f);
 
         // Kill any missile still in flight.
         RadarGun gun = p.GetComponent<RadarGun>();
@@ -290,7 +290,12 @@ public partial class GameManager : NetworkBehaviour
     /// </summary>
     private void Update()
     {
-        if (!IsServerInitialized) return;
+        if (!IsServerInitialized)
+        {
+            // A client follows the race the host publishes.
+            RaceDirector.FollowHostSetup(this);
+            return;
+        }
 
         // This re-crowns on the frame after the carrier is dropped, and at match start when nobody
         // holds the crown.
@@ -965,7 +970,7 @@ public partial class GameManager : NetworkBehaviour
         int finalTeam2Score = Team2Score.Value;
         var scoreboard = BuildScoreboardRows();
         string doneRecordLine = "";
-        if (Mode.Value == GameMode.TeamDeathmatch)
+        if (Mode.Value == GameMode.Multiplayer)
         {
             PlayerController topKiller = ResolvePerPlayerWinner(
                 p => p.Kills.Value, out int topScore);
@@ -989,11 +994,11 @@ public partial class GameManager : NetworkBehaviour
                 ? SubmitAndDescribeRecord(MatchRecords.Kind.TeamDeathmatchKills,
                                            bestKills,
                                            killerForRecord.PlayerName.Value,
-                                           wasBot: false)
+                                           byBot: false)
                 : SubmitAndDescribeRecord(MatchRecords.Kind.TeamDeathmatchKills,
                                            topScore,
                                            topKiller != null ? topKiller.PlayerName.Value : "",
-                                           wasBot: true);
+                                           byBot: true);
         }
 
         ShowGameOverLocally(winningTeam, autoRestart,

@@ -89,7 +89,11 @@ public partial class GameManager : NetworkBehaviour
     [ServerRpc(RequireOwnership = false)]
     public void RequestRestartServerRpc()
     {
-        RestartMatch();
+        // Ignored unless the match is already over, so a client can't reset a match in progress.
+        if (gameOver)
+        {
+            RestartMatch();
+        }
     }
 
     private void RestartMatch()
@@ -315,7 +319,7 @@ public partial class GameManager : NetworkBehaviour
     {
         if (RaceDirector.Instance != null)
         {
-            RaceDirector.Instance.ReceiveRaceSnapshot(data);
+            RaceDirector.Instance.OnSnapshot(data);
         }
     }
 
@@ -332,7 +336,7 @@ public partial class GameManager : NetworkBehaviour
     {
         if (RaceDirector.Instance != null)
         {
-            RaceDirector.Instance.ServerReceiveHostState(conn, data);
+            RaceDirector.Instance.OnRacerState(conn, data);
         }
     }
 
@@ -352,7 +356,7 @@ public partial class GameManager : NetworkBehaviour
     {
         if (RaceDirector.Instance != null)
         {
-            RaceDirector.Instance.ServerValidatePickup(conn, session, pad);
+            RaceDirector.Instance.OnRemotePickup(session, pad);
         }
     }
 
@@ -369,7 +373,7 @@ public partial class GameManager : NetworkBehaviour
     {
         if (RaceDirector.Instance != null)
         {
-            RaceDirector.Instance.ClientHidePickup(session, pad);
+            RaceDirector.Instance.OnPickupTaken(session, pad);
         }
     }
 
@@ -393,7 +397,7 @@ public partial class GameManager : NetworkBehaviour
     {
         if (RaceDirector.Instance != null)
         {
-            RaceDirector.Instance.ShowRaceResults(session, rows, ids,
+            RaceDirector.Instance.OnResults(session, rows, ids,
                 bestLaps, newRaceRecordId, newLapRecordId, recordLine, chains);
         }
     }
@@ -464,9 +468,20 @@ public partial class GameManager : NetworkBehaviour
         }
         lastStuckReportTime[connectionId] = now;
 
+        // Names the reporter: the sender's human player, or the host's own one when run locally.
+        string owner = "a player";
+        foreach (PlayerController pc in PlayerController.Active)
+        {
+            if (pc != null && !pc.IsBot && ((conn == null) ? pc.IsOwner : (pc.Owner == conn)))
+            {
+                owner = pc.PlayerName.Value;
+                break;
+            }
+        }
+
         int session = RaceDirector.Instance != null
-            ? RaceDirector.Instance.sessionId.Value : -1;
-        Debug.Log("[STUCK] reason=" + what + " peer=" + connectionId
+            ? RaceDirector.Instance.Session : -1;
+        Debug.Log("[STUCK] reason=" + what + " peer=" + connectionId + " player=" + owner
             + " at=(" + at.x.ToString("F2") + ","
             + at.y.ToString("F2") + "," + at.z.ToString("F2") + ")"
             + " race=" + session);

@@ -128,7 +128,7 @@ public partial class GameManager : NetworkBehaviour
         int humanCount = 0;
         foreach (PlayerController p in PlayerController.Active)
         {
-            if (p != null && p.IsSpawned && !p.IsSpectating.Value)
+            if (p != null && !p.IsBot && p.IsSpawned && !p.IsSpectating.Value)
                 humanCount++;
         }
         // Each human (non-spectating) racer gets gauntletBattleRingsPerPlayer rings, with both
@@ -555,8 +555,8 @@ public partial class GameManager : NetworkBehaviour
             GauntletRingVisual rv = t.GetComponent<GauntletRingVisual>();
             if (rv == null) continue;
             bool claimed = i < GauntletBattleRingOwners.Count && GauntletBattleRingOwners[i] != -1;
-            rv.SetState(claimed ? GauntletRingVisual.RingState.GauntletBattleClaimed
-                : GauntletRingVisual.RingState.GauntletFirstPass);
+            rv.SetState(claimed ? GauntletRingVisual.RingState.Claimed
+                : GauntletRingVisual.RingState.Upcoming);
         }
     }
 

@@ -538,7 +538,7 @@ public class GameOverUI : MonoBehaviour
         if (mode == GameManager.GameMode.Juggernaut)
             return $"{row.Score} pt{(row.Score == 1 ? "" : "s")}";
         if (mode == GameManager.GameMode.MissileCommand)
-            return $"{row.Score} pts · {row.Kills} shot down";
+            return $"{row.Score} pt{(row.Score == 1 ? "" : "s")} · {row.Kills} shot down";
         return $"{row.Kills} kill{(row.Kills == 1 ? "" : "s")}";
     }
 

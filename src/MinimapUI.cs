@@ -270,7 +270,7 @@ public class MinimapUI : NetworkBehaviour
             UpdateMissileCommandDots();
             return;
         }
-        if (incomingWarheadDots.Count > 0) ClearWarheadDots();
+        ClearWarheadDots();
     }
 
     // Whole-field maps shade the canyon between the two halves
@@ -429,7 +429,7 @@ public class MinimapUI : NetworkBehaviour
             ThreatDot dot = GetOrCreateDot(carrierDots, c, incomingMissileDot);
             if (dot == null) continue;
             PlaceDot(dot.rect, pos);
-            dot.baseColor = c.CarrierKind == McCarrier.Kind.Plane ? McBomberColor : McSatelliteColor;
+            dot.baseColor = c.CarrierKind == McCarrier.Kind.Bomber ? McBomberColor : McSatelliteColor;
             // Stretched along its flight path
             Vector3 vel = c.Velocity;
             Vector2 here = WorldToMapPoint(pos.x, pos.z);

@@ -833,7 +833,8 @@ public class Missile : NetworkBehaviour
                 else
                     deathMessage = doubleDamage ? killerName + " killed you! (DOUBLE DAMAGE)" : killerName + " killed you!";
 
-                victim.Die(explosionDuration, true, points, deathMessage, false);
+                if (!victim.Die(explosionDuration, true, points, deathMessage, false))
+                    continue;
                 shooterController?.AddKill();
                 hitSomeone = true;
 

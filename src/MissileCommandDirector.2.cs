@@ -676,19 +676,7 @@ public partial class MissileCommandDirector : NetworkBehaviour
     [ObserversRpc(ExcludeServer = true)]
     private void SpawnSmartBombObserversRpc(int id, Vector3 from, Vector3 to, int metro, int slot, float speed)
     {
-        RpcWriter___Observers_SpawnSmartBombObserversRpc___1729227177(id, from, to, metro, slot, speed);
-    }
-
-    [ObserversRpc(ExcludeServer = true)]
-    private void SmartBombMoveObserversRpc(int id, Vector3 position, Vector3 velocity)
-    {
-        RpcWriter___Observers_SmartBombMoveObserversRpc___2552092910(id, position, velocity);
-    }
-
-    [ObserversRpc(ExcludeServer = true)]
-    private void RetireSmartBombObserversRpc(int id, Vector3 at, bool shotDown, bool hitBuilding)
-    {
-        RpcWriter___Observers_RetireSmartBombObserversRpc___3115398759(id, at, shotDown, hitBuilding);
+        SpawnSmartBombLocally(id, from, to, metro, slot, speed, false);
     }
 
     private McSmartBomb SpawnSmartBombLocally(int id, Vector3 from, Vector3 to, int metro, int slot, float speed, bool isServerCopy)
@@ -745,12 +733,6 @@ public partial class MissileCommandDirector : NetworkBehaviour
         }
 
         PlayClipAt(impactSfx, at, groundKillHoldSeconds);
-    }
-
-    [ObserversRpc(ExcludeServer = true)]
-    private void SpawnCarrierObserversRpc(int id, int kind, bool fast, Vector3 from, Vector3 to, float speed, float hitRadius)
-    {
-        RpcWriter___Observers_SpawnCarrierObserversRpc___1596578168(id, kind, fast, from, to, speed, hitRadius);
     }
 
     private McCarrier SpawnCarrierLocally(int id, McCarrier.Kind kind, bool fast, Vector3 from, Vector3 to, float speed, float hitRadius, bool isServerCopy)
@@ -886,12 +868,6 @@ public partial class MissileCommandDirector : NetworkBehaviour
                 Destroy(col);
             }
         }
-    }
-
-    [ObserversRpc(ExcludeServer = true)]
-    private void RetireCarrierObserversRpc(int id, Vector3 at, bool shotDown)
-    {
-        RpcWriter___Observers_RetireCarrierObserversRpc___269263614(id, at, shotDown);
     }
 
     /// <summary>Shot-down carrier: a larger VFX burst plus optional sfx. Everyone.</summary>

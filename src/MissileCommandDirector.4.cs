@@ -49,14 +49,6 @@ public partial class MissileCommandDirector : NetworkBehaviour
         ClearGroundAttackersObserversRpc();
     }
 
-    [ObserversRpc(ExcludeServer = true)]
-    void SpawnGroundAttackerObserversRpc(int id, int kind, Vector3 from,
-                                         Vector3 releaseVelocity, int targetObjectId)
-    {
-        SpawnGroundAttackerLocally(
-            id, (McGroundAttacker.Variant)kind, from, releaseVelocity, targetObjectId, false);
-    }
-
     /// Build a ground attacker and KEEP it — returns the component.
     McGroundAttacker SpawnGroundAttackerLocally(
         int id, McGroundAttacker.Variant kind, Vector3 from, Vector3 releaseVelocity,
@@ -87,45 +79,6 @@ public partial class MissileCommandDirector : NetworkBehaviour
             AnnouncementUI.Instance.Show("GROUND ATTACK — RIGHT CLICK: LASER", 3f, false);
         }
         return a;
-    }
-
-    [ObserversRpc(ExcludeServer = true)]
-    void CorrectGroundAttackersObserversRpc(int[] ids, Vector3[] positions, int[] targets)
-    {
-        // Ids already known take their target and position; unknown ids are dropped.
-        for (int i = 0; i < ids.Length; i++)
-        {
-            // An id whose object is already destroyed is skipped too, since its entry may still
-            // sit in liveGround.
-            if (!liveGround.TryGetValue(ids[i], out McGroundAttacker a) || a == null) continue;
-            a.Retarget(targets[i]);
-            a.transform.position = positions[i];
-        }
-    }
-
-    [ObserversRpc(ExcludeServer = true)]
-    void RetireGroundAttackerObserversRpc(int id, Vector3 at, bool died, bool lasered)
-    {
-        if (liveGround.TryGetValue(id, out McGroundAttacker a))
-        {
-            // OnGroundKill is given the client's own position of the attacker, while the death
-            // effect below uses the server's position.
-            if (died && a != null) OnGroundKill(a.transform.position, lasered);
-            liveGround.Remove(id);
-            if (a != null) Destroy(a.gameObject);
-        }
-        // A death effect plays even for an id this client never knew, so a missed spawn still
-        // shows the kill.
-        if (IsClientInitialized && died) SpawnGroundDeathLocally(at, lasered);
-    }
-
-    [ObserversRpc(ExcludeServer = true)]
-    void ClearGroundAttackersObserversRpc()
-    {
-        // This sweeps every McGroundAttacker in the scene rather than only liveGround, so copies
-        // whose retire message was missed go too.
-        foreach (McGroundAttacker a in FindObjectsByType<McGroundAttacker>(FindObjectsSortMode.None)) Destroy(a.gameObject);
-        liveGround.Clear();
     }
 
     void SpawnGroundDeathLocally(Vector3 at, bool lasered)

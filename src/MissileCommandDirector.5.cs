@@ -206,8 +206,9 @@ public partial class MissileCommandDirector : NetworkBehaviour
         int id, int kind, Vector3 from, Vector3 releaseVelocity, int targetObjectId)
     {
         // The int is cast to the enum without a range check, so the server must send a valid
-        // `McGroundAttacker.Variant` value.
-        SpawnGroundAttackerLocally(id, (McGroundAttacker.Variant)kind, from,
+        // `McGroundAttacker.Variant` value. The copy is kept in liveGround, so the retire and
+        // clear RPCs below find it by id.
+        liveGround[id] = SpawnGroundAttackerLocally(id, (McGroundAttacker.Variant)kind, from,
                                    releaseVelocity, targetObjectId, false);
     }
 
@@ -239,6 +240,13 @@ public partial class MissileCommandDirector : NetworkBehaviour
     private void RetireGroundAttackerObserversRpc(int id, Vector3 at,
                                                   bool died, bool lasered)
     {
+        // liveGround bookkeeping: OnGroundKill is given this client's own position of the
+        // attacker.
+        if (liveGround.TryGetValue(id, out McGroundAttacker known))
+        {
+            if (died && known != null) OnGroundKill(known.transform.position, lasered);
+            liveGround.Remove(id);
+        }
         for (int i = McGroundAttacker.Active.Count - 1; i >= 0; i--)
         {
             var ga = McGroundAttacker.Active[i];
@@ -264,5 +272,6 @@ public partial class MissileCommandDirector : NetworkBehaviour
             if (McGroundAttacker.Active[i] != null)
                 Destroy(McGroundAttacker.Active[i].gameObject);
         }
+        liveGround.Clear();
     }
 }

@@ -426,28 +426,6 @@ public partial class MissileCommandDirector
                 Destroy(McAmmoCrate.Active[i].gameObject);
         ClearAmmoCratesObserversRpc();
     }
-    [ObserversRpc(ExcludeServer = true)]
-    private void SpawnAmmoCrateObserversRpc(int id, Vector3 at)
-    {
-        SpawnAmmoCrateLocally(id, at, false);
-    }
-    [ObserversRpc(ExcludeServer = true)]
-    private void RetireAmmoCrateObserversRpc(int id, bool collected)
-    {
-        RetireAmmoCrateLocally(id, collected);
-    }
-    [ObserversRpc(ExcludeServer = true)]
-    private void ClearAmmoCratesObserversRpc()
-    {
-        for (int i = McAmmoCrate.Active.Count - 1; i >= 0; i--)
-            if (McAmmoCrate.Active[i] != null)
-                Destroy(McAmmoCrate.Active[i].gameObject);
-    }
-    [TargetRpc]
-    private void CrateCollectedTargetRpc(NetworkConnection conn, int gained, int ammoNow)
-    {
-        ShowCrateCollectedLocally(gained, ammoNow);
-    }
     private void ShowCrateCollectedLocally(int gained, int ammoNow)
     {
         if (Application.isBatchMode) return;
@@ -609,13 +587,6 @@ public partial class MissileCommandDirector
     }
 
     // === Authority / client bridge (incoming warheads) ===
-    [ObserversRpc(ExcludeServer = true)]
-    private void SpawnIncomingObserversRpc(int id, Vector3 origin, Vector3 target,
-                                           float speed, float arc, float lateral, byte source)
-    {
-        SpawnIncomingLocally(id, origin, target, speed, arc, lateral, source, false);
-    }
-
     private IncomingMissile SpawnIncomingLocally(int id, Vector3 origin, Vector3 target,
                                                  float speed, float arc, float lateral,
                                                  byte source, bool isServerCopy)
@@ -639,12 +610,6 @@ public partial class MissileCommandDirector
         return im;
     }
 
-    [ObserversRpc(ExcludeServer = true)]
-    private void RetireIncomingObserversRpc(int id, Vector3 at, bool wasIntercepted, bool hitBuilding)
-    {
-        RetireIncomingLocally(id, at, wasIntercepted, hitBuilding);
-    }
-
     private void RetireIncomingLocally(int id, Vector3 at, bool wasIntercepted, bool hitBuilding)
     {
         for (int i = IncomingMissile.Active.Count - 1; i >= 0; i--)
@@ -659,13 +624,6 @@ public partial class MissileCommandDirector
         // No handle found (late packet, or a client that never spawned the
         // warhead) — still show the burst at the reported point.
         SpawnBurst(at, wasIntercepted, hitBuilding);
-    }
-
-    [ObserversRpc(ExcludeServer = true)]
-    private void ClearIncomingObserversRpc()
-    {
-        for (int i = IncomingMissile.Active.Count - 1; i >= 0; i--)
-            if (IncomingMissile.Active[i] != null) Destroy(IncomingMissile.Active[i].gameObject);
     }
 
     private void SpawnBurst(Vector3 at, bool wasIntercepted, bool hitBuilding)

@@ -1434,7 +1434,7 @@ public class PlayerController : NetworkBehaviour
             thirdPerson = !thirdPerson;
         if (!ChatUI.IsComposing && Input.GetKeyDown(unstuckKey))
             RequestUnstuckServerRpc();
-        if (!ChatUI.IsComposing && Input.GetKeyDown(forceBotUnstuckKey))
+        if (IsServerInitialized && !ChatUI.IsComposing && Input.GetKeyDown(forceBotUnstuckKey))
             RequestForceBotUnstuckServerRpc();
 
         KeepLooping(buffActiveShieldVfx);
@@ -1598,7 +1598,7 @@ public class PlayerController : NetworkBehaviour
         }
         else
         {
-            motion.y = yVelocity * speed;
+            motion.y = yVelocity;
         }
         return motion;
     }

@@ -222,6 +222,34 @@ public sealed class RaceDirector : MonoBehaviour
         return director;
     }
 
+    static int followedSession = int.MinValue;
+
+    /// <summary>A client follows the race its host publishes (GameManager.RaceSetupSync): called
+    /// every frame on a client, it starts the client's race once the setup, the race's map and
+    /// the local player object are all here, and ends it when the host clears the setup.</summary>
+    public static void FollowHostSetup(GameManager manager)
+    {
+        if (manager == null || manager.IsServerInitialized) return;
+        if (!RaceNet.TryDecodeSetup(manager.RaceSetupSync.Value, out var setup))
+        {
+            followedSession = int.MinValue;
+            if (Instance != null && !Instance.authority) AbortActive();
+            return;
+        }
+        // Each published race is joined once: one this client has left stays left.
+        if (setup.Session == followedSession || (Instance != null && Instance.session == setup.Session)) return;
+        var def = RaceTracks.For(setup.MapId);
+        var mapRoot = manager.CurrentMapRoot;
+        if (def == null || mapRoot == null || mapRoot.mapId != setup.MapId) return;
+        foreach (var p in PlayerController.Active)
+            if (p != null && p.IsOwner && !p.IsBot)
+            {
+                followedSession = setup.Session;
+                BeginClient(def, mapRoot, setup, manager.RaceRosterSync.Value, p);
+                return;
+            }
+    }
+
     static RaceDirector Create()
     {
         var go = new GameObject("GrandPrixDirector");

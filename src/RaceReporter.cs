@@ -10,7 +10,13 @@ using UnityEngine.Networking;
 /// </summary>
 public static class RaceReporter
 {
-    public const string Url = "https://stats.example/stats/api/race";
+    public const string DefaultUrl = "https://stats.example/stats/api/race";
+
+    // The address is a setting: RACE_STATS_URL, when set, points the reports elsewhere (such as
+    // the stats-page stand-in on loopback).
+    public static readonly string Url =
+        string.IsNullOrEmpty(System.Environment.GetEnvironmentVariable("RACE_STATS_URL"))
+            ? DefaultUrl : System.Environment.GetEnvironmentVariable("RACE_STATS_URL");
 
     public struct Result
     {

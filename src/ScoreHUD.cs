@@ -648,8 +648,8 @@ public class ScoreHUD : MonoBehaviour {
                 if (myTeamTextDefaultFontSize > 0f)
                     myTeamText.fontSize = myTeamTextDefaultFontSize * 0.55f;
                 myTeamText.text = string.Format("BATTERY {0}   ·   ", myPlayer.McBatteryAmmo.Value)
-                    + string.Format("{0} pts   ·   {1} down",
-                        myPlayer.McScore.Value, myPlayer.McIntercepts.Value);
+                    + string.Format("{0} pt{2}   ·   {1} down",
+                        myPlayer.McScore.Value, myPlayer.McIntercepts.Value, myPlayer.McScore.Value == 1 ? "" : "s");
                 // Five shells or fewer count as low and switch the text to amber.
                 bool scarce = myPlayer.McBatteryAmmo.Value <= 5;
                 myTeamText.color = scarce ? new Color(1f, 0.65f, 0.15f) : new Color(0.85f, 0.88f, 0.94f);

@@ -46,6 +46,7 @@ namespace UnityEngine
         static float KeyAxis(KeyCode a, KeyCode b) => GetKey(a) || GetKey(b) ? 1f : 0f;
 
         public static Vector2 mouseScrollDelta => InputState.FrameScroll;
+        public static string inputString => InputState.FrameText;
     }
 
     /// <summary>Called by the frame loop at the start of each frame to roll input edges.</summary>

@@ -33,6 +33,10 @@ namespace UnityEngine.Host
         /// <summary>Mouse movement in pixels and wheel scroll for the next frame only.</summary>
         public static void SetMouseDelta(Vector2 delta) => pendingDelta = delta;
         public static void SetScroll(Vector2 scroll) => pendingScroll = scroll;
+        /// <summary>Characters typed, seen in Input.inputString in the next frame only.</summary>
+        public static void Type(string text) => pendingText += text;
+        internal static string FrameText = "";
+        static string pendingText = "";
 
         /// <summary>Plugs in a fresh virtual pad and makes it Gamepad.current.</summary>
         public static Gamepad ConnectGamepad() => Gamepad.current = new Gamepad();
@@ -46,6 +50,7 @@ namespace UnityEngine.Host
         {
             held.Clear(); taps.Clear(); Now.Clear(); Before.Clear(); Axes.Clear();
             pendingDelta = pendingScroll = FrameMouseDelta = FrameScroll = Vector2.zero;
+            pendingText = FrameText = "";
             Gamepad.current = null;
         }
 
@@ -59,6 +64,8 @@ namespace UnityEngine.Host
             FrameMouseDelta = pendingDelta;
             FrameScroll = pendingScroll;
             pendingDelta = pendingScroll = Vector2.zero;
+            FrameText = pendingText;
+            pendingText = "";
             Gamepad.current?.Advance();
         }
     }
