@@ -93,7 +93,7 @@ public partial class MissileCommandDirector : NetworkBehaviour
         public float spiderWeaveScale = 1f;
         public float mixRampScale = 1f;        // >1 stretches the spider mix ramp (gentler)
         public int bomberVolleyPerMultiplier = 2;
-        public int smartBombFirstLevel = 3;    // multiplier level whose first round brings smart bombs; 0 = never
+        public int smartBombFirstLevel = 2;    // multiplier level whose first round brings smart bombs; 0 = never
     }
 
     // ================================================================ synced state
@@ -118,7 +118,7 @@ public partial class MissileCommandDirector : NetworkBehaviour
     [Header("Board")]
     public int metroCount = 6;
     public int buildingsPerMetro = 6;
-    public float cityRowDepth = 420f;          // metro row, measured from the canyon into the defender side
+    public float cityRowDepth = 650f;          // metro row, measured from the canyon into the defender side
     public float metroEdgeMargin = 110f;       // outermost metros stay this far inside the playfield
     public float metroSpacingJitter = 20f;
     public float metroDepthJitter = 30f;
@@ -152,7 +152,7 @@ public partial class MissileCommandDirector : NetworkBehaviour
     public float incomingPhaseHardCapSeconds = 60f;
     public int volleyBase = 8;
     public int volleyPerRound = 2;
-    public float volleyPerExtraDefender = 0.6f;
+    public float volleyPerExtraDefender = 0.35f;
     public int volleyMax = 60;
     public float incomingSpeedBase = 70f;
     public float incomingSpeedPerRound = 0.1f;  // +10% per round over round 1
@@ -167,13 +167,13 @@ public partial class MissileCommandDirector : NetworkBehaviour
     public DifficultyTuning easyTuning = new DifficultyTuning
     {
         carrierSpeedScale = 0.85f, spiderSpeedScale = 0.8f, spiderWeaveScale = 0.7f, mixRampScale = 1.5f,
-        bomberVolleyPerMultiplier = 1, smartBombFirstLevel = 4
+        bomberVolleyPerMultiplier = 1, smartBombFirstLevel = 3
     };
     public DifficultyTuning normalTuning = new DifficultyTuning();
     public DifficultyTuning hardTuning = new DifficultyTuning
     {
         carrierSpeedScale = 1.15f, spiderSpeedScale = 1.2f, spiderWeaveScale = 1.3f, mixRampScale = 0.7f,
-        bomberVolleyPerMultiplier = 3, smartBombFirstLevel = 2
+        bomberVolleyPerMultiplier = 3, smartBombFirstLevel = 1
     };
 
     [Header("Silo volleys")]
