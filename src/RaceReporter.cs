@@ -14,9 +14,8 @@ public static class RaceReporter
 
     // The address is a setting: RACE_STATS_URL, when set, points the reports elsewhere (such as
     // the stats-page stand-in on loopback).
-    public static readonly string Url =
-        string.IsNullOrEmpty(System.Environment.GetEnvironmentVariable("RACE_STATS_URL"))
-            ? DefaultUrl : System.Environment.GetEnvironmentVariable("RACE_STATS_URL");
+    public static string Url =>
+        System.Environment.GetEnvironmentVariable("RACE_STATS_URL") is { Length: > 0 } url ? url : DefaultUrl;
 
     public struct Result
     {
