@@ -33,6 +33,7 @@ public class BotController : NetworkBehaviour
     private float aimLift;           // extra launch elevation after a missile hit an obstacle
     private float strafeSign = 1f;
     private float curveSide;         // which way the current missile swings out on its way in
+    private float closestMiss;       // the current missile's nearest pass at its target so far
     private float nextStrafeFlip;
     private Vector3 lastPos;
     private float stuckSince = -1f;
@@ -150,9 +151,17 @@ public class BotController : NetworkBehaviour
                 Vector3 aim = target.transform.position + Vector3.up;
                 Vector3 toAim = aim - m.transform.position;
                 float far = new Vector2(toAim.x, toAim.z).magnitude;
+                // Far out it also cruises high, over the roads and bridges, and dives at the end.
                 if (far > 60f)
-                    aim += Vector3.Cross(Vector3.up, toAim.normalized) * curveSide * Mathf.Min(far * 0.35f, 90f);
+                    aim += Vector3.Cross(Vector3.up, toAim.normalized) * curveSide * Mathf.Min(far * 0.35f, 90f)
+                         + Vector3.up * Mathf.Min(far * 0.15f, 35f);
                 Steer(m, aim);
+
+                // Set it off at its closest pass inside the blast, as a player's abort would.
+                float miss = toAim.magnitude;
+                if (miss < m.blastRadius * 0.8f && miss > closestMiss)
+                    m.RequestSelfDestructServerRpc();
+                closestMiss = Mathf.Min(closestMiss, miss);
             }
             InterceptEnemyMissiles(m);
             return;
@@ -184,6 +193,7 @@ public class BotController : NetworkBehaviour
         {
             nextFireAt = Time.time + FirePause + Random.Range(0f, FirePause);
             curveSide = Random.Range(-1f, 1f);
+            closestMiss = float.MaxValue;
             gun.ServerFire(Quaternion.LookRotation(aimPoint - (transform.position + Vector3.up * 1.6f)));
         }
     }

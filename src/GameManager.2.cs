@@ -860,6 +860,8 @@ public partial class GameManager : NetworkBehaviour
         {
             bool active = mr.mapId == mapId;
             mr.gameObject.SetActive(active);
+            SkyCityClouds.Tear(mr);
+            if (active) SkyCityClouds.Build(mr);
             if (active)
             {
                 // Fog per map.

@@ -14,6 +14,7 @@ using UnityEngine.Host;
 public static partial class MainScene
 {
     const int ObstacleLayer = 6, PlayerLayer = 7;
+    const string FirstMap = "classic_canyon";
 
     /// <summary>The prefab templates: registered resources, asleep and out of the scene.</summary>
     sealed class Prefabs
@@ -31,20 +32,19 @@ public static partial class MainScene
         foreach (GameObject go in new[] { p.player, p.missile, p.decoy, p.buff, p.bonusFlag })
             nm.SpawnablePrefabs.AddObject(go.GetComponent<NetworkObject>(), true);
 
-        GameObject light = new GameObject("Directional Light", typeof(Light));
-        light.transform.rotation = Quaternion.Euler(50f, -30f, 0f);
 
         // Everything below is built asleep and woken together, as a scene load does.
         var roots = new System.Collections.Generic.List<GameObject>();
-        foreach (string id in RaceTracks.MapIds()) roots.Add(BuildMap(id, id == "classic_canyon"));
+        foreach (string id in RaceTracks.MapIds()) roots.Add(BuildMap(id));
         roots.Add(BuildGameManager(p));
         GameObject gameUi = BuildGameUi(out McTallyBoard tally);
         roots.Add(BuildDirector(p, tally));
         roots.Add(gameUi);
         roots.Add(BuildMenu(p));
         roots.Add(Scene("EventSystem", typeof(EventSystem)));
+        // Only the first map is switched on; GameManager switches maps as matches choose them.
         foreach (GameObject go in roots)
-            go.SetActive(go.name != "MapRoot" || go.GetComponent<MapRoot>().mapId == "classic_canyon");
+            go.SetActive(go.GetComponent<MapRoot>() is not MapRoot map || map.mapId == FirstMap);
     }
 
     // ─── Scene objects ───────────────────────────────────────────────────────
@@ -87,11 +87,14 @@ public static partial class MainScene
     /// z -294..0 between the halves), spawn rows at each team's back, a ring course, two bridges
     /// over the canyon and the canyon edge walls, and the named obstacle groups the code looks for.
     /// </summary>
-    static GameObject BuildMap(string id, bool chosen)
+    static GameObject BuildMap(string id)
     {
-        GameObject root = Scene("MapRoot");
+        GameObject root = Scene("Map_" + id);
         MapRoot map = root.AddComponent<MapRoot>();
         map.mapId = id;
+        // The sky city gets its clouds (SkyCityClouds); a blank material stands in for the cloud art.
+        map.skyCityClouds = id == "etsuko_town";
+        map.skyCityCloudMaterial = new Material(Shader.Find("Particles/Standard Unlit"));
         Transform t = root.transform;
 
         Box(t, "Ground", new Vector3(500f, -5f, -147f), new Vector3(1000f, 10f, 2294f), 0);
@@ -183,18 +186,12 @@ public static partial class MainScene
         return go;
     }
 
-    static GameObject Particles(string name)
-    {
-        GameObject go = Prefab(name, typeof(ParticleSystem));
-        return go;
-    }
-
     static Prefabs BuildPrefabs()
     {
         var p = new Prefabs();
-        p.explosion = Particles("Explosion");
-        p.fireworkRed = Particles("FireworkRedCluster");
-        p.fireworkBlue = Particles("FireworkBlueCluster");
+        p.explosion = Prefab("Explosion", typeof(ParticleSystem));
+        p.fireworkRed = Prefab("FireworkRedCluster", typeof(ParticleSystem));
+        p.fireworkBlue = Prefab("FireworkBlueCluster", typeof(ParticleSystem));
 
         p.interceptorShot = Prefab("InterceptorShot", typeof(InterceptorShot));
         Shape(p.interceptorShot.transform, "Mesh", PrimitiveType.Sphere, Vector3.zero, Vector3.one * 0.8f);

@@ -806,25 +806,13 @@ public class Missile : NetworkBehaviour
             else
             {
                 int points = doubleDamage ? 2 : 1;
+                bool shooterIsJuggernaut = shooterController != null && shooterController.IsJuggernaut.Value;
                 if (juggernautMode)
-                {
-                    bool shooterIsJuggernaut = shooterController != null && shooterController.IsJuggernaut.Value;
                     points = shooterIsJuggernaut ? GameManager.Instance.ComputeJuggernautKillBonus(shooterController) : 0;
-                    shooterController?.AddJuggernautScore(points);
-                    if (shooterIsJuggernaut)
-                        shooterController?.ResetJuggernautCrownBonusClock();
-                }
 
-                if (victim.IsJuggernaut.Value)
-                {
-                    if (!juggernautMode)
-                        points += GameManager.Instance.ComputeJuggernautKillBonus(victim);
-
-                    if (shooterController != null)
-                        GameManager.Instance.AssignJuggernautCrown(shooterController, true);
-                    else
-                        GameManager.Instance.AssignRandomJuggernautCrown(victim);
-                }
+                bool victimIsJuggernaut = victim.IsJuggernaut.Value;
+                if (victimIsJuggernaut && !juggernautMode)
+                    points += GameManager.Instance.ComputeJuggernautKillBonus(victim);
 
                 string killerName = shooterController != null ? shooterController.PlayerName.Value : null;
                 string deathMessage;
@@ -833,8 +821,23 @@ public class Missile : NetworkBehaviour
                 else
                     deathMessage = doubleDamage ? killerName + " killed you! (DOUBLE DAMAGE)" : killerName + " killed you!";
 
+                // Only a kill scores: a victim still protected or already dying keeps the crown.
                 if (!victim.Die(explosionDuration, true, points, deathMessage, false))
                     continue;
+                if (juggernautMode)
+                {
+                    shooterController?.AddJuggernautScore(points);
+                    if (shooterIsJuggernaut)
+                        shooterController?.ResetJuggernautCrownBonusClock();
+                }
+
+                if (victimIsJuggernaut)
+                {
+                    if (shooterController != null)
+                        GameManager.Instance.AssignJuggernautCrown(shooterController, true);
+                    else
+                        GameManager.Instance.AssignRandomJuggernautCrown(victim);
+                }
                 shooterController?.AddKill();
                 hitSomeone = true;
 

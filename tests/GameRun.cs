@@ -13,6 +13,9 @@ public static class GameRun
         Engine.BatchModeOverride = batchMode;
         Environment.SetEnvironmentVariable("GAME_DATA_DIR",
             Path.Combine(Path.GetTempPath(), "gametest_" + Guid.NewGuid().ToString("N")));
+        // Finished races are posted to loopback, never to the stats page's real address.
+        if (Environment.GetEnvironmentVariable("RACE_STATS_URL") == null)
+            Environment.SetEnvironmentVariable("RACE_STATS_URL", "http://127.0.0.1:9/stats/api/race");
         Engine.Boot(typeof(GameManager).Assembly);
         Engine.Step();
         return NetworkBootstrap.Instance;

@@ -64,6 +64,13 @@ namespace UnityEngine.Host
             FrameMouseDelta = pendingDelta;
             FrameScroll = pendingScroll;
             pendingDelta = pendingScroll = Vector2.zero;
+            // As on a keyboard, Enter and Backspace going down also type '\n' and '\b'.
+            foreach (KeyCode k in Now)
+                if (!Before.Contains(k))
+                {
+                    if (k == KeyCode.Return) pendingText += "\n";
+                    else if (k == KeyCode.Backspace) pendingText += "\b";
+                }
             FrameText = pendingText;
             pendingText = "";
             Gamepad.current?.Advance();
