@@ -3,6 +3,7 @@ using FishNet.Managing;
 using FishNet.Object;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
 using UnityEngine.Host;
 
 /// <summary>
@@ -36,8 +37,14 @@ public static partial class MainScene
         // Everything below is built asleep and woken together, as a scene load does.
         var roots = new System.Collections.Generic.List<GameObject>();
         foreach (string id in RaceTracks.MapIds()) roots.Add(BuildMap(id));
-        roots.Add(BuildGameManager(p));
+        GameObject gameManager = BuildGameManager(p);
+        roots.Add(gameManager);
         GameObject gameUi = BuildGameUi(out McTallyBoard tally);
+        // The end screen's buttons: PLAY AGAIN asks the server for the next match, QUIT leaves it.
+        GameOverUI over = gameUi.GetComponentInChildren<GameOverUI>(true);
+        PersistentCalls calls = gameUi.GetComponent<PersistentCalls>();
+        calls.Add(over.playAgainButton.GetComponent<Button>(), gameManager.GetComponent<GameManager>(), "RequestRestartServerRpc");
+        calls.Add(over.quitButton.GetComponent<Button>(), gameUi.GetComponentInChildren<QuitHandler>(true), "ConfirmQuit");
         roots.Add(BuildDirector(p, tally));
         roots.Add(gameUi);
         roots.Add(BuildMenu(p));
