@@ -575,6 +575,8 @@ public partial class GameManager : NetworkBehaviour
         GauntletNextRacerName.Value = "";
 
         GauntletCourseSeed.Value = UnityEngine.Random.Range(int.MinValue, int.MaxValue);
+        RandomizeGauntletCheckpoints(0);
+        ApplyGauntletCheckpointPositions();
 
         NetworkBootstrap.Instance?.DespawnAllAutofillBots();
         NetworkBootstrap.Instance?.DespawnAllGauntletBots();
