@@ -27,6 +27,7 @@ public class BotController : NetworkBehaviour
     private RadarGun gun;
     private InterceptorBattery battery;
     private PlayerController target;
+    private Missile hunted;          // the enemy missile our hunter missile is after
     private float nextFireAt;
     private float nextInterceptAt;
     private float nextRetargetAt;
@@ -68,10 +69,14 @@ public class BotController : NetworkBehaviour
         nextFireAt = Time.time + FirePause;
     }
 
-    private float AimSpeed => difficulty == BotDifficulty.Easy ? 90f : difficulty == BotDifficulty.Hard ? 300f : 180f;
-    private float FirePause => difficulty == BotDifficulty.Easy ? 4f : difficulty == BotDifficulty.Hard ? 1f : 2f;
-    private float SteerGain => difficulty == BotDifficulty.Easy ? 1.5f : difficulty == BotDifficulty.Hard ? 4f : 2.5f;
-    private float SteerLimit => difficulty == BotDifficulty.Easy ? 0.8f : difficulty == BotDifficulty.Hard ? 1.6f : 1.2f;
+    /// <summary>The value for this bot's difficulty.</summary>
+    private float ByDifficulty(float easy, float normal, float hard) =>
+        difficulty == BotDifficulty.Easy ? easy : difficulty == BotDifficulty.Hard ? hard : normal;
+
+    private float AimSpeed => ByDifficulty(90f, 180f, 300f);
+    private float FirePause => ByDifficulty(4f, 2f, 1f);
+    private float SteerGain => ByDifficulty(1.5f, 2.5f, 4f);
+    private float SteerLimit => ByDifficulty(0.8f, 1.2f, 1.6f);
 
     /// <summary>Server: a new match began; forget the last one's target, station and timers.</summary>
     public void ServerRestartForNewMatch()
@@ -142,6 +147,26 @@ public class BotController : NetworkBehaviour
             nextRetargetAt = Time.time + 3f;
         }
 
+        if (m == null && gun != null && gun.CanFire && !pc.IsLocked.Value)
+        {
+            // A missile homing on us is answered with a hunter of our own.
+            hunted = null;
+            foreach (Missile other in Missile.Active)
+                if (other.Target == pc && !other.IsDead) hunted = other;
+            if (hunted != null)
+            {
+                gun.ServerFire(Quaternion.LookRotation(hunted.transform.position - (transform.position + Vector3.up * 1.6f)));
+                m = gun.ActiveMissile;
+                if (m != null) m.MarkAsBotMissileHunter();
+            }
+        }
+        if (m != null && m.IsBotMissileHunter && hunted != null && !hunted.IsDead)
+        {
+            // A hunter flies at the missile coming for us and shoots it down.
+            Steer(m, hunted.transform.position);
+            InterceptEnemyMissiles(m);
+            return;
+        }
         if (m != null)
         {
             // Guiding: the body stands still while the missile homes in, swinging out to one side
@@ -219,13 +244,12 @@ public class BotController : NetworkBehaviour
     private void InterceptEnemyMissiles(Missile m)
     {
         if (m == null || Time.time < nextInterceptAt) return;
-        foreach (Missile other in FindObjectsOfType<Missile>())
+        foreach (Missile other in Missile.Active)
         {
             if (other == m || other.IsDead || other.ShooterTeam == pc.Team.Value && !GameManager.ModeIsFreeForAll(GameManager.Instance.Mode.Value)) continue;
             if ((other.transform.position - m.transform.position).sqrMagnitude > 150f * 150f) continue;
-            nextInterceptAt = Time.time + (difficulty == BotDifficulty.Hard ? 0.5f : 1.5f);
-            float scatter = difficulty == BotDifficulty.Easy ? 6f : difficulty == BotDifficulty.Hard ? 1f : 3f;
-            m.ServerFireInterceptorAt(other.transform.position, scatter);
+            nextInterceptAt = Time.time + ByDifficulty(1.5f, 1.5f, 0.5f);
+            m.ServerFireInterceptorAt(other.transform.position, ByDifficulty(6f, 3f, 1f));
             return;
         }
     }
@@ -283,8 +307,17 @@ public class BotController : NetworkBehaviour
             if (battery != null && d > battery.shotRange) continue;
             if (inc.SecondsToImpact < bestEta) { bestEta = inc.SecondsToImpact; best = inc; }
         }
-        if (best == null || battery == null) return;
+        if (battery == null) return;
         Vector3 origin = pc.cameraHolder != null ? pc.cameraHolder.position : transform.position + Vector3.up * 2f;
+        // Spiders that reach the guns get the laser while it has charge.
+        foreach (McGroundAttacker spider in McGroundAttacker.Active)
+            if (spider != null && !battery.LaserLocked.Value
+                && (spider.transform.position - origin).magnitude < battery.laserRange)
+            {
+                battery.ServerBotBeam(Quaternion.LookRotation(spider.transform.position - origin));
+                return;
+            }
+        if (best == null) return;
         float flight = (best.transform.position - origin).magnitude / Mathf.Max(1f, battery.shotSpeed);
         Vector3 lead = best.PredictPosition(flight);
         pc.ApplyBotAim(lead, AimSpeed);

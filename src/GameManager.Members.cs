@@ -40,7 +40,7 @@ public partial class GameManager : NetworkBehaviour
     private const float Team2ZMax = -294f;
 
     /// <summary>Scale applied to every firework burst.</summary>
-    public float FireworkScale { get; set; } = 1f;
+    public float FireworkScale => 1f;
     /// <summary>Multiplier on the number of firework bursts per show.</summary>
     public float FireworkCountMultiplier => 1f;
     /// <summary>Seconds of crown time per Juggernaut kill-bonus tier.</summary>
@@ -120,12 +120,8 @@ public partial class GameManager : NetworkBehaviour
             || mode == GameMode.Juggernaut || mode == GameMode.BattleRoyale;
     }
 
-    /// <summary>Modes with decoy missiles crossing the sky as scenery.</summary>
-    private bool ModeWantsAmbientDecoys(GameMode mode)
-    {
-        return mode == GameMode.Multiplayer || mode == GameMode.PracticeClassic
-            || mode == GameMode.Juggernaut || mode == GameMode.BattleRoyale;
-    }
+    /// <summary>Modes with decoy missiles crossing the sky as scenery: the match-clock modes.</summary>
+    private static bool ModeWantsAmbientDecoys(GameMode mode) => ModeUsesMatchClock(mode);
 
     /// <summary>Server: publishes the score needed to win to every client.</summary>
     private void ApplyScoreToWin()
@@ -153,8 +149,7 @@ public partial class GameManager : NetworkBehaviour
 
     private static bool LooksNonFinite(Vector3 at)
     {
-        return float.IsNaN(at.x) || float.IsNaN(at.y) || float.IsNaN(at.z)
-            || float.IsInfinity(at.x) || float.IsInfinity(at.y) || float.IsInfinity(at.z);
+        return !float.IsFinite(at.x) || !float.IsFinite(at.y) || !float.IsFinite(at.z);
     }
 
     // ─── Skip vote ───────────────────────────────────────────────────────────

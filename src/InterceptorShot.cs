@@ -55,12 +55,8 @@ public class InterceptorShot : MonoBehaviour
         foreach (McCarrier c in McCarrier.Active)
             if (c != null) AddPredicted(hostiles, reach, ground, origin, dir, shotSpeed, c.PredictPosition, c.HitRadius, false, c.transform.position);
         foreach (McSmartBomb b in McSmartBomb.Active)
-            if (b != null)
-            {
-                McSmartBomb bomb = b;
-                AddPredicted(hostiles, reach, ground, origin, dir, shotSpeed, t => bomb.transform.position + bomb.Velocity * t,
-                    bomb.HitRadius, false, bomb.transform.position);
-            }
+            if (b != null) AddPredicted(hostiles, reach, ground, origin, dir, shotSpeed, t => b.transform.position + b.Velocity * t,
+                b.HitRadius, false, b.transform.position);
         foreach (McGroundAttacker g in McGroundAttacker.Active)
             if (g != null) AddPredicted(hostiles, reach, ground, origin, dir, shotSpeed, g.PredictPosition, g.HitRadius, true, g.transform.position);
 

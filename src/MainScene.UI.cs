@@ -166,7 +166,7 @@ public static partial class MainScene
     /// The scene's game canvas: announcements, stun, help, chat, the Missile Command tally, the
     /// end screen, the quit/pause dialogs and the skip-match ballot, plus the click sound.
     /// </summary>
-    static GameObject BuildGameUi(out McTallyBoard tally)
+    static GameObject BuildGameUi(GameManager gm, out McTallyBoard tally)
     {
         GameObject canvas = CanvasRoot("GameCanvas", 20, typeof(AudioSource));
         Transform c = canvas.transform;
@@ -253,6 +253,10 @@ public static partial class MainScene
         quit.skipMatchPanel = Panel(quit.transform, "SkipMatchPanel", Top, new Vector2(0f, -260f), new Vector2(640f, 120f));
         Text(quit.skipMatchPanel.transform, "Prompt", "SKIP TO THE NEXT MATCH?  Y / N", Top, new Vector2(0f, -10f), new Vector2(620f, 44f), 28f);
         quit.skipMatchNextUpText = Text(quit.skipMatchPanel.transform, "NextUpText", "", Bottom, new Vector2(0f, 10f), new Vector2(620f, 44f), 22f);
+
+        // The end screen's buttons: PLAY AGAIN asks the server for the next match, QUIT leaves it.
+        calls.Add(over.playAgainButton.GetComponent<Button>(), gm, "RequestRestartServerRpc");
+        calls.Add(over.quitButton.GetComponent<Button>(), quit, "ConfirmQuit");
         return canvas;
     }
 

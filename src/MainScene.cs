@@ -3,7 +3,6 @@ using FishNet.Managing;
 using FishNet.Object;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.UI;
 using UnityEngine.Host;
 
 /// <summary>
@@ -33,18 +32,12 @@ public static partial class MainScene
         foreach (GameObject go in new[] { p.player, p.missile, p.decoy, p.buff, p.bonusFlag })
             nm.SpawnablePrefabs.AddObject(go.GetComponent<NetworkObject>(), true);
 
-
         // Everything below is built asleep and woken together, as a scene load does.
         var roots = new System.Collections.Generic.List<GameObject>();
         foreach (string id in RaceTracks.MapIds()) roots.Add(BuildMap(id));
         GameObject gameManager = BuildGameManager(p);
         roots.Add(gameManager);
-        GameObject gameUi = BuildGameUi(out McTallyBoard tally);
-        // The end screen's buttons: PLAY AGAIN asks the server for the next match, QUIT leaves it.
-        GameOverUI over = gameUi.GetComponentInChildren<GameOverUI>(true);
-        PersistentCalls calls = gameUi.GetComponent<PersistentCalls>();
-        calls.Add(over.playAgainButton.GetComponent<Button>(), gameManager.GetComponent<GameManager>(), "RequestRestartServerRpc");
-        calls.Add(over.quitButton.GetComponent<Button>(), gameUi.GetComponentInChildren<QuitHandler>(true), "ConfirmQuit");
+        GameObject gameUi = BuildGameUi(gameManager.GetComponent<GameManager>(), out McTallyBoard tally);
         roots.Add(BuildDirector(p, tally));
         roots.Add(gameUi);
         roots.Add(BuildMenu(p));

@@ -16,9 +16,6 @@ public class McSmartBomb : MonoBehaviour
     public int Id { get; private set; }
     public bool IsServerCopy { get; private set; }
     public float HitRadius { get; private set; }
-    public int Metro { get; private set; }
-    public int Slot { get; private set; }
-    public Vector3 Target { get { return target; } }
     public Vector3 Velocity { get; private set; }
 
     // Steering settings, set by the director before Launch.
@@ -44,8 +41,6 @@ public class McSmartBomb : MonoBehaviour
     public void Launch(int id, Vector3 from, Vector3 to, int metro, int slot, float speed, float hitRadius, bool isServerCopy)
     {
         Id = id;
-        Metro = metro;
-        Slot = slot;
         target = to;
         this.speed = Mathf.Max(1f, speed);
         HitRadius = Mathf.Max(0.5f, hitRadius);

@@ -2,9 +2,9 @@ using TMPro;
 using UnityEngine;
 
 /// <summary>
-/// Missile Command's round tally on screen: the cities saved, the award counting up, then the
-/// results line, hidden again after a hold. The scene creates it (a panel with a text) and the
-/// director shows it for every round it tallies.
+/// Missile Command's round tally on screen: the cities saved and the award counting up, hidden
+/// again after a hold. The scene creates it (a panel with a text) and the director shows it for
+/// every round it tallies.
 /// </summary>
 public class McTallyBoard : MonoBehaviour
 {
@@ -20,9 +20,6 @@ public class McTallyBoard : MonoBehaviour
     float hideAt = -1f;
     bool counting;
 
-    /// <summary>The text on screen now.</summary>
-    public string Text { get { return label != null ? label.text : ""; } }
-
     public void Begin(int round, int metrosStanding, int award, int multiplier)
     {
         this.round = round;
@@ -30,17 +27,8 @@ public class McTallyBoard : MonoBehaviour
         this.award = award;
         this.multiplier = multiplier;
         startedAt = Time.time;
-        counting = true;
         hideAt = Time.time + countUpSeconds + holdSeconds;
         Refresh(0f);
-    }
-
-    public void ShowResults(string text)
-    {
-        counting = false;
-        hideAt = Time.time + holdSeconds;
-        if (panel != null) panel.SetActive(true);
-        if (label != null) label.text = text;
     }
 
     void Update()
@@ -49,7 +37,6 @@ public class McTallyBoard : MonoBehaviour
         if (counting) Refresh(countUpSeconds <= 0f ? 1f : Mathf.Clamp01((Time.time - startedAt) / countUpSeconds));
         if (Time.time < hideAt) return;
         hideAt = -1f;
-        counting = false;
         if (panel != null) panel.SetActive(false);
     }
 

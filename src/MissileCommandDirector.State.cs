@@ -563,10 +563,7 @@ public partial class MissileCommandDirector : NetworkBehaviour
     {
         int alive = 0;
         for (int s = 0; s < buildingsPerMetro; s++)
-        {
-            int bi = BuildingIndex(i, s);
-            if (bi >= 0 && bi < BuildingAlive.Count && BuildingAlive[bi]) alive++;
-        }
+            if (SlotIsAlive(i, s)) alive++;
         return alive;
     }
 

@@ -8,8 +8,8 @@ using UnityEngine;
 /// </summary>
 public sealed class RaceBoostPickups
 {
-    public static float RespawnSeconds = 8f;
-    public static float PadRadius = 2.2f;          // lateral reach of a pad, metres
+    public const float RespawnSeconds = 8f;
+    const float PadRadius = 2.2f;          // lateral reach of a pad, metres
     // Where the rows lie, in metres before (negative: after) each loop start.
     static readonly float[] RowsBeforeLoop = { 430f, 260f, -650f };
 
@@ -28,8 +28,6 @@ public sealed class RaceBoostPickups
     readonly Color litColour = new Color(0.2f, 0.9f, 1f);
     float now;
     bool dimmed;
-
-    public int Count => pads.Count;
 
     /// <summary>More cars, more pads in a row: a row holds half the field, two to four.</summary>
     public RaceBoostPickups(RaceTrack track, Transform parent, int fieldSize)

@@ -9,7 +9,7 @@ using UnityEngine;
 /// </summary>
 public sealed class RaceBot
 {
-    public RaceRacer Racer { get; private set; }
+    public RaceRacer Racer { get; }
 
     readonly BotController.BotDifficulty difficulty;
     readonly float pace;          // SpeedFactor before the rubber band

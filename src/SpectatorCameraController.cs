@@ -10,8 +10,8 @@ public class SpectatorCameraController : MonoBehaviour
     /// <summary>True while the camera rides with a player.</summary>
     public static bool IsFollowing { get; private set; }
     public static int EscapeConsumedFrame { get; private set; } = -1;
-    /// <summary>Screen y of the bottom of a spectator leaderboard; NaN while none is shown.</summary>
-    public static float LeaderboardBottomY { get; private set; } = float.NaN;
+    /// <summary>Screen y of the bottom of a spectator leaderboard; NaN, as this camera shows none.</summary>
+    public static float LeaderboardBottomY => float.NaN;
 
     public float lookSpeed = 3f;
     public float panSpeed = 80f;

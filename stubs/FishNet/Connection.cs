@@ -1,4 +1,4 @@
-// Stand-in for FishNet's NetworkConnection, the Channel enum and the connection-state event types:
+// Stand-in for FishNet's NetworkConnection, the Channel enum and the remote-connection event types:
 // one process, so the only client connection is the host's own (id 0).
 using System;
 
@@ -20,7 +20,6 @@ namespace FishNet.Connection
         public bool Equals(NetworkConnection other) => other is not null && other.ClientId == ClientId;
         public override bool Equals(object obj) => Equals(obj as NetworkConnection);
         public override int GetHashCode() => ClientId;
-        public override string ToString() => "Id [" + ClientId + "]";
 
         public static bool operator ==(NetworkConnection a, NetworkConnection b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(NetworkConnection a, NetworkConnection b) => !(a == b);
@@ -31,36 +30,16 @@ namespace FishNet.Transporting
 {
     public enum Channel : byte { Reliable = 0, Unreliable = 1 }
 
-    public enum LocalConnectionState { Stopped, Starting, Started, Stopping }
-
     public enum RemoteConnectionState { Stopped, Started }
-
-    public struct ServerConnectionStateArgs
-    {
-        public LocalConnectionState ConnectionState;
-        public ServerConnectionStateArgs(LocalConnectionState state) { ConnectionState = state; }
-    }
-
-    public struct ClientConnectionStateArgs
-    {
-        public LocalConnectionState ConnectionState;
-        public ClientConnectionStateArgs(LocalConnectionState state) { ConnectionState = state; }
-    }
 
     public struct RemoteConnectionStateArgs
     {
         public RemoteConnectionState ConnectionState;
-        public int ConnectionId;
-        public RemoteConnectionStateArgs(RemoteConnectionState state, int connectionId)
-        {
-            ConnectionState = state;
-            ConnectionId = connectionId;
-        }
+        public RemoteConnectionStateArgs(RemoteConnectionState state) { ConnectionState = state; }
     }
 }
 
 // Namespaces the game imports without using a member of them.
 namespace FishNet.Managing.Scened { internal static class Placeholder { } }
 namespace FishNet.Managing.Logging { internal static class Placeholder { } }
-namespace FishNet.Serializing { internal static class Placeholder { } }
 namespace FishNet.Serializing.Generated { internal static class Placeholder { } }

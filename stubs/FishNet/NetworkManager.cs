@@ -20,9 +20,8 @@ namespace FishNet.Managing
         public ClientManager ClientManager { get; private set; }
         public TimeManager TimeManager { get; private set; }
         public PrefabObjects SpawnablePrefabs { get; set; }
-        public bool IsServerStarted => ServerManager.Started;
-        public bool IsClientStarted => ClientManager.Started;
-        public bool IsHostStarted => IsServerStarted && IsClientStarted;
+        internal bool IsServerStarted => ServerManager.Started;
+        internal bool IsClientStarted => ClientManager.Started;
 
         void Awake()
         {
@@ -54,7 +53,6 @@ namespace FishNet
         public static TimeManager TimeManager => NetworkManager?.TimeManager;
         public static bool IsServerStarted => NetworkManager != null && NetworkManager.IsServerStarted;
         public static bool IsClientStarted => NetworkManager != null && NetworkManager.IsClientStarted;
-        public static bool IsHostStarted => NetworkManager != null && NetworkManager.IsHostStarted;
     }
 }
 

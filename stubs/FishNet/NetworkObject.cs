@@ -114,10 +114,8 @@ namespace FishNet.Object
             }
         }
 
-        public NetworkManager NetworkManager => NetworkManager.Live;
-        public ServerManager ServerManager => NetworkManager?.ServerManager;
-        public ClientManager ClientManager => NetworkManager?.ClientManager;
-        public TimeManager TimeManager => NetworkManager?.TimeManager;
+        public ServerManager ServerManager => NetworkManager.Live?.ServerManager;
+        public TimeManager TimeManager => NetworkManager.Live?.TimeManager;
     }
 
     [AttributeUsage(AttributeTargets.Method)]

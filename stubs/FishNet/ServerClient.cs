@@ -23,7 +23,6 @@ namespace FishNet.Managing.Server
         /// <summary>Connected clients by id: the host's own client (0) while it runs.</summary>
         public Dictionary<int, NetworkConnection> Clients { get; } = new Dictionary<int, NetworkConnection>();
 
-        public event Action<ServerConnectionStateArgs> OnServerConnectionState;
         public event Action<NetworkConnection, RemoteConnectionStateArgs> OnRemoteConnectionState;
 
         /// <summary>Starts the server and spawns the scene's network objects (active, not yet spawned).</summary>
@@ -32,7 +31,6 @@ namespace FishNet.Managing.Server
             if (Started) return false;
             Started = true;
             Debug.Log("[FishNet] Server started in this process (no transport: only the host's own client can join).");
-            OnServerConnectionState?.Invoke(new ServerConnectionStateArgs(LocalConnectionState.Started));
             foreach (NetworkObject nob in UnityEngine.Object.FindObjectsOfType<NetworkObject>())
             {
                 if (nob == null || nob.IsSpawned || manager.SpawnablePrefabs.Contains(nob)) continue;
@@ -50,7 +48,6 @@ namespace FishNet.Managing.Server
             foreach (NetworkObject nob in new List<NetworkObject>(spawned.Values)) Despawn(nob);
             Started = false;
             Debug.Log("[FishNet] Server stopped.");
-            OnServerConnectionState?.Invoke(new ServerConnectionStateArgs(LocalConnectionState.Stopped));
             return true;
         }
 
@@ -76,11 +73,9 @@ namespace FishNet.Managing.Server
             if (manager.ClientManager.Started) manager.ClientManager.StartObject(nob);
         }
 
-        public void Despawn(GameObject go) => Despawn(go != null ? go.GetComponent<NetworkObject>() : null);
-
         /// <summary>Removes the object from the network: scene objects stay in the scene (unspawned),
         /// spawned prefabs are destroyed.</summary>
-        public void Despawn(NetworkObject nob)
+        internal void Despawn(NetworkObject nob)
         {
             if (nob == null || !nob.IsSpawned) return;
             Forget(nob);
@@ -106,7 +101,7 @@ namespace FishNet.Managing.Server
                     if (nob.Owner == conn) Despawn(nob);
             }
             OnRemoteConnectionState?.Invoke(conn, new RemoteConnectionStateArgs(
-                started ? RemoteConnectionState.Started : RemoteConnectionState.Stopped, conn.ClientId));
+                started ? RemoteConnectionState.Started : RemoteConnectionState.Stopped));
         }
     }
 }
@@ -124,8 +119,6 @@ namespace FishNet.Managing.Client
         public NetworkConnection Connection { get; private set; } = NetworkConnection.Empty;
         public ClientObjects Objects { get; } = new ClientObjects();
 
-        public event Action<ClientConnectionStateArgs> OnClientConnectionState;
-
         /// <summary>Connects the host's own client to the server in this process.</summary>
         public bool StartConnection() => StartConnection("localhost", 7770);
 
@@ -142,7 +135,6 @@ namespace FishNet.Managing.Client
             Started = true;
             Connection = new NetworkConnection(0);
             Debug.Log("[FishNet] Local client connected to the server in this process (client id 0).");
-            OnClientConnectionState?.Invoke(new ClientConnectionStateArgs(LocalConnectionState.Started));
             // The objects already spawned come up for the client first, then the server hears of it
             // (where the game spawns the player).
             manager.ServerManager.Clients[Connection.ClientId] = Connection;
@@ -164,7 +156,6 @@ namespace FishNet.Managing.Client
             Started = false;
             Connection = NetworkConnection.Empty;
             manager.ServerManager.RemoteConnection(conn, false);
-            OnClientConnectionState?.Invoke(new ClientConnectionStateArgs(LocalConnectionState.Stopped));
             return true;
         }
 

@@ -1,6 +1,5 @@
 // Stand-in for FishNet's SyncVar<T>, SyncList<T> and their settings: they hold the value and raise
 // OnChange as server (asServer true) and then, when the host's client runs, as client (false).
-using System.Collections;
 using System.Collections.Generic;
 
 namespace FishNet.Object.Synchronizing
@@ -9,19 +8,13 @@ namespace FishNet.Object.Synchronizing
 
     public enum WritePermission { ServerOnly }
 
+    /// <summary>Says what the real library enforces (server writes, observers read); one process needs none of it.</summary>
     public struct SyncTypeSettings
     {
-        public WritePermission WritePermission;
-        public ReadPermission ReadPermission;
-
-        public SyncTypeSettings(WritePermission writePermission, ReadPermission readPermission)
-        {
-            WritePermission = writePermission;
-            ReadPermission = readPermission;
-        }
+        public SyncTypeSettings(WritePermission writePermission, ReadPermission readPermission) { }
     }
 
-    public enum SyncListOperation { Add, Insert, Set, RemoveAt, Clear }
+    public enum SyncListOperation { Add, Set, Clear }
 
     internal static class SyncSides
     {
@@ -37,13 +30,10 @@ namespace FishNet.Object.Synchronizing
     {
         public delegate void OnChanged(T prev, T next, bool asServer);
 
-        readonly SyncTypeSettings settings;
         T value;
 
-        public SyncVar() { }
         public SyncVar(T initialValue) { value = initialValue; }
-        public SyncVar(SyncTypeSettings settings) { this.settings = settings; }
-        public SyncVar(T initialValue, SyncTypeSettings settings) { value = initialValue; this.settings = settings; }
+        public SyncVar(T initialValue, SyncTypeSettings settings) : this(initialValue) { }
 
         public event OnChanged OnChange;
 
@@ -60,20 +50,16 @@ namespace FishNet.Object.Synchronizing
         }
 
         /// <summary>For Instantiate: a copy of this value for the clone, with no listeners.</summary>
-        public object __CloneFor(object owner) => new SyncVar<T>(value, settings);
+        public object __CloneFor(object owner) => new SyncVar<T>(value);
 
         public override string ToString() => value?.ToString();
     }
 
-    public class SyncList<T> : IEnumerable<T>
+    public class SyncList<T>
     {
         public delegate void SyncListChanged(SyncListOperation op, int index, T oldItem, T newItem, bool asServer);
 
-        readonly SyncTypeSettings settings;
         readonly List<T> items = new List<T>();
-
-        public SyncList() { }
-        public SyncList(SyncTypeSettings settings) { this.settings = settings; }
 
         public event SyncListChanged OnChange;
 
@@ -96,27 +82,6 @@ namespace FishNet.Object.Synchronizing
             Changed(SyncListOperation.Add, items.Count - 1, default, item);
         }
 
-        public void Insert(int index, T item)
-        {
-            items.Insert(index, item);
-            Changed(SyncListOperation.Insert, index, default, item);
-        }
-
-        public bool Remove(T item)
-        {
-            int index = items.IndexOf(item);
-            if (index < 0) return false;
-            RemoveAt(index);
-            return true;
-        }
-
-        public void RemoveAt(int index)
-        {
-            T old = items[index];
-            items.RemoveAt(index);
-            Changed(SyncListOperation.RemoveAt, index, old, default);
-        }
-
         public void Clear()
         {
             items.Clear();
@@ -124,8 +89,6 @@ namespace FishNet.Object.Synchronizing
         }
 
         public List<T>.Enumerator GetEnumerator() => items.GetEnumerator();
-        IEnumerator<T> IEnumerable<T>.GetEnumerator() => items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
 
         void Changed(SyncListOperation op, int index, T oldItem, T newItem)
         {
@@ -135,7 +98,7 @@ namespace FishNet.Object.Synchronizing
         /// <summary>For Instantiate: a copy of these items for the clone, with no listeners.</summary>
         public object __CloneFor(object owner)
         {
-            var copy = new SyncList<T>(settings);
+            var copy = new SyncList<T>();
             copy.items.AddRange(items);
             return copy;
         }
