@@ -5,7 +5,7 @@ using UnityEngine;
 /// <summary>
 /// The chat box. Enter opens a line, typed characters go into it, Enter sends it through the local
 /// player's SendChatServerRpc and Esc cancels. Lines from players and bots stack in the log and
-/// fade out after a while; the whole log shows again while typing.
+/// fade out after a while; while typing, the lines still shown stay until the box closes.
 /// </summary>
 public class ChatUI : MonoBehaviour
 {

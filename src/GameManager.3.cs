@@ -11,7 +11,7 @@ public partial class GameManager : NetworkBehaviour
 {
     // ─── Match rotation (Settings ▸ Match) ───────────────────────────────────
     // Fills NextMatchMode/NextMatchPreview for the header label.
-    private void RefreshNextMatchPreview()
+    public void RefreshNextMatchPreview()
     {
         if (!NetworkBootstrap.MatchRotationActive || NetworkBootstrap.Instance == null)
         {

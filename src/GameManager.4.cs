@@ -179,7 +179,8 @@ public partial class GameManager : NetworkBehaviour
                     ? NetworkBootstrap.Instance.RotationGauntletRuns
                     : 1;
             InitGauntletMatch(gauntletRuns);
-            if (NetworkBootstrap.MatchRotationActive && NetworkBootstrap.Instance != null)
+            // Every match seats the gauntlet bots again: InitGauntletMatch despawned them.
+            if (NetworkBootstrap.Instance != null)
             {
                 NetworkBootstrap.Instance.SpawnGauntletBots(
                     NetworkBootstrap.Instance.RotationGauntletBots,

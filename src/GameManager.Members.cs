@@ -98,6 +98,21 @@ public partial class GameManager : NetworkBehaviour
         RestartMatch();
     }
 
+    /// <summary>
+    /// Server: the session leaves its match (NetworkBootstrap): the clock, the gauntlet turns, the
+    /// skip vote and the match's loops stop, so the next session starts clean at its GO.
+    /// </summary>
+    public void ServerStopMatch()
+    {
+        StopAllCoroutines();
+        deathmatchTimerActive = false;
+        gauntletBattleActive = false;
+        gauntletMatchActive.Value = false;
+        MatchSecondsRemaining.Value = -1;
+        CancelSkipVote();
+        HasMatchStartedSync.Value = false;
+    }
+
     // ─── Mode rules ──────────────────────────────────────────────────────────
 
     /// <summary>Modes where each player plays for themselves rather than for a team.</summary>

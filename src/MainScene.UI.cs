@@ -134,6 +134,7 @@ public static partial class MainScene
         nb.joinButton = Btn(m, "JoinButton", "JOIN", new Vector2(0f, -20f));
         nb.quitButton = Btn(m, "QuitButton", "QUIT", new Vector2(0f, -80f));
         nb.statusText = Text(m, "StatusText", "", Bottom, new Vector2(0f, 20f), new Vector2(480f, 60f), 20f);
+        nb.playerNameText = Text(m, "PlayerNameText", "", Mid, new Vector2(0f, -130f), new Vector2(440f, 36f), 22f);
 
         nb.joinPanel = Panel(c, "JoinPanel", Mid, Vector2.zero, new Vector2(520f, 300f));
         Transform j = nb.joinPanel.transform;
@@ -294,7 +295,13 @@ public static partial class MainScene
         RadarGun gun = go.AddComponent<RadarGun>();
         MissileCamera mcam = go.AddComponent<MissileCamera>();
         WarningSystem warn = go.AddComponent<WarningSystem>();
-        go.AddComponent<ScreenOverlays>();
+        // The fullscreen effects are blank placeholders.
+        ScreenOverlays overlays = go.AddComponent<ScreenOverlays>();
+        overlays.deathPrefab = Prefab("DeathOverlay");
+        overlays.targetedPrefab = Prefab("TargetedOverlay");
+        overlays.speedPrefab = Prefab("SpeedOverlay");
+        overlays.shieldPrefab = Prefab("ShieldOverlay");
+        overlays.otherBuffPrefab = Prefab("OtherBuffOverlay");
         pc.spectatorCameraController = go.AddComponent<SpectatorCameraController>();
         MinimapUI minimap = go.AddComponent<MinimapUI>();
         go.AddComponent<InterceptorBattery>().shotPrefab = p.interceptorShot;

@@ -138,6 +138,12 @@ public class ModeTests
         Assert.Contains("Player", ranks[0]);
         Assert.Equal(me.GauntletBestTime.Value, PlayerPrefs.GetFloat("GauntletBestTime_" + gm.SelectedMap.Value, -1f));
         Assert.All(PlayerController.Active, p => Assert.True(p.GauntletRunsUsed.Value == 1));
+
+        // PLAY AGAIN races the same field again: the one bot, seated once.
+        GameOverUI.Instance.playAgainButton.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        GameRun.Run(1f);
+        Assert.Single(PlayerController.Active, p => p.IsBot && p.GauntletRunsUsed.Value == 0);
+        Assert.Equal(2, PlayerController.Active.Count);
         Engine.Reset();
     }
 
@@ -306,8 +312,11 @@ public class ModeTests
         me.shieldDuration = me.speedBoostDuration = me.xrayDuration = 1f;
         me.transform.position = buff.transform.position;
         Assert.True(GameRun.Until(() => buff == null, 1f));
-        Assert.True(me.HasShield.Value || me.HasSpeedBoost.Value || me.HasDoubleDamage.Value || me.HasXRay.Value
-                    || UnityEngine.Object.FindObjectsOfType<DecoyMissile>().Length > 0);
+        bool buffed = me.HasShield.Value || me.HasSpeedBoost.Value || me.HasDoubleDamage.Value || me.HasXRay.Value;
+        Assert.True(buffed || UnityEngine.Object.FindObjectsOfType<DecoyMissile>().Length > 0);
+        // The buff's screen overlay shows under the player's camera.
+        Engine.Step();
+        Assert.Equal(buffed, me.playerCamera.GetComponentsInChildren<Transform>().Any(t => t.name.Contains("Overlay")));
         if (me.HasDoubleDamage.Value) me.Gun.ServerFire(me.transform.rotation);
 
         GameRun.Run(1.5f);

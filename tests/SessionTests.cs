@@ -38,7 +38,7 @@ public class SessionTests
         Assert.True(nb.gameObject.activeInHierarchy && nb.mainPanel.activeSelf && nb.IsAtTopLevelMenu());
         Assert.False(InstanceFinder.ServerManager.Started);
 
-        nb.singlePlayerButton.onClick.Invoke();
+        nb.hostButton.onClick.Invoke();
         Assert.True(GameRun.Until(() => nb.hostWaitingPanel.activeInHierarchy, 5f));
         Assert.True(NetworkBootstrap.IsHostWaitingForStart);
         for (int i = 0; i < (int)GameManager.GameMode.Juggernaut; i++) nb.nextModeButton.onClick.Invoke();
@@ -46,15 +46,23 @@ public class SessionTests
         string panel = nb.hostWaitingText.text;
         Assert.Contains(NetworkBootstrap.HostModeDisplayName(GameManager.GameMode.Juggernaut), panel);
 
-        nb.goButton.onClick.Invoke();
         GameManager gm = GameManager.Instance;
+        gm.deathmatchTimeLimitSeconds = 6f;
+        nb.goButton.onClick.Invoke();
         Assert.True(GameRun.Until(() => gm.HasMatchStarted && Bots() >= 3, 10f));
         Assert.Equal(GameManager.GameMode.Juggernaut, gm.Mode.Value);
         Assert.Contains(nb.MapDisplayName(gm.SelectedMap.Value), panel);
         Assert.NotEqual(GameManager.MapsPlayableForMode(GameManager.GameMode.Juggernaut)[0], gm.SelectedMap.Value);
         Assert.NotNull(GameRun.LocalPlayer());
         Assert.False(nb.gameObject.activeSelf);
-        GameRun.Run(3f);
+
+        // A hosted game chains its matches: the countdown, END GAME for the host, then the
+        // rotation's next mode after the chosen one.
+        Assert.True(GameRun.Until(GameRun.ResultShown, 10f));
+        Assert.False(GameOverUI.Instance.playAgainButton.activeSelf);
+        Assert.Equal("END GAME", GameOverUI.Instance.quitButton.GetComponentInChildren<TMPro.TMP_Text>().text);
+        Assert.True(GameRun.Until(() => !gm.IsGameOver, gm.dedicatedServerRestartDelay + 1f));
+        Assert.Equal(GameManager.GameMode.PracticeGauntlet, gm.Mode.Value);
         log.NoExceptions();
         Engine.Reset();
     }
@@ -138,13 +146,21 @@ public class SessionTests
         Assert.Contains("kills", GameOverUI.Instance.finalScoreText.text);
         string file = Path.Combine(Application.persistentDataPath, "match_records.json");
         Assert.Contains("TeamDeathmatchKills|SinglePlayer", File.ReadAllText(file));
+
+        // QUIT leaves for the menu with no result screen over it.
+        GameOverUI.Instance.quitButton.GetComponent<Button>().onClick.Invoke();
+        Step();
+        Assert.True(NetworkBootstrap.Instance.IsAtTopLevelMenu());
+        Assert.False(GameRun.ResultShown());
         Engine.Reset();
     }
 
     [Fact]
     public void UnacceptableSavedNameIsReplaced()
     {
-        GameRun.Host(GameManager.GameMode.Multiplayer, _ => PlayerPrefs.SetString(PlayerController.PlayerNamePrefsKey, "  Adm1n  "));
+        // The name is typed on the main panel and kept for the next start.
+        GameRun.Host(GameManager.GameMode.Multiplayer, _ => { InputState.Type("Adm\b\bdm1n"); Step(); });
+        Assert.Equal("Adm1n", PlayerPrefs.GetString(PlayerController.PlayerNamePrefsKey));
         Assert.True(GameRun.Until(() => GameRun.LocalPlayer() != null, 10f));
         Step(2);
         Assert.StartsWith("Pilot ", GameRun.LocalPlayer().PlayerName.Value);
@@ -205,18 +221,26 @@ public class SessionTests
         Assert.Equal(1, log.Count("203.0.113.7:7770 refused"));
         Assert.Contains("Could not connect to 203.0.113.7", nb.statusText.text);
         Assert.False(InstanceFinder.ClientManager.Started);
-        Assert.True(nb.gameObject.activeSelf);
-        nb.joinBackButton.onClick.Invoke();
-        Assert.True(nb.IsAtTopLevelMenu());
+        Assert.True(nb.gameObject.activeSelf && nb.IsAtTopLevelMenu());
         Engine.Reset();
     }
 
     [Fact]
     public void PauseMenuSettingsHelpAndLeaveToMenu()
     {
-        NetworkBootstrap nb = GameRun.Host(GameManager.GameMode.Multiplayer);
-        Assert.True(GameRun.Until(() => GameRun.LocalPlayer() != null, 10f));
+        using var log = new LogTap();
+        NetworkBootstrap nb = GameRun.Host(GameManager.GameMode.Multiplayer, gm => gm.deathmatchTimeLimitSeconds = 8f);
+        Assert.True(GameRun.Until(() => GameRun.LocalPlayer() != null && Bots() >= 3, 10f));
         QuitHandler quit = UnityEngine.Object.FindObjectOfType<QuitHandler>();
+        PlayerController me = GameRun.LocalPlayer();
+
+        // Spectate: the seat is refilled by a bot placed at its spawn, so the free camera does not
+        // open over the map's origin (the camera sits 96 m behind its focus).
+        quit.SpectateFromPause();
+        Assert.True(GameRun.Until(() => me.IsSpectating.Value, 2f));
+        Step();
+        Vector3 cam = me.playerCamera.transform.position;
+        Assert.True(new Vector2(cam.x, cam.z - 96f).magnitude > 300f, "camera at " + cam);
 
         InputState.Tap(KeyCode.H);
         Step();
@@ -246,9 +270,12 @@ public class SessionTests
         Assert.False(InstanceFinder.ClientManager.Started);
         Assert.DoesNotContain(PlayerController.Active, p => p != null);
 
-        // The menu starts a fresh session afterwards.
+        // The menu starts a fresh session afterwards, with no clock, decoys or result until GO.
         nb.singlePlayerButton.onClick.Invoke();
-        Step();
+        GameRun.Run(10f);
+        Assert.Equal(-1, GameManager.Instance.MatchSecondsRemaining.Value);
+        Assert.False(GameRun.ResultShown());
+        Assert.Equal(0, log.Count("Cannot spawn"));
         nb.goButton.onClick.Invoke();
         Assert.True(GameRun.Until(() => GameManager.Instance.HasMatchStarted && GameRun.LocalPlayer() != null && Bots() >= 3, 10f));
         Assert.Single(PlayerController.Active, p => p != null && !p.IsBot);
