@@ -431,7 +431,7 @@ public partial class GameManager : NetworkBehaviour
         bonusFlag.GetComponent<NetworkObject>().Despawn();
     }
 
-    /// <summary>Server: a player of this team died. In the flags challenge team 1 has 3 lives.</summary>
+    /// <summary>Server: a human player of this team died. In the flags challenge team 1 has 3 lives.</summary>
     public void ReportPlayerDeath(int team)
     {
         if (!IsServerInitialized || gameOver || Mode.Value != GameMode.PracticeFlags || team != 1) return;

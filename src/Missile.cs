@@ -822,7 +822,7 @@ public class Missile : NetworkBehaviour
                     deathMessage = doubleDamage ? killerName + " killed you! (DOUBLE DAMAGE)" : killerName + " killed you!";
 
                 // Only a kill scores: a victim still protected or already dying keeps the crown.
-                if (!victim.Die(explosionDuration, true, points, deathMessage, false))
+                if (!victim.Die(explosionDuration, true, points, deathMessage, false, shooterController))
                     continue;
                 if (juggernautMode)
                 {
@@ -838,7 +838,6 @@ public class Missile : NetworkBehaviour
                     else
                         GameManager.Instance.AssignRandomJuggernautCrown(victim);
                 }
-                shooterController?.AddKill();
                 hitSomeone = true;
 
                 if (shooterController != null)

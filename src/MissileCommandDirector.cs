@@ -96,17 +96,17 @@ public partial class MissileCommandDirector : NetworkBehaviour
 
     private void ServerEnterPhase(Phase phase, float seconds)
     {
-        CurrentPhase.Value = (int)phase;
-        PhaseSecondsRemaining.Value = seconds;
-
         if (phase == Phase.Briefing)
         {
-            // Volley size is fixed at briefing and recomputed at launch from the same round and
-            // defender count.
+            // Volley size is fixed at briefing, before the phase whose banner shows it, and
+            // recomputed at launch from the same round and defender count.
             VolleySizeThisRound.Value = VolleyFor(RoundNumber.Value, DefenderCount());
             ServerRearm();
         }
-        else if (phase == Phase.Incoming)
+        CurrentPhase.Value = (int)phase;
+        PhaseSecondsRemaining.Value = seconds;
+
+        if (phase == Phase.Incoming)
         {
             ServerLaunchVolley();
         }

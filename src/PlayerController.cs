@@ -1636,12 +1636,14 @@ public class PlayerController : NetworkBehaviour
     }
 
     public bool Die(float explosionDuration, bool awardPoint = true, int pointValue = 1,
-        string hitMessage = "YOU WERE HIT", bool ignoreInvincibility = false)
+        string hitMessage = "YOU WERE HIT", bool ignoreInvincibility = false, PlayerController killer = null)
     {
         if (!IsServerInitialized) return false;
         if (!ignoreInvincibility && Time.time < invincibleUntil) return false;
         if (isDying) return false;
         if (GameManager.Instance != null && GameManager.Instance.IsGameOver) return false;
+        // The killer's kill counts before the death's point, which can end the match.
+        killer?.AddKill();
         StartCoroutine(DeathSequence(explosionDuration, awardPoint, pointValue, hitMessage));
         return true;
     }
@@ -1663,7 +1665,7 @@ public class PlayerController : NetworkBehaviour
             int scoringTeam = Team.Value == 1 ? 2 : 1;
             GameManager.Instance.AddScoreServerRpc(scoringTeam, pointValue);
         }
-        GameManager.Instance.ReportPlayerDeath(Team.Value);
+        if (!isBot) GameManager.Instance.ReportPlayerDeath(Team.Value);
 
         Vector2 flatDirection = Random.insideUnitCircle.normalized;
         if (flatDirection == Vector2.zero) flatDirection = Vector2.up;

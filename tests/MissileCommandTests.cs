@@ -68,6 +68,7 @@ public class MissileCommandTests
 
         // The briefing, then the laser: hold RMB.
         Assert.True(GameRun.Until(() => mcd.PhaseNow == MissileCommandDirector.Phase.Briefing, 5f));
+        Assert.StartsWith($"ROUND 1 — {mcd.VolleySizeThisRound.Value} INBOUND", AnnouncementUI.Instance.messageText.text);
         InputState.HoldMouse(1);
         Assert.True(GameRun.Until(() => battery.LaserOn.Value, 0.5f));
         GameRun.Until(watch, 0.3f);

@@ -89,6 +89,9 @@ public class ModeTests
         Assert.True(GameRun.Until(() => UnityEngine.Object.FindObjectsOfType<BonusFlag>().Length > 0, 10f));
         me.transform.position = UnityEngine.Object.FindObjectsOfType<BonusFlag>()[0].transform.position;
         Assert.True(GameRun.Until(() => gm.Team1Score.Value == 1, 2f));
+        // A bot's death on the player's team spends none of the player's lives.
+        Assert.True(PlayerController.Active.First(p => p.IsBot && p.Team.Value == 1).Die(0f, ignoreInvincibility: true));
+        Assert.Equal(0, gm.FlagsChallengeDeaths.Value);
 
         // An enemy bot's missile takes the player's three lives.
         PlayerController enemy = PlayerController.Active.First(p => p.Team.Value == 2);
@@ -282,6 +285,13 @@ public class ModeTests
         Assert.Equal(score - 1, Score());
         Assert.True(me.IsDying);
         Assert.Equal(0, me.Kills.Value);
+
+        // The kill that wins the match is on the end screen.
+        Assert.True(GameRun.Until(() => me.Gun.CanFire && !me.IsLocked.Value, 20f));
+        gm.AddScoreServerRpc(myTeam, 99 - Score());
+        Assert.Equal(1, Blast(Enemy()));
+        string[] rows = GameOverUI.Instance.scoreboardContainer.GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToArray();
+        Assert.Equal("1 kill", rows[Array.FindIndex(rows, t => t.Contains(me.PlayerName.Value)) + 1]);
         Engine.Reset();
     }
 
