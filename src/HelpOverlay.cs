@@ -36,7 +36,9 @@ public class HelpOverlay : MonoBehaviour
             Show(false);
             return;
         }
-        if (ChatUI.IsComposing || QuitHandler.IsOpen) return;
+        // Keys typed into the chat line or the menu (the name, the join address) are text.
+        if (ChatUI.IsComposing || QuitHandler.IsOpen
+            || (NetworkBootstrap.Instance != null && NetworkBootstrap.Instance.gameObject.activeInHierarchy)) return;
         if (Input.GetKeyDown(toggleKey) || PadInput.HelpDown) Show(!IsOpen);
     }
 
