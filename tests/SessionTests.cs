@@ -159,7 +159,13 @@ public class SessionTests
     public void UnacceptableSavedNameIsReplaced()
     {
         // The name is typed on the main panel and kept for the next start.
-        GameRun.Host(GameManager.GameMode.Multiplayer, _ => { InputState.Type("Adm\b\bdm1n"); Step(); });
+        // An erased name is not kept, so every reader falls back to its default name.
+        GameRun.Host(GameManager.GameMode.Multiplayer, _ =>
+        {
+            InputState.Type("Ace"); Step(); InputState.Type("\b\b\b"); Step();
+            Assert.Equal("Player", PlayerPrefs.GetString("PlayerDisplayName", "Player"));
+            InputState.Type("Adm\b\bdm1n"); Step();
+        });
         Assert.Equal("Adm1n", PlayerPrefs.GetString(PlayerController.PlayerNamePrefsKey));
         Assert.True(GameRun.Until(() => GameRun.LocalPlayer() != null, 10f));
         Step(2);

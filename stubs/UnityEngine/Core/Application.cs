@@ -75,6 +75,8 @@ namespace UnityEngine
         public static void SetFloat(string key, float value) { Clear(key); S.Floats[key] = value; }
         public static void SetString(string key, string value) { Clear(key); S.Strings[key] = value; }
 
+        public static void DeleteKey(string key) => Clear(key);
+
         static void Clear(string key) { S.Ints.Remove(key); S.Floats.Remove(key); S.Strings.Remove(key); }
 
         /// <summary>Writes the prefs file (nothing when no pref was touched since the last load).</summary>
