@@ -185,7 +185,7 @@ public class BotController : NetworkBehaviour
                 // Set it off at its closest pass inside the blast, as a player's abort would.
                 float miss = toAim.magnitude;
                 if (miss < m.blastRadius * 0.8f && miss > closestMiss)
-                    m.RequestSelfDestructServerRpc();
+                    m.ForceExplodeNow();
                 closestMiss = Mathf.Min(closestMiss, miss);
             }
             InterceptEnemyMissiles(m);

@@ -60,6 +60,7 @@ public partial class GameManager : NetworkBehaviour
     private PlayerController currentJuggernaut;
     private PlayerController gauntletActiveRacer;
     private bool gauntletTurnAdvancePending;
+    private bool gauntletFinishShowPlaying;
     private bool gauntletBattleActive;
     private float gauntletBattleDeadline;
     private int raceSession;

@@ -569,6 +569,7 @@ public partial class GameManager : NetworkBehaviour
     {
         gauntletMatchActive.Value = true;
         gauntletTurnAdvancePending = true;
+        gauntletFinishShowPlaying = false;
         GauntletMaxRunsPerPlayer.Value = Mathf.Max(1, runs);
         gauntletQueue.Clear();
         gauntletActiveRacer = null;
@@ -607,8 +608,8 @@ public partial class GameManager : NetworkBehaviour
         p.RevealForGauntletQueue();
         RefreshGauntletNextRacerDisplay();
         // Only the first queued racer starts immediately. Later racers wait for the current turn
-        // to end.
-        if (!AnyGauntletRacerActive())
+        // to end, and for its finish fireworks, after which the next racer is activated.
+        if (!AnyGauntletRacerActive() && !gauntletFinishShowPlaying)
             ActivateNextGauntletRacer();
         else
             p.NotifyGauntletQueuedWhileWaiting();
@@ -821,6 +822,7 @@ public partial class GameManager : NetworkBehaviour
 
     private IEnumerator PlayGauntletFinishFireworksThenAdvance(PlayerController p)
     {
+        gauntletFinishShowPlaying = true;
         ClearFinalGauntletRingLocally();
         ClearFinalGauntletRingObserversRpc();
 
@@ -833,6 +835,7 @@ public partial class GameManager : NetworkBehaviour
         if (audit > 0f)
             yield return new WaitForSeconds(audit);
 
+        gauntletFinishShowPlaying = false;
         ActivateNextGauntletRacer();
     }
 

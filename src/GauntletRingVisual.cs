@@ -48,6 +48,12 @@ public class GauntletRingVisual : MonoBehaviour
         ApplyState(RingState.Upcoming);
     }
 
+    private void OnDestroy()
+    {
+        // The material instance made in Awake goes with the ring.
+        if (ringMaterial != null) Destroy(ringMaterial);
+    }
+
     public void SetState(RingState newState)
     {
         // A running shrink animation would keep writing scale and light intensity over the new

@@ -108,7 +108,7 @@ public class InterceptorBattery : NetworkBehaviour
                 RequestFireServerRpc(owner.cameraHolder.rotation);
             else
                 // out of stock — wait for the next reload window (missile command.md §2.5)
-                PlayLocalSfx(emptySound);   // local-only click, no sim change — no server round trip
+                PlayLocalSfx(emptySound, fireVolume);   // local-only click, no sim change — no server round trip
         }
 
         // Debug: force GroundWave now (G) / GroundSmartBomb now (J) during a run — server-side like the battery

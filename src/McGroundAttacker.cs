@@ -35,6 +35,7 @@ public class McGroundAttacker : MonoBehaviour
     float legPhase;
     int lastFootfall;
     Transform[] legs;
+    Material bodyMat, eyeMat;
     Vector3 correction;
     bool hasCorrection;
 
@@ -48,7 +49,13 @@ public class McGroundAttacker : MonoBehaviour
     float zigPhase;
 
     void Awake() { Active.Add(this); }
-    void OnDestroy() { Active.Remove(this); }
+    void OnDestroy()
+    {
+        Active.Remove(this);
+        // The body's runtime materials go with it.
+        if (bodyMat != null) Destroy(bodyMat);
+        if (eyeMat != null) Destroy(eyeMat);
+    }
 
     public void Launch(int id, Variant kind, Vector3 at, Vector3 releaseVelocity, int targetObjId,
         float moveSpeed, float hitRadius, float reachRadius, bool serverCopy)
@@ -268,8 +275,8 @@ public class McGroundAttacker : MonoBehaviour
         Color body = Kind == Variant.Runner ? new Color(0.55f, 0.10f, 0.60f)
                    : Kind == Variant.Brute ? new Color(0.35f, 0.05f, 0.05f)
                    : new Color(0.08f, 0.08f, 0.10f);
-        Material bodyMat = MakeMaterial(body, body * 0.35f);
-        Material eyeMat = MakeMaterial(new Color(1f, 0.85f, 0.10f), new Color(1f, 0.7f, 0.1f) * 2.5f);
+        bodyMat = MakeMaterial(body, body * 0.35f);
+        eyeMat = MakeMaterial(new Color(1f, 0.85f, 0.10f), new Color(1f, 0.7f, 0.1f) * 2.5f);
 
         Part(PrimitiveType.Sphere, "Abdomen", new Vector3(0f, 0f, -0.55f * scale), new Vector3(1.5f, 1.0f, 1.9f) * scale, bodyMat);
         Part(PrimitiveType.Sphere, "Head", new Vector3(0f, 0.05f * scale, 0.75f * scale), new Vector3(0.9f, 0.7f, 0.9f) * scale, bodyMat);

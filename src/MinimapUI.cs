@@ -1293,7 +1293,7 @@ public class MinimapUI : NetworkBehaviour
     }
 
     bool ShouldShowOnMinimap(Vector3 worldPos) =>
-        IsFullPlayfieldMode || IsMissileCommandMode ? IsOnPlayfield(worldPos) : IsOnMySide(worldPos);
+        UsesWholeMapCoordinates ? IsOnPlayfield(worldPos) : IsOnMySide(worldPos);
 
     void FindMyFlag()
     {

@@ -679,7 +679,7 @@ public class Missile : NetworkBehaviour
         AudioSource.PlayClipAtPoint(interceptorFireSound, origin);
     }
 
-    [ServerRpc(RequireOwnership = false)]
+    [ServerRpc]
     public void RequestSelfDestructServerRpc()
     {
         Explode(transform.position, false, false);

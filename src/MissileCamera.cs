@@ -87,12 +87,15 @@ public class MissileCamera : NetworkBehaviour
             {
                 // Everything except the Player layer can block the camera.
                 int ignoreMask = ~LayerMask.GetMask("Player");
-                if (Physics.Raycast(missileTransform.position, toCam / d, out RaycastHit camHit, d, ignoreMask, QueryTriggerInteraction.Ignore))
+                float wall = d;
+                foreach (RaycastHit camHit in Physics.RaycastAll(missileTransform.position, toCam / d, d, ignoreMask, QueryTriggerInteraction.Ignore))
                 {
                     // Ignore our own missile colliders (prefab-internal) — those aren't walls.
-                    if (camHit.transform.root != missileTransform.root)
-                        chasePos = missileTransform.position + (toCam / d) * Mathf.Max(camHit.distance - 0.3f, 0.5f);
+                    if (camHit.transform.root != missileTransform.root && camHit.distance < wall)
+                        wall = camHit.distance;
                 }
+                if (wall < d)
+                    chasePos = missileTransform.position + (toCam / d) * Mathf.Max(wall - 0.3f, 0.5f);
             }
         }
 

@@ -453,10 +453,9 @@ public partial class MissileCommandDirector : NetworkBehaviour
             Vector3 pos = SiloPosition(i);
             GameObject go = Instantiate(siloAsset, pos, Quaternion.Euler(0f, (i * 71) % 360, 0f));
             go.name = "McSilo_" + i;
-            // Only the horizontal axes use SmartBombAwarenessBoost. The height is squashed to
-            // 0.55.
+            // Widened by half on the horizontal axes. The height is squashed to 0.55.
             go.transform.localScale = Vector3.Scale(go.transform.localScale,
-                new Vector3(SmartBombAwarenessBoost, 0.55f, SmartBombAwarenessBoost));
+                new Vector3(1.5f, 0.55f, 1.5f));
             StandOnGround(go.transform, pos, TryMeasurePrefabPivotOffset(siloAsset, out Vector3 off) ? off : Vector3.zero);
             Tint(go, siloColor);
             localSilos.Add(go);

@@ -37,7 +37,7 @@ public partial class MissileCommandDirector : NetworkBehaviour
             {
                 McGroundAttacker a = liveGround[id];
                 ServerRetireGroundAttacker(
-                    id, a != null ? a.transform.position : Vector3.zero, a != null, true);
+                    id, a != null ? a.transform.position : Vector3.zero, a != null);
             }
             return;
         }
@@ -173,8 +173,8 @@ public partial class MissileCommandDirector : NetworkBehaviour
         string name = GroundVariantName(kind);
         // While a notice is still showing, a new variant is appended once instead of replacing it,
         // for example "SPIDER RUNNER + SPIDER BRUTE".
-        if (GroundNoticeActive && !GroundNotice.Contains(name)) GroundNotice += " + " + name;
-        else GroundNotice = name;
+        if (!GroundNoticeActive) GroundNotice = name;
+        else if (!GroundNotice.Contains(name)) GroundNotice += " + " + name;
         // The notice lasts at least half a second whatever the configured time.
         groundNoticeUntil = Time.time + Mathf.Max(0.5f, groundNoticeSeconds);
     }

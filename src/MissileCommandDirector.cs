@@ -741,7 +741,8 @@ public partial class MissileCommandDirector : NetworkBehaviour
     /// <summary>Drop times for a carrier: a random scatter, an even stick, or two clusters.</summary>
     private List<float> PlanDropSchedule(System.Random rng, int drops, float crossing, out string rhythm)
     {
-        float span = crossing * groundKillHoldSeconds;
+        // Drops are booked over the first 90% of the time in the release zone.
+        float span = crossing * 0.9f;
         float minGap = Mathf.Max(0.05f, carrierDropMinGapSeconds);
         List<float> times = new List<float>(drops);
         int pattern = rng.Next(3);

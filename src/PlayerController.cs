@@ -483,6 +483,13 @@ public class PlayerController : NetworkBehaviour
     private void OnDestroy()
     {
         Active.Remove(this);
+        // The score panel's handlers on the GameManager, which outlives this player.
+        if (GameManager.Instance != null)
+        {
+            GameManager.Instance.Team1Score.OnChange -= OnMatchScoreChanged;
+            GameManager.Instance.Team2Score.OnChange -= OnMatchScoreChanged;
+            GameManager.Instance.Mode.OnChange -= OnMatchModeChanged;
+        }
 
         if (IsServerInitialized && GameManager.Instance != null)
         {
@@ -578,9 +585,9 @@ public class PlayerController : NetworkBehaviour
 
             if (GameManager.Instance != null)
             {
-                GameManager.Instance.Team1Score.OnChange += (_, _, _) => RefreshSpectatorScore();
-                GameManager.Instance.Team2Score.OnChange += (_, _, _) => RefreshSpectatorScore();
-                GameManager.Instance.Mode.OnChange += (_, _, _) => RefreshSpectatorScore();
+                GameManager.Instance.Team1Score.OnChange += OnMatchScoreChanged;
+                GameManager.Instance.Team2Score.OnChange += OnMatchScoreChanged;
+                GameManager.Instance.Mode.OnChange += OnMatchModeChanged;
                 RefreshSpectatorScore();
             }
 
@@ -1099,6 +1106,9 @@ public class PlayerController : NetworkBehaviour
         spectatorMatchClockText.color = Color.white;
         spectatorMatchClockText.raycastTarget = false;
     }
+
+    private void OnMatchScoreChanged(int prev, int next, bool asServer) => RefreshSpectatorScore();
+    private void OnMatchModeChanged(GameManager.GameMode prev, GameManager.GameMode next, bool asServer) => RefreshSpectatorScore();
 
     private void RefreshSpectatorScore()
     {
@@ -2749,10 +2759,11 @@ public class PlayerController : NetworkBehaviour
         Teleport(GameManager.Instance.GetRandomRespawnPosition(Team.Value), true);
     }
 
-    // Host recovery for stuck bots: force-unstucks every bot.
+    // Host recovery for stuck bots: force-unstucks every bot. Only the host's own call is taken.
     [ServerRpc(RequireOwnership = false)]
-    private void RequestForceBotUnstuckServerRpc()
+    private void RequestForceBotUnstuckServerRpc(FishNet.Connection.NetworkConnection caller = null)
     {
+        if (caller == null || !caller.IsLocalClient) return;
         foreach (var controller in FindObjectsOfType<BotController>())
             controller.GetComponent<PlayerController>()?.ServerForceUnstuck();
     }

@@ -181,9 +181,13 @@ public class QuitHandler : MonoBehaviour
         // The ballot is not shown over the bootstrap menu canvas.
         if (bootstrapCanvas != null && bootstrapCanvas.activeSelf) return;
 
-        // Captured before the cursor is freed so HideSkipMatchPrompt can put it back.
-        previousLockState = Cursor.lockState;
-        previousCursorVisible = Cursor.visible;
+        // Captured before the cursor is freed so HideSkipMatchPrompt can put it back. With the
+        // pause menu already open, its saved state is the one to put back.
+        if (!IsOpen)
+        {
+            previousLockState = Cursor.lockState;
+            previousCursorVisible = Cursor.visible;
+        }
 
         RefreshSkipVoteText();
         skipMatchPanel.SetActive(true);
@@ -561,6 +565,13 @@ public class QuitHandler : MonoBehaviour
                 enterGameButton.SetActive(local != null && local.IsSpectating.Value);
             if (confirmPanelSpectateButton != null)
                 confirmPanelSpectateButton.SetActive(local != null && !local.IsSpectating.Value);
+        }
+
+        // With no quit prompt in the scene there is nothing to show: the menu canvas comes back.
+        if (confirmPanel == null)
+        {
+            HideConfirm();
+            return;
         }
 
         confirmPanel.SetActive(true);

@@ -385,7 +385,8 @@ public sealed class RaceDirector : MonoBehaviour
         // once those run out.
         for (int i = rivals + 1; i < Palette.Length; i++) colours.Add(i);
         for (int i = 1; i <= rivals; i++) colours.Add(i);
-        int next = 0;
+        // A host still waiting for its player object leaves red to its placeholder seat.
+        int next = headless || localPlayer != null ? 0 : 1;
         // Colours are assigned once, here, and from then on every machine reads
         // them from the roster the host sends.
         var assigned = new Dictionary<PlayerController, int>();

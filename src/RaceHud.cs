@@ -19,6 +19,7 @@ public sealed class RaceHud
     Vector2 mapMin, mapSize;
     float mapPixelsW, mapPixelsH;
     List<RectTransform> mapDots = new List<RectTransform>();
+    Texture2D courseTexture;              // the course map, drawn at runtime
     readonly List<RaceRacer> racers;
     readonly RaceRacer local;
 
@@ -154,7 +155,7 @@ public sealed class RaceHud
         RawImage raw = mapGO.GetComponent<RawImage>();
         // Texture is 128 wide with height from the same aspect, so texels and dot positions share
         // one scale.
-        raw.texture = DrawCourse(track, mapMin, mapSize, 128, Mathf.RoundToInt(128f * mapSize.y / mapSize.x));
+        raw.texture = courseTexture = DrawCourse(track, mapMin, mapSize, 128, Mathf.RoundToInt(128f * mapSize.y / mapSize.x));
         raw.raycastTarget = false;
 
         foreach (RaceRacer racer in racers)
@@ -387,6 +388,7 @@ public sealed class RaceHud
     public void Destroy()
     {
         if (canvasGO != null) Object.Destroy(canvasGO);
+        if (courseTexture != null) Object.Destroy(courseTexture);
     }
 
     // ---- Course map ----------------------------------------------------------------

@@ -58,7 +58,9 @@ public class ScreenOverlays : MonoBehaviour
         // An instance is only created when turning on; turning off an overlay that was never built
         // does nothing.
         var go = Resolve(kind, creating: on);
-        if (go == null) return;
+        // Nothing could be built yet (no camera or prefab): the overlay counts as off, so the
+        // next Set(on) tries again.
+        if (go == null) { wanted[(int)kind] = false; return; }
         go.SetActive(on);
         if (!on) return;
         // Clear before Play restarts effects from the beginning rather than resuming the particles

@@ -15,6 +15,18 @@ public class ModeTests
         GameRun.Host(GameManager.GameMode.Multiplayer, gm => gm.scoreToWin = 3);
         Assert.True(GameRun.Until(() => GameManager.Instance.HasMatchStarted, 10f));
         Assert.True(PlayerController.Active.Count > 1);
+
+        // Only its owner sets a missile off: the player's call on a bot's missile is refused.
+        PlayerController me = GameRun.LocalPlayer();
+        Missile theirs = null;
+        Assert.True(GameRun.Until(() => (theirs = Missile.Active.FirstOrDefault(m => m.ShooterGun != me.Gun)) != null, 30f));
+        theirs.RequestSelfDestructServerRpc();
+        Assert.True(theirs.IsSpawned);
+        Assert.True(GameRun.Until(() => me.Gun.CanFire && !me.IsLocked.Value, 10f));
+        me.Gun.ServerFire(me.transform.rotation);
+        Missile mine = me.Gun.ActiveMissile;
+        mine.RequestSelfDestructServerRpc();
+        Assert.False(mine.IsSpawned);
         Assert.True(GameRun.Until(GameRun.ResultShown, 400f));
         Assert.True(GameManager.Instance.IsGameOver);
         string winner = GameManager.Instance.Team1Score.Value >= 3 ? "Red" : "Blue";
@@ -172,6 +184,37 @@ public class ModeTests
         Assert.True(bot.IsGauntletTurnActive.Value);
         Assert.Equal(-1f, me.GauntletBestTime.Value);
         Assert.Equal(1, me.GauntletRunsUsed.Value);
+
+        // The minimap shows the whole field here: the bot's missile has its dot on either half.
+        MinimapUI map = me.GetComponent<MinimapUI>();
+        int Dots() => map.mapArea.GetComponentsInChildren<Transform>().Count(t => t.name.StartsWith("IncomingMissileDot"));
+        Assert.True(GameRun.Until(() => bot.Gun.ActiveMissile != null, 10f));
+        foreach (float z in new[] { 500f, -800f })
+        {
+            bot.Gun.ActiveMissile.transform.position = new Vector3(500f, 60f, z);
+            Engine.Step();
+            Assert.Equal(1, Dots());
+        }
+        Engine.Reset();
+    }
+
+    /// <summary>A racer who queues during a finish's fireworks waits for them; the turns still run one at a time.</summary>
+    [Fact]
+    public void GauntletRacerQueuedDuringTheFinishShowWaitsForIt()
+    {
+        HostAfterASecond(GameManager.GameMode.PracticeGauntlet, nb => nb.RotationGauntletBots = 1);
+        GameManager gm = GameManager.Instance;
+        PlayerController me = GameRun.LocalPlayer();
+        PlayerController bot = PlayerController.Active.Single(p => p.IsBot);
+        Assert.True(GameRun.Until(() => !me.IsLocked.Value, 5f));
+        gm.OnGauntletRunEnded(me, true, 30f);
+
+        // The player steps out and back in while the fireworks play.
+        me.RequestSpectateServerRpc();
+        me.RequestEnterBattleServerRpc(1);
+        Assert.False(bot.IsGauntletTurnActive.Value);
+        Assert.True(GameRun.Until(() => bot.IsGauntletTurnActive.Value, 15f));
+        Assert.False(me.IsGauntletTurnActive.Value);
         Engine.Reset();
     }
 

@@ -123,6 +123,11 @@ public class SessionTests
         Step(2);
         InputState.Tap(KeyCode.N);
         Assert.True(GameRun.Until(() => !gm.SkipVoteActive.Value, 2f));
+        // A vote opens over the pause menu; when both have closed, the cursor is locked for play again.
+        Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+        InputState.Tap(KeyCode.Escape);
+        Step();
+        Assert.True(QuitHandler.IsOpen);
         me.RequestStartSkipVoteServerRpc();
         Step();
         Assert.True(gm.SkipVoteActive.Value);
@@ -130,6 +135,10 @@ public class SessionTests
         Assert.True(GameRun.Until(() => !gm.SkipVoteActive.Value, 2f));
         GameRun.Run(1f);
         Assert.False(gm.IsGameOver);
+        InputState.Tap(KeyCode.Escape);
+        Step();
+        Assert.False(QuitHandler.IsOpen);
+        Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
         Engine.Reset();
     }
 

@@ -13,6 +13,8 @@ namespace FishNet.Connection
 
         public int ClientId { get; }
         public bool IsValid => ClientId >= 0;
+        /// <summary>True for this process's own client, the host's.</summary>
+        public bool IsLocalClient => IsValid && this == FishNet.InstanceFinder.ClientManager?.Connection;
 
         /// <summary>The client's address: the only client is this process's own, on the loopback.</summary>
         public string GetAddress() => IsValid ? "127.0.0.1" : string.Empty;
