@@ -303,7 +303,7 @@ public partial class MissileCommandDirector : NetworkBehaviour
     public int groundAttackerKillPenalty = 50;
     public float groundAttackerAmmoPenalty = 0.25f;
     public float groundAttackerHitFlashSeconds = 2.5f;
-    // A fraction (0..1): the spider-kill hold seconds, and also the volume, tint and span share
+    // A fraction (0..1): the spider-kill hold seconds, and also the volume and tint share
     // several sites read from it.
     public float groundKillHoldSeconds = 0.9f;
     public float groundDeathSfxWindowSeconds = 0.5f;
