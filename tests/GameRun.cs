@@ -10,6 +10,8 @@ public static class GameRun
     public static NetworkBootstrap Boot(bool batchMode = false)
     {
         Engine.Reset();
+        // One seed for every boot, so a test plays the same game on every run and in any order.
+        UnityEngine.Random.InitState(1);
         Engine.BatchModeOverride = batchMode;
         Environment.SetEnvironmentVariable("GAME_DATA_DIR",
             Path.Combine(Path.GetTempPath(), "gametest_" + Guid.NewGuid().ToString("N")));

@@ -186,6 +186,7 @@ public class SessionTests
     static NetworkBootstrap BootServer(string cfg)
     {
         Engine.Reset();
+        UnityEngine.Random.InitState(1);
         Engine.BatchModeOverride = true;
         string root = Path.Combine(Path.GetTempPath(), "gametest_" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(root);
