@@ -1,21 +1,5 @@
-using System;
-using System.Collections.Generic;
-using FishNet;
-using FishNet.Connection;
-using FishNet.Managing.Server;
-using FishNet.Managing.Logging;
-using FishNet.Managing.Timing;
-using FishNet.Managing.Scened;
 using FishNet.Object;
-using FishNet.Object.Synchronizing;
-using FishNet.Transporting;
-using GameKit.Dependencies.Utilities;
-using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.EventSystems;
-using UnityEngine.InputSystem.UI;
-using Random = UnityEngine.Random;
 
 /// <summary>
 /// Networked game rules manager.

@@ -1,7 +1,6 @@
 using FishNet;
 using FishNet.Connection;
 using FishNet.Object;
-using FishNet.Serializing.Generated;
 using FishNet.Transporting;
 using UnityEngine;
 

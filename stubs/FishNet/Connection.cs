@@ -40,8 +40,3 @@ namespace FishNet.Transporting
         public RemoteConnectionStateArgs(RemoteConnectionState state) { ConnectionState = state; }
     }
 }
-
-// Namespaces the game imports without using a member of them.
-namespace FishNet.Managing.Scened { internal static class Placeholder { } }
-namespace FishNet.Managing.Logging { internal static class Placeholder { } }
-namespace FishNet.Serializing.Generated { internal static class Placeholder { } }

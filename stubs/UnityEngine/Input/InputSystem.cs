@@ -88,15 +88,3 @@ namespace UnityEngine.InputSystem.Controls
             => new Vector2((right.isPressed ? 1f : 0f) - (left.isPressed ? 1f : 0f), (up.isPressed ? 1f : 0f) - (down.isPressed ? 1f : 0f));
     }
 }
-
-namespace UnityEngine.InputSystem.UI
-{
-    /// <summary>Only here so the game's `using UnityEngine.InputSystem.UI;` compiles.</summary>
-    internal static class NamespacePlaceholder { }
-}
-
-namespace GameKit.Dependencies.Utilities
-{
-    /// <summary>Only here so the game's `using GameKit.Dependencies.Utilities;` compiles.</summary>
-    internal static class NamespacePlaceholder { }
-}
