@@ -28,7 +28,7 @@ public partial class GameManager : NetworkBehaviour
 	{
 		if (Instance != null)
 		{
-			UnityEngine.Object.Destroy(base.gameObject);
+			Destroy(gameObject);
 		}
 		else
 		{
