@@ -120,7 +120,7 @@ public partial class GameManager : NetworkBehaviour
         }
 
         StartMatchClock(Mode.Value);
-        ServerEventLog.MatchStart(Mode.Value.ToString(), SelectedMap.Value, base.ServerManager.Clients.Count);
+        ServerEventLog.MatchStart(Mode.Value.ToString(), SelectedMap.Value, ServerManager.Clients.Count);
 
         if (Mode.Value != GameMode.Juggernaut)
         {
@@ -279,7 +279,7 @@ public partial class GameManager : NetworkBehaviour
     /// Publishes the race setup and roster. No-op off the server.
     public void ServerPublishRace(string setup, string roster)
     {
-        if (!base.IsServerInitialized)
+        if (!IsServerInitialized)
         {
             return;
         }
@@ -290,7 +290,7 @@ public partial class GameManager : NetworkBehaviour
     /// Roster alone; only written when it changed.
     public void ServerPublishRaceRoster(string roster)
     {
-        if (base.IsServerInitialized
+        if (IsServerInitialized
             && RaceRosterSync.Value != roster)
         {
             RaceRosterSync.Value = roster;
@@ -299,7 +299,7 @@ public partial class GameManager : NetworkBehaviour
 
     public void ServerClearRace()
     {
-        if (!base.IsServerInitialized)
+        if (!IsServerInitialized)
         {
             return;
         }
@@ -309,7 +309,7 @@ public partial class GameManager : NetworkBehaviour
 
     public void ServerSendRaceSnapshot(byte[] data)
     {
-        if (base.IsServerInitialized)
+        if (IsServerInitialized)
         {
             RaceSnapshotObserversRpc(data);
         }
@@ -326,7 +326,7 @@ public partial class GameManager : NetworkBehaviour
 
     public void ClientSendRaceState(byte[] data)
     {
-        if (base.IsClientInitialized)
+        if (IsClientInitialized)
         {
             RaceStateServerRpc(data);
         }
@@ -345,7 +345,7 @@ public partial class GameManager : NetworkBehaviour
     /// pad it grabbed, the host validates and commits.
     public void ClientReportRacePickup(int session, int pad)
     {
-        if (base.IsClientInitialized)
+        if (IsClientInitialized)
         {
             RacePickupServerRpc(session, pad);
         }
@@ -363,7 +363,7 @@ public partial class GameManager : NetworkBehaviour
 
     public void ServerBroadcastRacePickup(int session, int pad)
     {
-        if (base.IsServerInitialized)
+        if (IsServerInitialized)
         {
             RacePickupObserversRpc(session, pad);
         }
@@ -383,7 +383,7 @@ public partial class GameManager : NetworkBehaviour
         float[] bestLaps, int newRaceRecordId, int newLapRecordId,
         string recordLine, bool chains)
     {
-        if (base.IsServerInitialized)
+        if (IsServerInitialized)
         {
             RaceResultsObserversRpc(session, rows, ids, bestLaps,
                 newRaceRecordId, newLapRecordId, recordLine, chains);
@@ -422,7 +422,7 @@ public partial class GameManager : NetworkBehaviour
 
     public void ClientReportStuck(Vector3 at, string what)
     {
-        if (base.IsClientInitialized)
+        if (IsClientInitialized)
         {
             ReportStuckServerRpc(at, what ?? "");
         }
@@ -495,7 +495,7 @@ public partial class GameManager : NetworkBehaviour
 
     public void ServerTrackDecoyHit(Vector3 at)
     {
-        if (!base.IsServerInitialized)
+        if (!IsServerInitialized)
         {
             return;
         }
