@@ -125,8 +125,7 @@ public partial class GameManager : NetworkBehaviour
         if (Mode.Value != GameMode.Juggernaut)
         {
             currentJuggernaut = null;
-            PlayerController[] crownClearPlayers = FindObjectsOfType<PlayerController>();
-            foreach (var player in crownClearPlayers)
+            foreach (var player in FindObjectsOfType<PlayerController>())
             {
                 if (player.IsJuggernaut.Value)
                 {
@@ -135,16 +134,14 @@ public partial class GameManager : NetworkBehaviour
             }
         }
 
-        PlayerController[] allPlayers = FindObjectsOfType<PlayerController>();
-        foreach (var p in allPlayers)
+        foreach (var p in FindObjectsOfType<PlayerController>())
         {
             p.ServerReassertChosenParticipation();
         }
         ApplyOneSidedModeTeams();
         BalanceRealPlayerTeams();
 
-        PlayerController[] allPlayersRestart = FindObjectsOfType<PlayerController>();
-        foreach (var player in allPlayersRestart)
+        foreach (var player in FindObjectsOfType<PlayerController>())
         {
             if (player == null) continue;
             player.ServerRestartForNewMatch();
@@ -218,8 +215,7 @@ public partial class GameManager : NetworkBehaviour
 
         if (Mode.Value == GameMode.Juggernaut)
         {
-            PlayerController[] crownClearPlayers = FindObjectsOfType<PlayerController>();
-            foreach (var player in crownClearPlayers)
+            foreach (var player in FindObjectsOfType<PlayerController>())
             {
                 if (player.IsJuggernaut.Value)
                 {
