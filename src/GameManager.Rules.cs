@@ -608,7 +608,7 @@ public partial class GameManager : NetworkBehaviour
 
         // Iterate every MapRoot in the scene (including inactive) so rings of
         // inactive maps are hidden too.
-        var allRoots = Object.FindObjectsOfType<MapRoot>(includeInactive: true);
+        var allRoots = FindObjectsOfType<MapRoot>(includeInactive: true);
         foreach (var root in allRoots)
         {
             if (root.gauntletCheckpoints == null) continue;
@@ -904,11 +904,11 @@ public partial class GameManager : NetworkBehaviour
 
         // Detonate any lingering warheads — they're about to be hidden
         // mid-flight and we don't want damage / VFX after match end.
-        foreach (Missile m in Object.FindObjectsOfType<Missile>())
+        foreach (Missile m in FindObjectsOfType<Missile>())
             m.ForceExplodeNow();
 
         // Lock everyone in place for the results screen.
-        foreach (PlayerController locked in Object.FindObjectsOfType<PlayerController>())
+        foreach (PlayerController locked in FindObjectsOfType<PlayerController>())
             locked.SetLocked(true);
 
         bool autoRestart = NetworkBootstrap.MatchRotationActive;
@@ -954,12 +954,12 @@ public partial class GameManager : NetworkBehaviour
         gameOver = true;
 
         // Lock everyone in place for the results screen.
-        foreach (PlayerController locked in Object.FindObjectsOfType<PlayerController>())
+        foreach (PlayerController locked in FindObjectsOfType<PlayerController>())
             locked.SetLocked(true);
 
         // Kill any missile still in flight — force-explode so it doesn't keep
         // chasing through the results screen.
-        foreach (Missile m in Object.FindObjectsOfType<Missile>())
+        foreach (Missile m in FindObjectsOfType<Missile>())
             m.ForceExplodeNow();
 
         bool autoRestart = NetworkBootstrap.MatchRotationActive;
@@ -1043,7 +1043,7 @@ public partial class GameManager : NetworkBehaviour
     // (ExcludeServer), so this direct call supplies it.
     private void ShowGameOverLocally(int winningTeam, bool showRestartCountdown,
                                      int team1FinalScore, int team2FinalScore,
-                                     System.Collections.Generic.List<GameOverUI.ScoreboardRow> finalScoreboard,
+                                     List<GameOverUI.ScoreboardRow> finalScoreboard,
                                      string recordLine)
     {
         GameOverUI.Instance?.SetRecordLine(recordLine);
@@ -1075,12 +1075,12 @@ public partial class GameManager : NetworkBehaviour
             SubmitCrownHoldStreak(currentJuggernaut);
 
         // Lock everyone in place for the results screen.
-        foreach (PlayerController locked in Object.FindObjectsOfType<PlayerController>())
+        foreach (PlayerController locked in FindObjectsOfType<PlayerController>())
             locked.SetLocked(true);
 
         // Detonate warheads still in flight — we don't want result-screen
         // explosions.
-        foreach (Missile m in Object.FindObjectsOfType<Missile>())
+        foreach (Missile m in FindObjectsOfType<Missile>())
             m.ForceExplodeNow();
 
         bool autoRestart = NetworkBootstrap.MatchRotationActive;

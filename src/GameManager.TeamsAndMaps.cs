@@ -149,9 +149,9 @@ public partial class GameManager : NetworkBehaviour
         return duration;
     }
 
-    public System.Collections.Generic.List<GameOverUI.GauntletRankingRow> BuildGauntletRankingRows()
+    public List<GameOverUI.GauntletRankingRow> BuildGauntletRankingRows()
     {
-        var rows = new System.Collections.Generic.List<GameOverUI.GauntletRankingRow>();
+        var rows = new List<GameOverUI.GauntletRankingRow>();
         foreach (PlayerController p in PlayerController.Active)
         {
             if (p.IsSpectating.Value) continue;
@@ -281,10 +281,10 @@ public partial class GameManager : NetworkBehaviour
     [ObserversRpc(ExcludeServer = true)]
     private void AnnounceGauntletLeaderboardObserversRpc(GameOverUI.GauntletRankingRow[] ranking, bool matchChainsAutomatically, string recordLine)
     {
-        ShowGauntletLeaderboardLocally(new System.Collections.Generic.List<GameOverUI.GauntletRankingRow>(ranking), matchChainsAutomatically, recordLine);
+        ShowGauntletLeaderboardLocally(new List<GameOverUI.GauntletRankingRow>(ranking), matchChainsAutomatically, recordLine);
     }
 
-    private void ShowGauntletLeaderboardLocally(System.Collections.Generic.List<GameOverUI.GauntletRankingRow> ranking, bool matchChainsAutomatically, string recordLine)
+    private void ShowGauntletLeaderboardLocally(List<GameOverUI.GauntletRankingRow> ranking, bool matchChainsAutomatically, string recordLine)
     {
         GameOverUI.Instance?.ShowGauntletLeaderboard(ranking, SelectedMap.Value, matchChainsAutomatically, recordLine);
         if (matchChainsAutomatically)

@@ -139,7 +139,7 @@ public partial class GameManager : NetworkBehaviour
         foreach (PlayerController p in FindObjectsOfType<PlayerController>())
             p.GauntletBattleRings.Value = 0;
 
-        GauntletCourseSeed.Value = UnityEngine.Random.Range(int.MinValue, int.MaxValue);
+        GauntletCourseSeed.Value = Random.Range(int.MinValue, int.MaxValue);
 
         RandomizeGauntletCheckpoints(ringCount);
         GauntletBattleRingOwners.Clear();
@@ -575,7 +575,7 @@ public partial class GameManager : NetworkBehaviour
         gauntletActiveRacer = null;
         GauntletNextRacerName.Value = "";
 
-        GauntletCourseSeed.Value = UnityEngine.Random.Range(int.MinValue, int.MaxValue);
+        GauntletCourseSeed.Value = Random.Range(int.MinValue, int.MaxValue);
         RandomizeGauntletCheckpoints(0);
         ApplyGauntletCheckpointPositions();
 
@@ -718,7 +718,7 @@ public partial class GameManager : NetworkBehaviour
         {
             MapRoot root = ActiveMapRoot();
             if (root == null || root.canyonBridges == null) return null;
-            var list = new System.Collections.Generic.List<Transform>();
+            var list = new List<Transform>();
             foreach (Transform b in root.canyonBridges)
                 if (RaceCircuits.BridgeUsable(root, b)) list.Add(b);
             return list.ToArray();
