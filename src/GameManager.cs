@@ -647,7 +647,7 @@ public partial class GameManager : NetworkBehaviour
             RefreshGauntletNextRacerDisplay();
             // The tick falls back to 0 when there is no TimeManager. Zero is also the value used
             // once no racer remains.
-            GauntletTurnStartTick.Value = (uint)(TimeManager != null ? TimeManager.Tick : 0);
+            GauntletTurnStartTick.Value = TimeManager != null ? TimeManager.Tick : 0;
             gauntletActiveRacer = p;
             p.ActivateForGauntletTurn();
             LogGauntletTurnHandoff(p);
@@ -898,7 +898,7 @@ public partial class GameManager : NetworkBehaviour
             if (p != null && !p.IsBot && p.IsSpawned && !p.IsSpectating.Value) humanCount++;
         circuitRaceLaps = boot != null ? boot.RotationRaceLaps : NetworkBootstrap.RaceLaps;
         int rivals = boot != null ? boot.RotationRaceRivals(humanCount) : NetworkBootstrap.RaceRivals;
-        BotController.BotDifficulty diff = (BotController.BotDifficulty)(boot != null ? (int)boot.RotationBotDifficulty : (int)BotController.BotDifficulty.Normal);
+        BotController.BotDifficulty diff = boot != null ? boot.RotationBotDifficulty : BotController.BotDifficulty.Normal;
 
         // Every race started gets a new session number, and the number is passed to RaceDirector.
         raceSession++;
