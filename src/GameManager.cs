@@ -298,8 +298,8 @@ public partial class GameManager : NetworkBehaviour
             return;
         }
 
-        int n2 = Mathf.Min(GauntletBattleRingOwners.Count, gauntletBattleRingRespawnAt.Count);
-        for (int i = 0; i < n2; i++)
+        int n = Mathf.Min(GauntletBattleRingOwners.Count, gauntletBattleRingRespawnAt.Count);
+        for (int i = 0; i < n; i++)
         {
             if (GauntletBattleRingOwners[i] == -1) continue;
             // Zero marks a claimed ring with no pending reopen. It is cleared before the ring is
@@ -830,10 +830,10 @@ public partial class GameManager : NetworkBehaviour
 
         // The extra wait lasts as long as the longer of the two cluster effects, so the last
         // bursts finish before the next racer starts.
-        float audit = Mathf.Max(GetVfxDuration(fireworkRedClusterPrefab),
+        float extraWait = Mathf.Max(GetVfxDuration(fireworkRedClusterPrefab),
             GetVfxDuration(fireworkBlueClusterPrefab));
-        if (audit > 0f)
-            yield return new WaitForSeconds(audit);
+        if (extraWait > 0f)
+            yield return new WaitForSeconds(extraWait);
 
         gauntletFinishShowPlaying = false;
         ActivateNextGauntletRacer();
