@@ -469,13 +469,12 @@ public partial class GameManager : NetworkBehaviour
             return typeLabel + " record: " + MatchRecords.Describe(kind, MatchRecords.Get(kind, ctx));
 
         bool isNew = MatchRecords.Submit(kind, ctx, value, playerName, out MatchRecords.Record held);
-        string label = typeLabel;
         RefreshCurrentRecordLine();
         if (isNew)
-            return "NEW " + label.ToUpper() + " RECORD: " + MatchRecords.Describe(kind, MatchRecords.Get(kind, ctx));
+            return "NEW " + typeLabel.ToUpper() + " RECORD: " + MatchRecords.Describe(kind, MatchRecords.Get(kind, ctx));
         // If the result did not beat the record, the record that is still held is shown rather
         // than the submitted value.
-        return label + " record: " + MatchRecords.Describe(kind, held);
+        return typeLabel + " record: " + MatchRecords.Describe(kind, held);
     }
 
     /// <summary>The sole player with the highest per-player score, or null on a tie or a top score of zero.</summary>
