@@ -969,7 +969,7 @@ public partial class GameManager : NetworkBehaviour
         int finalTeam1Score = Team1Score.Value;
         int finalTeam2Score = Team2Score.Value;
         var scoreboard = BuildScoreboardRows();
-        string doneRecordLine = "";
+        string recordLine = "";
         if (Mode.Value == GameMode.Multiplayer)
         {
             PlayerController topKiller = ResolvePerPlayerWinner(
@@ -990,7 +990,7 @@ public partial class GameManager : NetworkBehaviour
                     bestKills       = p.Kills.Value;
                 }
             }
-            doneRecordLine = killerForRecord != null
+            recordLine = killerForRecord != null
                 ? SubmitAndDescribeRecord(MatchRecords.Kind.TeamDeathmatchKills,
                                            bestKills,
                                            killerForRecord.PlayerName.Value,
@@ -1002,9 +1002,9 @@ public partial class GameManager : NetworkBehaviour
         }
 
         ShowGameOverLocally(winningTeam, autoRestart,
-            finalTeam1Score, finalTeam2Score, scoreboard, doneRecordLine);
+            finalTeam1Score, finalTeam2Score, scoreboard, recordLine);
         AnnounceGameOverObserversRpc(winningTeam, autoRestart,
-            finalTeam1Score, finalTeam2Score, scoreboard.ToArray(), doneRecordLine);
+            finalTeam1Score, finalTeam2Score, scoreboard.ToArray(), recordLine);
 
         if (NetworkBootstrap.MatchRotationActive)
             StartCoroutine(AutoRestartAfterDelay());
