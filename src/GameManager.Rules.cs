@@ -75,7 +75,7 @@ public partial class GameManager : NetworkBehaviour
         newCarrier.JuggernautCrownHeldSince.Value = Time.time;
         newCarrier.IsJuggernaut.Value             = true;
         // Reset the per-hit shield counter so the new carrier gets a full
-        // crownShieldMaxHits budget.
+        // juggernautCrownShieldMaxHits budget.
         newCarrier.ResetJuggernautShield();
         // Grace is granted after the shield reset so the new carrier starts with both a full hit
         // budget and a fresh grace window.
