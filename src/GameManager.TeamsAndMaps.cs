@@ -303,10 +303,10 @@ public partial class GameManager : NetworkBehaviour
         for (int i = 0; i < attempts; i++)
         {
             float x = Random.Range(100.0f, 900.0f);
-            // Team 1 picks z inside [standoff, 1000 - standoff]. Other teams pick z inside [-1294
-            // + standoff, Team2ZMax - standoff].
-            float z = team == 1 ? Random.Range(edgeStandoff, 1000.0f - edgeStandoff)
-                                : Random.Range(-1294.0f + edgeStandoff, Team2ZMax - edgeStandoff);
+            // Team 1 picks z inside [standoff, PlayMaxZ - standoff]. Other teams pick z inside
+            // [PlayMinZ + standoff, Team2ZMax - standoff].
+            float z = team == 1 ? Random.Range(edgeStandoff, PlayMaxZ - edgeStandoff)
+                                : Random.Range(PlayMinZ + edgeStandoff, Team2ZMax - edgeStandoff);
             lastCandidate = new Vector3(x, GetGroundHeightBelowCircuit(x, z), z);
             if (!RaceCircuits.NearRail(ActiveMapRoot(), x, z, 3f) && !Physics.CheckSphere(lastCandidate, obstructionCheckRadius, obstructionMask))
                 return lastCandidate;
