@@ -1,5 +1,4 @@
 using FishNet.Object;
-using FishNet.Object.Synchronizing;
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,9 +1,7 @@
 using UnityEngine;
 using FishNet;
 using FishNet.Object;
-using FishNet.Object.Synchronizing;
 using FishNet.Connection;
-using FishNet.Managing;
 using FishNet.Managing.Client;
 using System.Collections.Generic;
 

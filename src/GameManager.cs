@@ -1,8 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 using FishNet.Object;
-using FishNet.Object.Synchronizing;
 using UnityEngine;
 
 /// <summary>
