@@ -724,7 +724,7 @@ public class GameOverUI : MonoBehaviour
         return "";
     }
 
-    private System.Collections.IEnumerator RestartCountdownRoutine(float totalSeconds)
+    private IEnumerator RestartCountdownRoutine(float totalSeconds)
     {
         float remaining = totalSeconds;
         // Starts at int.MaxValue so the first second at or below 3 is always announced.
