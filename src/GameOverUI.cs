@@ -855,9 +855,7 @@ public class GameOverUI : MonoBehaviour
         bool hostCanEndGame = matchChainsAutomatically && IsHostOfHostedGame();
         if (quitButton != null)
         {
-            // Non-short-circuit '|' on bools gives the same result as '||' here, since both sides
-            // have no side effects.
-            quitButton.SetActive(!matchChainsAutomatically | hostCanEndGame);
+            quitButton.SetActive(!matchChainsAutomatically || hostCanEndGame);
             SetQuitButtonLabel(hostCanEndGame ? "END GAME" : null);
             PlaceQuitButton(hostCanEndGame);
         }
