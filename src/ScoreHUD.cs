@@ -585,12 +585,12 @@ public class ScoreHUD : MonoBehaviour {
         if (GameManager.Instance == null) return;
         // While spectating, the score texts are left untouched.
         if (IsSpectating) return;
-        bool i_practice = GameManager.Instance.Mode.Value == GameManager.GameMode.PracticeFlags;
-        bool i_gauntlet = GameManager.Instance.Mode.Value == GameManager.GameMode.PracticeGauntlet;
-        bool i_jgr = GameManager.Instance.Mode.Value == GameManager.GameMode.Juggernaut;
-        bool i_battle = GameManager.Instance.Mode.Value == GameManager.GameMode.GauntletBattle;
+        bool flagsMode = GameManager.Instance.Mode.Value == GameManager.GameMode.PracticeFlags;
+        bool gauntletMode = GameManager.Instance.Mode.Value == GameManager.GameMode.PracticeGauntlet;
+        bool juggernautMode = GameManager.Instance.Mode.Value == GameManager.GameMode.Juggernaut;
+        bool gauntletBattleMode = GameManager.Instance.Mode.Value == GameManager.GameMode.GauntletBattle;
         // The second score text is hidden only in PracticeFlags; every other branch writes it.
-        if (team2ScoreText != null) team2ScoreText.gameObject.SetActive(!i_practice);
+        if (team2ScoreText != null) team2ScoreText.gameObject.SetActive(!flagsMode);
         // Circuit Race: all three score rows are cleared.
         MissileCommandDirector mc = MissileCommandDirector.Instance;
         bool missileCommandMode = mc != null && mc.IsActiveMode;
@@ -660,7 +660,7 @@ public class ScoreHUD : MonoBehaviour {
             }
             return;
         }
-        if (i_jgr) {
+        if (juggernautMode) {
             if (team1ScoreText != null) {
                 if (team1ScoreTextDefaultFontSize > 0f) team1ScoreText.fontSize = team1ScoreTextDefaultFontSize;
                 team1ScoreText.text = string.Format("Race to {0} pts", GameManager.Instance.juggernautScoreToWin);
@@ -682,7 +682,7 @@ public class ScoreHUD : MonoBehaviour {
                 team2ScoreText.text = leader != null ? FormatLeader(leader.PlayerName.Value, leader.JuggernautScore.Value) : "Leader: --";
             }
         }
-        else if (i_gauntlet) {
+        else if (gauntletMode) {
             if (myPlayer != null && myPlayer.IsGauntletTurnActive.Value) {
                 // Local player's turn: start warning or run counter, live time + checkpoints, best time.
                 if (team1ScoreText != null) {
@@ -735,7 +735,7 @@ public class ScoreHUD : MonoBehaviour {
                     team2ScoreText.text = best >= 0f ? string.Format("Your Best: {0:0.00}s", best) : "Your Best: --";
                 }
             }
-        } else if (i_practice) {
+        } else if (flagsMode) {
             // Practice — Flags: score = flags collected; myTeamText = lives left out of 3.
             if (team1ScoreText != null) {
                 if (team1ScoreTextDefaultFontSize > 0f) team1ScoreText.fontSize = team1ScoreTextDefaultFontSize;
@@ -747,7 +747,7 @@ public class ScoreHUD : MonoBehaviour {
                 int livesLeft = 3 - GameManager.Instance.FlagsChallengeDeaths.Value;
                 myTeamText.text = string.Format("Lives: {0}/{1}", livesLeft, 3);
             }
-        } else if (i_battle) {
+        } else if (gauntletBattleMode) {
             if (team1ScoreText != null) {
                 if (team1ScoreTextDefaultFontSize > 0f) team1ScoreText.fontSize = team1ScoreTextDefaultFontSize;
                 team1ScoreText.color = GauntletIdleColor;
