@@ -751,12 +751,12 @@ public class ScoreHUD : MonoBehaviour {
             if (team1ScoreText != null) {
                 if (team1ScoreTextDefaultFontSize > 0f) team1ScoreText.fontSize = team1ScoreTextDefaultFontSize;
                 team1ScoreText.color = GauntletIdleColor;
-                int live = 0;
+                int claimed = 0;
                 // -1 marks an unclaimed ring; "live" rings are total minus claimed, e.g. 8 rings
                 // with 3 owned shows "5/8".
-                foreach (var o in GameManager.Instance.GauntletBattleRingOwners) { if (o != -1) live++; }
+                foreach (var o in GameManager.Instance.GauntletBattleRingOwners) { if (o != -1) claimed++; }
                 int total = GameManager.Instance.GauntletBattleRingOwners.Count;
-                team1ScoreText.text = string.Format("Rings Live: {0}/{1}", total - live, total);
+                team1ScoreText.text = string.Format("Rings Live: {0}/{1}", total - claimed, total);
             }
             if (myTeamText != null && myPlayer != null) {
                 if (myTeamTextDefaultFontSize > 0f) myTeamText.fontSize = myTeamTextDefaultFontSize;
