@@ -524,9 +524,9 @@ public class ScoreHUD : MonoBehaviour {
                 var row = rows[i];
                 // The local row is matched by player name, so another player with the same name is
                 // also highlighted.
-                UnityEngine.Color rowColor = myPlayer != null && row.PlayerName == myPlayer.PlayerName.Value
-                    ? new UnityEngine.Color(1f, 0.85f, 0.2f)
-                    : UnityEngine.Color.white;
+                Color rowColor = myPlayer != null && row.PlayerName == myPlayer.PlayerName.Value
+                    ? new Color(1f, 0.85f, 0.2f)
+                    : Color.white;
                 // A negative best time means no finished run and is shown as "DNF".
                 string val = row.BestTime >= 0f
                     ? string.Format("{0:0.00}s", row.BestTime)
