@@ -528,10 +528,10 @@ public class ScoreHUD : MonoBehaviour {
                     ? new Color(1f, 0.85f, 0.2f)
                     : Color.white;
                 // A negative best time means no finished run and is shown as "DNF".
-                string val = row.BestTime >= 0f
+                string timeText = row.BestTime >= 0f
                     ? string.Format("{0:0.00}s", row.BestTime)
                     : "DNF";
-                AddGauntletLeaderboardRow(i, GameOverUI.NameWithHumanTag(row.PlayerName, row.IsBot), val, rowColor);
+                AddGauntletLeaderboardRow(i, GameOverUI.NameWithHumanTag(row.PlayerName, row.IsBot), timeText, rowColor);
             }
             count = rows.Count;
         }
