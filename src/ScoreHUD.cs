@@ -56,11 +56,11 @@ public class ScoreHUD : MonoBehaviour {
     // Max name length for the leader readout before it's tail-truncated with an ellipsis.
     public const int MaxLeaderNameChars = 12;
 
-    // Formats "Leader: <name> (<score>)". `name` truncates at MaxLeaderNameChars with an
-    // ellipsis; "(<score>)" never gets cut.
     private const float NameRowLift = 52f; // px — see LateUpdate
     private const float NameRowGap = 16f;  // px
 
+    // Formats "Leader: <name> (<score>)". `name` truncates at MaxLeaderNameChars with an
+    // ellipsis; "(<score>)" never gets cut.
     public static string FormatLeader(string name, int score) {
         string truncName = name ?? "";
         // Eleven characters plus the one-character ellipsis gives exactly MaxLeaderNameChars (12);
