@@ -2,9 +2,8 @@ using FishNet.Object;
 using UnityEngine;
 
 /// <summary>
-/// Networked game rules manager.
-/// It runs the score, round timer, pickups, and who can restart after a match.
-/// The server owns timers/scoring; observer clients receive score and cleanup RPCs.
+/// GameManager's buff sounds: the observers RPCs that play the buff spawn, pickup and expiry
+/// clips at a position on every machine.
 /// </summary>
 public partial class GameManager : NetworkBehaviour
 {
