@@ -203,11 +203,11 @@ public partial class MissileCommandDirector : NetworkBehaviour
         // The seed mixes board, round and wave so repeated calls in one round still plan different
         // paths and delays.
         var rng = new System.Random(BoardSeed.Value * 53 + RoundNumber.Value * 1201 + wave * 7);
-        PlanCarrierPath(McCarrier.Kind.Bomber, rng, out Vector3 path, out Vector3 flyDir);
+        PlanCarrierPath(McCarrier.Kind.Bomber, rng, out Vector3 from, out Vector3 to);
         float speed = bomberSpeed * DifficultyTuningNow.carrierSpeedScale
                       * (1f + ((float)rng.NextDouble() * 2f - 1f) * 0.1f);
         var plan = BookCarrier(McCarrier.Kind.Bomber, false, rng,
-            0f, path, flyDir, speed, new List<int>(), new List<int>());
+            0f, from, to, speed, new List<int>(), new List<int>());
         plan.SpiderKinds = new List<McGroundAttacker.Variant>(spiders);
         plan.SpiderDelays = new List<float>(spiders);
         float window = SpiderDropWindowSeconds(plan)
