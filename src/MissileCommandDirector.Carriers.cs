@@ -420,9 +420,9 @@ public partial class MissileCommandDirector : NetworkBehaviour
 
             // The round stays open until the last bomb can have landed.
             float oneWay = Vector3.Distance(origin, target) / Mathf.Max(1f, speed);
-            // release is relative to now. The one-way time scaled by SmartBombSpeedBoost plus
-            // CityBuildingTargetFootprint gives the slack for a bomb that dodges on its way in.
-            latestRelease = Mathf.Max(latestRelease, release + oneWay * SmartBombSpeedBoost + CityBuildingTargetFootprint);
+            // release is relative to now. The one-way time scaled by 1.5 plus 12 s gives the slack
+            // for a bomb that dodges on its way in.
+            latestRelease = Mathf.Max(latestRelease, release + oneWay * 1.5f + 12f);
 
             Debug.Log($"[MissileCommand] Round {RoundNumber.Value}: SMART BOMB #{plan.Id} booked in " +
                       $"{release:0}s — metro {plan.Metro} slot {plan.Slot}, {speed:0} u/s, alt {origin.y:0}, " +
@@ -669,7 +669,7 @@ public partial class MissileCommandDirector : NetworkBehaviour
         // This extends the phase and never shortens it. Unlike the planned bombs there is no
         // release time to add, beyond the half second.
         PhaseSecondsRemaining.Value = Mathf.Max(PhaseSecondsRemaining.Value,
-            oneWay * SmartBombSpeedBoost + CityBuildingTargetFootprint);
+            oneWay * 1.5f + 12f);
         Debug.Log($"[MissileCommand] J: SMART BOMB #{plan.Id} called in — metro {metro} slot {slot}, {oneWay:0}s straight");
     }
 
@@ -732,7 +732,7 @@ public partial class MissileCommandDirector : NetworkBehaviour
             Destroy(fx, 5f);
         }
 
-        PlayClipAt(impactSfx, at, groundKillHoldSeconds);
+        PlayClipAt(impactSfx, at, 0.9f);
     }
 
     private McCarrier SpawnCarrierLocally(int id, McCarrier.Kind kind, bool fast, Vector3 from, Vector3 to, float speed, float hitRadius, bool isServerCopy)
@@ -759,11 +759,11 @@ public partial class MissileCommandDirector : NetworkBehaviour
 
             if (isBomber)
             {
-                Tint(go, new Color(groundDeathSfxWindowSeconds, groundDeathSfxWindowSeconds, 0.28f));
+                Tint(go, new Color(0.5f, 0.5f, 0.28f));
             }
             else
             {
-                Tint(go, new Color(0.8f, 0.8f, groundKillHoldSeconds));
+                Tint(go, new Color(0.8f, 0.8f, 0.9f));
             }
         }
 
@@ -800,7 +800,7 @@ public partial class MissileCommandDirector : NetworkBehaviour
                              satelliteBeepIntervalSeconds, satelliteEmissionStrength);
             }
 
-            PlayClip2D(isBomber ? bomberEnterSfx : satelliteEnterSfx, groundKillHoldSeconds);
+            PlayClip2D(isBomber ? bomberEnterSfx : satelliteEnterSfx, 0.9f);
         }
 
         return carrier;
