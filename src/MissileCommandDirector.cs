@@ -539,7 +539,7 @@ public partial class MissileCommandDirector : NetworkBehaviour
         }
         float start = lastSpider + Mathf.Max(0f, bomberVolleyAfterSpidersSeconds);
         float latest = Mathf.Max(0.5f, plan.ReleaseSeconds - 0.3f);
-        float spread = groundDeathSfxWindowSeconds * Mathf.Max(0, count - 1);
+        float spread = 0.5f * Mathf.Max(0, count - 1);
         // Keep the whole warhead volley inside the release zone. If starting after the last spider
         // would run past the latest allowed drop, pull the start earlier, but never closer than
         // 0.5s after the last spider. For example, last spider 3s, 1s pause and 4 warheads at 0.5s
@@ -561,7 +561,7 @@ public partial class MissileCommandDirector : NetworkBehaviour
             {
                 metros.Add(metro);
                 slots.Add(slot);
-                delays.Add(start + groundDeathSfxWindowSeconds * delays.Count);
+                delays.Add(start + 0.5f * delays.Count);
             }
         }
         if (metros.Count == 0)
