@@ -61,7 +61,7 @@ public partial class MissileCommandDirector : NetworkBehaviour
         a.Launch(id, kind, from, releaseVelocity, targetObjectId,
             GroundSpeedFor(kind),
             // brutes get a larger hit radius
-            groundAttackerHitRadius * (kind == McGroundAttacker.Variant.Brute ? SmartBombSpeedBoost : 1f),
+            groundAttackerHitRadius * (kind == McGroundAttacker.Variant.Brute ? 1.5f : 1f),
             groundAttackerReachRadius, isServerCopy);
         a.ConfigureMotion(groundZigzagStrength * DifficultyTuningNow.spiderWeaveScale,
                           groundZigzagFrequency);
@@ -95,7 +95,7 @@ public partial class MissileCommandDirector : NetworkBehaviour
         {
             GameObject fx = Instantiate(prefab, at, Quaternion.identity);
             fx.transform.localScale *=
-                (lasered && spiderLaserDeathPrefab != null) ? groundLaserKillVfxScale : SmartBombSpeedBoost;
+                (lasered && spiderLaserDeathPrefab != null) ? groundLaserKillVfxScale : 1.5f;
             Destroy(fx, 5f);
         }
         // PlayClipAt spawns a 3D AudioSource per call; several deaths within a
@@ -135,7 +135,7 @@ public partial class MissileCommandDirector : NetworkBehaviour
         }
         if (spiderStrikePuffPrefab == null) return;
         GameObject fx = Instantiate(spiderStrikePuffPrefab,
-            at + Vector3.up * SmartBombAwarenessBoost, Quaternion.identity);
+            at + Vector3.up * 1.5f, Quaternion.identity);
         fx.transform.localScale = spiderStrikePuffPrefab.transform.localScale
             * Mathf.Max(0.1f, lethal ? spiderKillPuffScale : spiderStrikePuffScale);
         McContrail.Tint(fx, lethal ? new Color(0.30f, 0.26f, 0.26f) : new Color(0.75f, 0.75f, 0.78f));
