@@ -430,7 +430,7 @@ public partial class MissileCommandDirector
     {
         if (Application.isBatchMode) return;
         LoadAmmoCrateResources();
-        PlayClip2D(ammoCratePickupClip, groundKillHoldSeconds);
+        PlayClip2D(ammoCratePickupClip, 0.9f);
         if (AnnouncementUI.Instance != null)
             AnnouncementUI.Instance.Show(
                 $"AMMO CRATE  +{gained}   ({ammoNow} ammo)", 2.2f, false);
@@ -454,7 +454,7 @@ public partial class MissileCommandDirector
             go = GameObject.CreatePrimitive(PrimitiveType.Cube);
             go.transform.localScale = Vector3.one * 1.4f * ammoCrateScale;
             Destroy(go.GetComponent<Collider>());
-            Tint(go, new Color(groundKillHoldSeconds, 0.75f, 0.2f));
+            Tint(go, new Color(0.9f, 0.75f, 0.2f));
         }
         go.name = "McAmmoCrate_" + id;
         McAmmoCrate crate = go.AddComponent<McAmmoCrate>();
@@ -481,7 +481,7 @@ public partial class MissileCommandDirector
                 if (spiderDeathPrefab != null)
                 {
                     GameObject b = Instantiate(spiderDeathPrefab,
-                        c.transform.position + Vector3.up * SmartBombAwarenessBoost,
+                        c.transform.position + Vector3.up * 1.5f,
                         Quaternion.identity);
                     b.transform.localScale = Vector3.one * 1.2f;
                     Destroy(b, 4f);
@@ -641,9 +641,9 @@ public partial class MissileCommandDirector
         if (prefab != null)
         {
             GameObject go = Instantiate(prefab, at, Quaternion.identity);
-            // Plain ground impacts are scaled by SmartBombSpeedBoost.
+            // Plain ground impacts are scaled up by half.
             if (!wasIntercepted && prefab == impactVfxPrefab)
-                go.transform.localScale *= SmartBombSpeedBoost;
+                go.transform.localScale *= 1.5f;
             Destroy(go, 4f);
         }
         // Impacts play the impact sound; intercepts play none here.
