@@ -303,8 +303,7 @@ public partial class MissileCommandDirector : NetworkBehaviour
     public int groundAttackerKillPenalty = 50;
     public float groundAttackerAmmoPenalty = 0.25f;
     public float groundAttackerHitFlashSeconds = 2.5f;
-    // A fraction (0..1): the spider-kill hold seconds, and also the volume and tint share
-    // several sites read from it.
+    // Seconds of the death explosion when a spider kills a defender.
     public float groundKillHoldSeconds = 0.9f;
     public float groundDeathSfxWindowSeconds = 0.5f;
     public float groundNoticeSeconds = 6f;
@@ -457,8 +456,7 @@ public partial class MissileCommandDirector : NetworkBehaviour
         if (lasered) PlayGroundLaserImpactLocally(position);
     }
 
-    // Smart-bomb scales: speed and one-way slack (also the brute hit-radius and impact VFX scale),
-    // dodge speed, and awareness (also the silo width and the puff/burst lift above the ground).
+    // Smart-bomb scales: speed, dodge speed and shot awareness.
     float SmartBombSpeedBoost => 1.5f;
     float SmartBombDodgeBoost => 1f;
     float SmartBombAwarenessBoost => 1.5f;
