@@ -54,7 +54,7 @@ public partial class MissileCommandDirector : NetworkBehaviour
             // aboard never fall.
             if (live.Carrier.Finished)
             {
-                Debug.Log($"[MissileCommand] {(live.Plan.Kind)} #{id} left the field with " +
+                Debug.Log($"[MissileCommand] {live.Plan.Kind} #{id} left the field with " +
                           $"{live.Plan.DropMetros.Count - live.NextDrop} drop(s) unreleased");
                 ServerRetireCarrier(id, live.Carrier.transform.position, false);
                 continue;
@@ -231,7 +231,7 @@ public partial class MissileCommandDirector : NetworkBehaviour
 
         // The round's base incoming speed, scaled for carrier drops.
         var speed = SpeedForRound(RoundNumber.Value) * carrierDropSpeedMultiplier;
-        var source = (byte)SourceFor(live.Plan.Kind, live.Plan.Fast);
+        var source = SourceFor(live.Plan.Kind, live.Plan.Fast);
         var dropped = SpawnIncomingLocally(id, from, to, speed, carrierDropArcHeight, 0f, source, true);
         if (dropped != null)
         {

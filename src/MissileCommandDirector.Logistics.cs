@@ -65,12 +65,12 @@ public partial class MissileCommandDirector
         for (int i = pendingLaunches.Count - 1; i >= 0; i--)
         {
             if (Time.time < pendingLaunches[i].At) continue;
-            MissileCommandDirector.PendingLaunch p = pendingLaunches[i];
+            PendingLaunch p = pendingLaunches[i];
             pendingLaunches.RemoveAt(i);
             ServerFireOne(p);
         }
     }
-    private void ServerFireOne(MissileCommandDirector.PendingLaunch p)
+    private void ServerFireOne(PendingLaunch p)
     {
         int metro = p.Metro, slot = p.Slot;
         if (!SlotIsAlive(metro, slot))
