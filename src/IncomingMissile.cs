@@ -84,11 +84,11 @@ public class IncomingMissile : MonoBehaviour
     void StripBorrowedComponents()
     {
         Missile missile = GetComponent<Missile>();
-        if (missile != null) Object.Destroy(missile);
+        if (missile != null) Destroy(missile);
         DecoyMissile decoy = GetComponent<DecoyMissile>();
-        if (decoy != null) Object.Destroy(decoy);
+        if (decoy != null) Destroy(decoy);
         NetworkObject networkObject = GetComponent<NetworkObject>();
-        if (networkObject != null) Object.Destroy(networkObject);
+        if (networkObject != null) Destroy(networkObject);
         foreach (AudioSource adio in GetComponentsInChildren<AudioSource>(true))
         {
             adio.Stop();

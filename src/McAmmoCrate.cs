@@ -26,7 +26,7 @@ public class McAmmoCrate : MonoBehaviour
     /// Still descending (altitude above <see cref="landing"/>, i.e. not
     /// parked at ground level yet).
     /// </summary>
-    public bool Airborne { get { return base.transform.position.y > landing.y + 0.05f; } }
+    public bool Airborne { get { return transform.position.y > landing.y + 0.05f; } }
 
     /// <summary>Where it comes to a stop.</summary>
     public Vector3 Landing { get { return landing; } }

@@ -176,7 +176,7 @@ public class McCarrier : MonoBehaviour
         elapsed += Time.deltaTime;
 
         // Straight-line travel along the leg, clamped at its end.
-        base.transform.position = Vector3.LerpUnclamped(start, end, Progress);
+        transform.position = Vector3.LerpUnclamped(start, end, Progress);
 
         // Re-issue the repeating cue once its interval has passed.
         if (repeatClip != null && loop != null && Time.time >= nextRepeatAt)
