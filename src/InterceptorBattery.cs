@@ -234,9 +234,9 @@ public class InterceptorBattery : NetworkBehaviour
 
     private void ServerSweep(Vector3 origin, Vector3 dir)
     {
-        MissileCommandDirector dir_ = MissileCommandDirector.Instance;
-        if (dir_ == null) return;
-        float end = McLaserStream.BeamEnd(origin, dir, laserRange, transform, out Vector3 endPoint);
+        MissileCommandDirector director = MissileCommandDirector.Instance;
+        if (director == null) return;
+        float end = McLaserStream.BeamEnd(origin, dir, laserRange, transform, out Vector3 normal);
         sweepBuffer.Clear();                                 // snapshot: kills deregister from the registry mid-iteration
         for (int i = 0; i < McGroundAttacker.Active.Count; i++)
         {
@@ -250,7 +250,7 @@ public class InterceptorBattery : NetworkBehaviour
             sweepBuffer.Add(a);
         }
         for (int i = 0; i < sweepBuffer.Count; i++)
-            dir_.ServerRegisterGroundAttackerKill(sweepBuffer[i].Id, sweepBuffer[i].transform.position, owner);  // same kill path as a shot
+            director.ServerRegisterGroundAttackerKill(sweepBuffer[i].Id, sweepBuffer[i].transform.position, owner);  // same kill path as a shot
     }
 
     /// <summary>Cheap visual relay to every other client. The owner already renders its own copy;
