@@ -89,10 +89,10 @@ public class IncomingMissile : MonoBehaviour
         if (decoy != null) Destroy(decoy);
         NetworkObject networkObject = GetComponent<NetworkObject>();
         if (networkObject != null) Destroy(networkObject);
-        foreach (AudioSource adio in GetComponentsInChildren<AudioSource>(true))
+        foreach (AudioSource source in GetComponentsInChildren<AudioSource>(true))
         {
-            adio.Stop();
-            adio.enabled = false;
+            source.Stop();
+            source.enabled = false;
         }
         foreach (Collider col in GetComponentsInChildren<Collider>(true)) col.enabled = false;
     }
