@@ -185,9 +185,9 @@ public class McLaserStream : MonoBehaviour
 
     void Update()
     {
-        bool visibleY = Time.time - lastSet < Stale;
-        volume = Mathf.MoveTowards(volume, visibleY ? maxVolume : 0f,
-            Time.deltaTime * (visibleY ? 12f : 7f));
+        bool wantVisible = Time.time - lastSet < Stale;
+        volume = Mathf.MoveTowards(volume, wantVisible ? maxVolume : 0f,
+            Time.deltaTime * (wantVisible ? 12f : 7f));
         if (src != null && src.clip != null)
         {
             src.volume = volume;
@@ -197,13 +197,13 @@ public class McLaserStream : MonoBehaviour
 
         // Enabling and playing are toggled only on a change, so particle systems are not restarted
         // every frame.
-        if (visibleY != visible)
+        if (wantVisible != visible)
         {
-            visible = visibleY;
-            line.enabled = visibleY;
-            SetFx(visibleY);
+            visible = wantVisible;
+            line.enabled = wantVisible;
+            SetFx(wantVisible);
         }
-        if (!visibleY) return;
+        if (!wantVisible) return;
 
         Vector3 normal;
         float hitDist = BeamEnd(from, dir, range, ignoreRoot, out normal);
