@@ -937,10 +937,10 @@ public partial class MissileCommandDirector : NetworkBehaviour
                 hit.McScore.Value -= point;
                 SpiderStrikeVfx(hit.transform.position, true);
                 // A bot forgets its station across the respawn.
-                BotController bx = hit.GetComponent<BotController>();
-                if (bx != null)
+                BotController bot = hit.GetComponent<BotController>();
+                if (bot != null)
                 {
-                    bx.ForgetMissileCommandStation();
+                    bot.ForgetMissileCommandStation();
                 }
             }
             Debug.Log("[MissileCommand] " + g.Kind + " #" + id + " struck " + hit.PlayerName.Value + " on a DRY battery (" + ammo

@@ -76,12 +76,12 @@ public partial class MissileCommandDirector
         if (!SlotIsAlive(metro, slot))
         {
             // Spend this shot on a different live metro instead of wasting it.
-            System.Random rr = new System.Random(BoardSeed.Value + nextIncomingId * 7717);
-            metro = PickLiveMetro(rr);
+            System.Random redeal = new System.Random(BoardSeed.Value + nextIncomingId * 7717);
+            metro = PickLiveMetro(redeal);
             // When every metro is levelled the shot is simply dropped. It was already removed from
             // the queue, so it is not retried.
             if (metro < 0) return; // every metro is already levelled
-            slot = DealSlot(metro, rr);
+            slot = DealSlot(metro, redeal);
             // This can still fail when a metro counts as not levelled yet has no live building
             // slot.
             if (slot < 0) return;
@@ -102,8 +102,8 @@ public partial class MissileCommandDirector
         // The generator is seeded from the board seed and the warhead id, so the same board and id
         // always give the same jitter, arc and speed. It must be drawn in this order: jitter
         // first, then arc, then speed.
-        System.Random vr = new System.Random(BoardSeed.Value * 613 + id * 1237);
-        float jitter = (float)(vr.NextDouble() * 2.0 - 1.0) * lateralJitter;
+        System.Random shotRng = new System.Random(BoardSeed.Value * 613 + id * 1237);
+        float jitter = (float)(shotRng.NextDouble() * 2.0 - 1.0) * lateralJitter;
         // The clamp bounds the row position plus jitter to ±1.35 before scaling, so jitter can
         // push an edge silo only a little past the row's end.
         float lateral = Mathf.Clamp(involleyT + jitter, -1.35f, 1.35f)
@@ -117,9 +117,9 @@ public partial class MissileCommandDirector
             lateral *= Mathf.Clamp01(d / 900f);
         }
         // Per-shot variation of arc height and speed.
-        float arc = arcHeight * (1f + (float)(vr.NextDouble() * 2.0 - 1.0)
+        float arc = arcHeight * (1f + (float)(shotRng.NextDouble() * 2.0 - 1.0)
                                  * arcHeightVariance);
-        float speed = p.Speed * (1f + (float)(vr.NextDouble() * 2.0 - 1.0)
+        float speed = p.Speed * (1f + (float)(shotRng.NextDouble() * 2.0 - 1.0)
                                  * incomingSpeedVariance);
         IncomingMissile im = SpawnIncomingLocally(id, origin, target, speed,
                                                   arc, lateral, 0, true);
@@ -268,8 +268,8 @@ public partial class MissileCommandDirector
                 bool farFromMetros = true;
                 for (int mi = 0; mi < metroCount && farFromMetros; mi++)
                 {
-                    Vector3 mh = MetroCenter(mi);
-                    float dx = at.x - mh.x, dz = at.z - mh.z;
+                    Vector3 centre = MetroCenter(mi);
+                    float dx = at.x - centre.x, dz = at.z - centre.z;
                     if (dx * dx + dz * dz
                         < ammoCrateMinFromMetro * ammoCrateMinFromMetro)
                         farFromMetros = false;
@@ -445,8 +445,8 @@ public partial class MissileCommandDirector
             go.transform.localScale = Vector3.one * ammoCrateScale;
             foreach (ParticleSystem ps in go.GetComponentsInChildren<ParticleSystem>(true))
             {
-                ParticleSystem.MainModule gm = ps.main;
-                gm.scalingMode = ParticleSystemScalingMode.Hierarchy;
+                ParticleSystem.MainModule main = ps.main;
+                main.scalingMode = ParticleSystemScalingMode.Hierarchy;
             }
         }
         else

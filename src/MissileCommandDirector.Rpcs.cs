@@ -81,13 +81,13 @@ public partial class MissileCommandDirector : NetworkBehaviour
         // runs.
         for (int i = McCarrier.Active.Count - 1; i >= 0; i--)
         {
-            var m = McCarrier.Active[i];
-            if (m == null || m.Id != id) continue;
+            var carrier = McCarrier.Active[i];
+            if (carrier == null || carrier.Id != id) continue;
 
             // Carrier got hit: leave a burst at its position. Otherwise just drop.
             if (shotDown)
-                SpawnCarrierKillBurst(m.transform.position, m.CarrierKind, m.Fast);
-            Destroy(m.gameObject);
+                SpawnCarrierKillBurst(carrier.transform.position, carrier.CarrierKind, carrier.Fast);
+            Destroy(carrier.gameObject);
             return;
         }
         // Without a local carrier its kind and speed are unknown, so the burst falls back to the
