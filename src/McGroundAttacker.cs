@@ -93,8 +93,8 @@ public class McGroundAttacker : MonoBehaviour
     {
         // Runners weave harder and faster and brutes weave less. ConfigureMotion reads Kind, so it
         // must be called after Launch.
-        float toughness = Kind == Variant.Runner ? 1.3f : Kind == Variant.Brute ? 0.6f : 1f;
-        zigStrength = Mathf.Max(0f, strength) * toughness;
+        float weaveScale = Kind == Variant.Runner ? 1.3f : Kind == Variant.Brute ? 0.6f : 1f;
+        zigStrength = Mathf.Max(0f, strength) * weaveScale;
         zigFrequency = Mathf.Max(0.1f, frequency)
             * (Kind == Variant.Runner ? 1.25f : Kind == Variant.Brute ? 0.75f : 1f);
         // Deterministic per ID so a client that missed the Launch packet still weaves in step.
