@@ -56,7 +56,7 @@ public class InterceptorBattery : NetworkBehaviour
     private const float BeamMsgInterval = 0.05f;    // ≤20 ray messages/s
     private const float BeamStaleSeconds = 0.35f;   // server end-safety only (6 missed msgs)
     private McLaserStream stream;                   // local beam renderer, created on demand
-    private static readonly System.Collections.Generic.List<McGroundAttacker> sweepBuffer = new();   // scratch — server sweeps don't nest
+    private static readonly List<McGroundAttacker> sweepBuffer = new();   // scratch — server sweeps don't nest
 
     /// <summary>Lazily creates the local beam renderer (none in batch mode).</summary>
     private McLaserStream EnsureStream()
