@@ -4,14 +4,14 @@ using UnityEngine;
 
 /// <summary>
 /// Missile Command round director. This part covers carriers (bombers and satellites) that drop
-/// munitions and alien attack ships, smart bombs, and the silo launch clock. The server owns
+/// munitions and spiders, smart bombs, and the silo launch clock. The server owns
 /// the game state; clients build what the RPCs describe.
 /// </summary>
 public partial class MissileCommandDirector : NetworkBehaviour
 {
     /// <summary>
     /// Spawns carriers whose time has come, retires those that have flown through, and
-    /// releases their drops and attack ships once they are over the defender side.
+    /// releases their drops and spiders once they are over the defender side.
     /// </summary>
     private void ServerUpdateCarriers()
     {
@@ -84,14 +84,14 @@ public partial class MissileCommandDirector : NetworkBehaviour
                 ((live.Carrier.transform.position.z - CanyonZ) * DefenderSideSign) > cutoffDepth)
             {
                 // EnteredAt is stamped further down, so this flush can only run from the frame
-                // after the carrier first enters. Only munitions are flushed; attack ships still
-                // wait on their own delays below.
+                // after the carrier first enters. Only munitions are flushed; spiders still wait
+                // on their own delays below.
                 while (live.NextDrop < live.Plan.DropMetros.Count)
                 {
                     ServerDropFromCarrier(live);
                 }
 
-                // With ships still aboard, fall through so they keep their normal delays.
+                // With spiders still aboard, fall through so they keep their normal delays.
                 if (live.NextSpider >= spiderCount)
                 {
                     continue;
@@ -104,8 +104,8 @@ public partial class MissileCommandDirector : NetworkBehaviour
             }
 
             // A negative EnteredAt means the carrier has not entered yet. It is stamped once, on
-            // the first frame on the defender side, and every drop and ship delay is measured from
-            // it.
+            // the first frame on the defender side, and every drop and spider delay is measured
+            // from it.
             if (live.EnteredAt < 0f)
             {
                 live.EnteredAt = Time.time;
@@ -120,7 +120,7 @@ public partial class MissileCommandDirector : NetworkBehaviour
                 ServerDropFromCarrier(live);
             }
 
-            // Alien attack ships leave on their own delays, the same way.
+            // Spiders leave on their own delays, the same way.
             var spiderNow = live.Plan.SpiderKinds != null ? live.Plan.SpiderKinds.Count : 0;
             // SpiderDelays is indexed like SpiderKinds and must be at least as long.
             while (live.NextSpider < spiderNow &&
@@ -132,13 +132,13 @@ public partial class MissileCommandDirector : NetworkBehaviour
     }
 
     /// <summary>
-    /// Releases the next queued alien attack ship from a carrier. The drop point follows the
-    /// carrier's own position and the ship takes the carrier's velocity.
+    /// Releases the next queued spider from a carrier. The drop point follows the carrier's own
+    /// position and the spider takes the carrier's velocity.
     /// </summary>
     private void ServerDropSpiderFromCarrier(LiveCarrier live)
     {
         var kind = live.Plan.SpiderKinds[live.NextSpider];
-        // The index moves on before the target check, so a ship that finds no target is used up
+        // The index moves on before the target check, so a spider that finds no target is used up
         // rather than retried.
         live.NextSpider++;
 
@@ -149,10 +149,10 @@ public partial class MissileCommandDirector : NetworkBehaviour
             ? inheritVelocity.normalized
             : live.Carrier.transform.forward;
 
-        // A random sideways offset, so ships dropped together don't stack on one spawn point.
+        // A random sideways offset, so spiders dropped together don't stack on one spawn point.
         var lateral = Vector3.Cross(Vector3.up, run).normalized;
         // If run were vertical, the cross product would be zero and the offset would vanish,
-        // leaving the ship on the carrier's own point. The spread is uniform in
+        // leaving the spider on the carrier's own point. The spread is uniform in
         // ±spiderDropLateralSpread.
         var origin = live.Carrier.transform.position +
                      lateral * Random.Range(-spiderDropLateralSpread, spiderDropLateralSpread);
