@@ -54,7 +54,7 @@ public partial class MissileCommandDirector : NetworkBehaviour
     }
 
     // ---------------------------------------------------------------
-    //  Mystery Ship RPCs
+    //  Carrier RPCs
     //
     //  SpawnCarrierObserversRpc — every client spawns its own cosmetic
     //  carrier from the given kind, speed and path.
@@ -167,7 +167,7 @@ public partial class MissileCommandDirector : NetworkBehaviour
     [ObserversRpc(ExcludeServer = true)]
     private void ClearIncomingObserversRpc()
     {
-        // Wipe any cosmetic missiles (and any mystery-ship cosmetics) in transit
+        // Wipe any cosmetic missiles (and any carrier cosmetics) in transit
         // so they don't keep gliding to their targets.
         for (int i = IncomingMissile.Active.Count - 1; i >= 0; i--)
         {
@@ -190,7 +190,7 @@ public partial class MissileCommandDirector : NetworkBehaviour
     }
 
     // ---------------------------------------------------------------
-    //  Ground-attacker RPCs (Alien / Minion)
+    //  Ground-attacker RPCs (spiders)
     //
     //  SpawnGroundAttackerObserversRpc — every client spawns the matching
     //  cosmetic ground attacker.
