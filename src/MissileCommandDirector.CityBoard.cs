@@ -605,7 +605,7 @@ public partial class MissileCommandDirector : NetworkBehaviour
         }
     }
 
-    // ================================================================ co-op build-out
+    // ================================================================ phase announcements
 
     public override void OnStartClient()
     {

@@ -49,7 +49,7 @@ public partial class MissileCommandDirector : NetworkBehaviour
         ClearGroundAttackersObserversRpc();
     }
 
-    /// Build a ground attacker and KEEP it — returns the component.
+    /// Build a ground attacker and return its component.
     McGroundAttacker SpawnGroundAttackerLocally(
         int id, McGroundAttacker.Variant kind, Vector3 from, Vector3 releaseVelocity,
         int targetObjectId, bool isServerCopy)
