@@ -502,7 +502,7 @@ public partial class MissileCommandDirector
         // Late or duplicate hits on a warhead that is already resolved are ignored, so no player
         // is credited twice.
         if (!liveIncoming.ContainsKey(incomingId)) return; // shot something else / too late
-        // Points are added even when no player is credited; the log shows them either way.
+        // Points are worked out even when no player is credited; the log shows them either way.
         int pts = pointsPerIntercept * ScoreMultiplier;
         if (by != null)
         {

@@ -156,9 +156,9 @@ public partial class MissileCommandDirector : NetworkBehaviour
 
             // Early exit once the volley is fully launched and fully resolved — actual flight times
             // are unbounded (speed gets faster each round, altitude varies), so including max flight
-            // time in PhaseSec was wasted dead time once every warhead had already detonated. But a
-            // round must never hang on it: the hard cap (incomingPhaseHardCapSeconds) forces the round
-            // over no matter what is still in flight.
+            // time in PhaseSecondsRemaining was wasted dead time once every warhead had already
+            // detonated. But a round must never hang on it: the hard cap
+            // (incomingPhaseHardCapSeconds) forces the round over no matter what is still in flight.
             bool allLaunched = pendingLaunches.Count == 0;
             // The round ends early only when nothing is left to launch or in flight: missiles,
             // carriers and smart bombs.
