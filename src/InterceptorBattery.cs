@@ -16,7 +16,7 @@ using UnityEngine;
 public class InterceptorBattery : NetworkBehaviour
 {
     [Header("Ballistics")]
-    public float shotSpeed = 800f;          // m/s — easily outrunning MRBM reentry (missile command.md §10: battery 500–900)
+    public float shotSpeed = 800f;          // m/s — easily outrunning MRBM reentry (battery 500–900)
     public float shotRange = 650f;          // raycast range for the aim point
     [Range(0f, 1f)] public float fireVolume = 0.3f;  // local weapon-FX volume (fire/empty/laser) — tuned to the game SFX level
     public float burstRadius = 40f;         // world-unit approximation of the interceptor's kill zone
@@ -107,11 +107,11 @@ public class InterceptorBattery : NetworkBehaviour
             if (owner.McBatteryAmmo.Value > 0)
                 RequestFireServerRpc(owner.cameraHolder.rotation);
             else
-                // out of stock — wait for the next reload window (missile command.md §2.5)
+                // out of stock — wait for the next reload window
                 PlayLocalSfx(emptySound, fireVolume);   // local-only click, no sim change — no server round trip
         }
 
-        // Debug: force GroundWave now (G) / GroundSmartBomb now (J) during a run — server-side like the battery
+        // Debug: call in a ground wave (G) / a smart bomb (J) now during a run — server-side like the battery
         if (Input.GetKeyDown(KeyCode.G)) RequestDebugGroundWaveServerRpc();
         if (Input.GetKeyDown(KeyCode.J)) RequestDebugSmartBombServerRpc();
     }
@@ -284,9 +284,9 @@ public class InterceptorBattery : NetworkBehaviour
         if (Physics.Raycast(origin, dir, out RaycastHit hit, shotRange, LayerMask.GetMask("Default"), QueryTriggerInteraction.Ignore))
             rayLen = Mathf.Max(1f, hit.distance);
 
-        // Proximity bursts (missile command.md §10): the burst distance is planned against hostiles near
-        // the straight flight line, not just the aim raycast, which would overshoot targets closer than
-        // the detonation range.
+        // Proximity bursts: the burst distance is planned against hostiles near the straight flight
+        // line, not just the aim raycast, which would overshoot targets closer than the detonation
+        // range.
         Vector3 muzzle = origin;
         float burstAt = InterceptorShot.PlanBatteryBurst(
             origin, dir, shotSpeed, rayLen, burstRadius, burstColumnHalfHeight, out int burstHits,
