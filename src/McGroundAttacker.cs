@@ -262,7 +262,7 @@ public class McGroundAttacker : MonoBehaviour
 
     // ---------------- Look ----------------
 
-    // Jointed legs, sitting on the ground and pumping — not floating pill sausages.
+    // Jointed legs, sitting on the ground and pumping.
 
     float BodyScale { get { return Kind == Variant.Runner ? 0.8f : Kind == Variant.Brute ? 1.7f : 1.1f; } }
 
