@@ -96,7 +96,7 @@ public partial class MissileCommandDirector : NetworkBehaviour
                 // that, the board could hide itself.
                 if (go.name.StartsWith("Blockhouse")
                     && !go.name.StartsWith("McBuilding_") && !go.name.StartsWith("McSilo_")
-                    && !(go.GetComponent<Collider>() == null)
+                    && go.GetComponent<Collider>() != null
                     && go.activeSelf)
                 {
                     mapObstacles.Add(go);
