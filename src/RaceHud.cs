@@ -584,7 +584,7 @@ public static class RaceNet
         w.Write(r.YawRate);
         w.Write(r.FinishTime);
         w.Write(r.BestLap());
-        if ((flags & 0x02) != 0)
+        if ((flags & RaceRacer.FlagFalling) != 0)
         {
             // The fall position travels only with the fall flag.
             Vector3 fall = r.FallPosition;
@@ -608,7 +608,7 @@ public static class RaceNet
             FinishTime = rd.ReadSingle(),
             BestLap = rd.ReadSingle()
         };
-        if ((s.Flags & 0x02) != 0) s.FallAt = new Vector3(rd.ReadSingle(), rd.ReadSingle(), rd.ReadSingle());
+        if ((s.Flags & RaceRacer.FlagFalling) != 0) s.FallAt = new Vector3(rd.ReadSingle(), rd.ReadSingle(), rd.ReadSingle());
         return s;
     }
 

@@ -568,11 +568,11 @@ public sealed class RaceRacer
     public byte NetFlags()
     {
         byte f = 0;
-        if (Boosting) f |= 1;
-        if (Falling)  f |= 2;
-        if (Exploded) f |= 4;
-        if (Parked)   f |= 8;
-        if (Finished) f |= 16;
+        if (Boosting) f |= FlagBoosting;
+        if (Falling)  f |= FlagFalling;
+        if (Exploded) f |= FlagExploded;
+        if (Parked)   f |= FlagParked;
+        if (Finished) f |= FlagFinished;
         return f;
     }
 
@@ -589,7 +589,7 @@ public sealed class RaceRacer
         var ev = NetEvent.None;
         LastHeardAt = Time.time;
 
-        bool parked = (flags & 8) != 0;
+        bool parked = (flags & FlagParked) != 0;
         // Park zeroes Speed and Heading, so it runs before the received values are written.
         if (parked != Parked) Park(parked);
 
@@ -597,14 +597,14 @@ public sealed class RaceRacer
         YawRate = yawRate;
         // Only the fact of boosting crosses the wire; 1 second keeps Boosting true until the next
         // message.
-        BoostTimeLeft = (flags & 1) != 0 ? 1f : 0f;
+        BoostTimeLeft = (flags & FlagBoosting) != 0 ? 1f : 0f;
         BoostsAvailable = boosts;
         LapsCompleted = laps;
-        Finished = (flags & 16) != 0;
+        Finished = (flags & FlagFinished) != 0;
         FinishTime = finishTime;
         ReportedBestLap = bestLap;
 
-        bool falling = (flags & 2) != 0;
+        bool falling = (flags & FlagFalling) != 0;
         if (falling)
         {
             // Fall state is set up only on the falling edge. Later messages only move the target,
@@ -623,7 +623,7 @@ public sealed class RaceRacer
                 ev |= NetEvent.StartedFalling;
             }
             netFallTarget = fallAt;
-            bool blew = (flags & 4) != 0;
+            bool blew = (flags & FlagExploded) != 0;
             if (blew && !Exploded) { Exploded = true; ev |= NetEvent.Exploded; }
             // While falling, the track position fields are ignored; the fall target is the only
             // position used.
