@@ -47,8 +47,8 @@ public sealed class RaceRacer
 
     public float Progress;        // metres along the centreline
     public float LastProgress;    // where this racer was last frame — the step just covered
-    public float Lateral;         // metres, +right
-    public float Heading;         // radians, 0 = forward along road, +right
+    public float Lateral;         // metres, +left
+    public float Heading;         // radians, 0 = forward along road, +left
     public float Speed;
     public float YawRate;         // deg/s
     public bool OnDirt { get; private set; }   // off the tarmac
@@ -507,7 +507,7 @@ public sealed class RaceRacer
         Vector3 toTarget = Vector3.ProjectOnPlane(target - (frame.Position + frame.Left * Lateral), frame.Up);
         float wanted = -Vector3.SignedAngle(frame.Tangent, toTarget, frame.Up) * Mathf.Deg2Rad;
 
-        // Heading is positive to the right, while steer is negated in Simulate. A gain of 2.2
+        // Heading is positive to the left, and steer is negated in Simulate. A gain of 2.2
         // saturates at about 0.45 rad of error.
         steer = Mathf.Clamp((Heading - wanted) * 2.2f, -steerReach, steerReach);
 
