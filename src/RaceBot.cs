@@ -47,12 +47,12 @@ public sealed class RaceBot
     }
 
     /// <summary>One step of driving. `lead` is the furthest-round person (null: race flat out);
-    /// `jump` is the throttle, held once the bot has reacted to the start.</summary>
+    /// `throttle` is held once the bot has reacted to the start.</summary>
     public void Drive(RaceTrack track, List<RaceRacer> racers, RaceRacer lead, RaceBoostPickups pickups,
-        float clock, float h, out float steer, out bool brake, out bool boost, out bool jump)
+        float clock, float h, out float steer, out bool brake, out bool boost, out bool throttle)
     {
         var r = Racer;
-        jump = clock >= reaction;
+        throttle = clock >= reaction;
         boost = false;
 
         // Pace, with a rubber band on the nearest person: far ahead it eases off, far behind it
@@ -97,7 +97,7 @@ public sealed class RaceBot
 
         // Boosts: one on the run-up to a loop, timed so it peaks on the way round. A spare one
         // goes on a long straight when more are held than the next loop needs.
-        if (r.BoostsAvailable > 0 && !r.Boosting && jump && !brake)
+        if (r.BoostsAvailable > 0 && !r.Boosting && throttle && !brake)
         {
             if (toLoop < r.Speed * 0.9f + 25f && toLoop > 5f) boost = true;
             else if (difficulty != BotController.BotDifficulty.Easy && toLoop > 700f

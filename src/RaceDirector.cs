@@ -1327,8 +1327,8 @@ public sealed class RaceDirector : MonoBehaviour
             else
             {
                 bot.Drive(track, racers, lead, pickups, clock, h,
-                    out float steer, out bool brake, out bool boost, out bool jump);
-                racer.Simulate(track, h, steer, 0f, brake, boost, jump);
+                    out float steer, out bool brake, out bool boost, out bool throttle);
+                racer.Simulate(track, h, steer, 0f, brake, boost, throttle);
             }
 
             HandleFall(racer);
@@ -1436,12 +1436,11 @@ public sealed class RaceDirector : MonoBehaviour
                 // see it would spend several boosts on one press.
                 bool boost = input.Boost && firstSlice;
 
-                // Jump is always true for the player, so any jump handling inside Simulate is
-                // never held back by player input.
-                bool jump = true;
+                // The throttle is always held for the player.
+                bool throttle = true;
                 if (autopilotDriver != null)
                 {
-                    autopilotDriver.Drive(track, racers, null, pickups, clock, h, out steer, out brake, out boost, out jump);
+                    autopilotDriver.Drive(track, racers, null, pickups, clock, h, out steer, out brake, out boost, out throttle);
                     mouse = 0f;
                     // Autopilot runs with SpeedFactor forced to 1, so whatever scaling it controls
                     // is not applied to a recorded run.
@@ -1453,7 +1452,7 @@ public sealed class RaceDirector : MonoBehaviour
 
 
 
-                local.Simulate(track, h, steer, mouse, brake, boost, jump);
+                local.Simulate(track, h, steer, mouse, brake, boost, throttle);
                 // A drop in the boost count across Simulate is the only sign here that a boost
                 // fired, so the sound and shake follow from that.
                 if (local.BoostsAvailable < boosts) OnBoost();
