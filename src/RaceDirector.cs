@@ -550,10 +550,10 @@ public sealed class RaceDirector : MonoBehaviour
     RaceRacer AddRacer(RaceNet.Entry e)
     {
         // The machine running the body is the one that can see the player's own input.
-        bool othersBody = !headless && (localPlayer != null
+        bool isLocal = !headless && (localPlayer != null
             ? e.Id == localPlayer.ObjectId
             : e.Id == PlaceholderLocalId);
-        var racer = new RaceRacer(e.Name, DisplayColour(e.Colour), othersBody, laps,
+        var racer = new RaceRacer(e.Name, DisplayColour(e.Colour), isLocal, laps,
             headless ? null : missilePrefab, transform)
         {
             Id = e.Id,
@@ -561,7 +561,7 @@ public sealed class RaceDirector : MonoBehaviour
             ColourIndex = e.Colour,
             // Somebody elses person, on someone elses machine: shown from their
             // reports, not steered from here. Bots are driven by the host.
-            NetDriven = !othersBody && (!authority || !e.Bot),
+            NetDriven = !isLocal && (!authority || !e.Bot),
             EverRaced = e.Bot,
             LastHeardAt = Time.time,
         };
@@ -574,7 +574,7 @@ public sealed class RaceDirector : MonoBehaviour
         racers.Add(racer);
         byId[e.Id] = racer;
         roster.Add(e);
-        if (othersBody) local = racer;
+        if (isLocal) local = racer;
         return racer;
     }
 
@@ -609,11 +609,11 @@ public sealed class RaceDirector : MonoBehaviour
     void RebuildHud()
     {
         if (headless || local == null) return;
-        bool showJump = phase == Phase.Countdown || (phase == Phase.Racing && phaseTime <= 6f);
+        bool showHint = phase == Phase.Countdown || (phase == Phase.Racing && phaseTime <= 6f);
         if (hud != null) hud.Destroy();
         hud = new RaceHud(track, def.displayName, racers, local);
         hud.SetRecord(recordSummary);
-        hud.SetHintVisible(showJump && !steppedOut);
+        hud.SetHintVisible(showHint && !steppedOut);
         if (phase == Phase.Results) hud.SetVisible(false);
     }
 
@@ -1074,12 +1074,12 @@ public sealed class RaceDirector : MonoBehaviour
         // has to reach all of it from there.
         bool portrait = bounds.size.z > bounds.size.x;
         float longest = Mathf.Max(bounds.size.x, bounds.size.z);
-        float half = Mathf.Min(bounds.size.x, bounds.size.z);
+        float shortest = Mathf.Min(bounds.size.x, bounds.size.z);
         overviewYaw = portrait ? 90f : 0f;
         // The distance is the larger of 0.62 times the long side and 0.95 times the short side,
         // plus 60. For a 1000 by 400 circuit that is max(620, 380)+60 = 680, and the far plane
         // goes to 680+1000+200 = 1880.
-        overviewDistance = Mathf.Max(0.62f * longest, 0.95f * half) + 60f;
+        overviewDistance = Mathf.Max(0.62f * longest, 0.95f * shortest) + 60f;
         overviewFarClip = overviewDistance + longest + 200f;
     }
 
@@ -1191,10 +1191,10 @@ public sealed class RaceDirector : MonoBehaviour
         if (localPlayer == null || !localPlayer.IsSpectating.Value) return;
         var spec = localPlayer.spectatorCameraController;
         if (spec == null || spec.enabled) return;
-        var leader = watched != null && watched.Root != null ? watched.Root.transform.position
+        var lookAt = watched != null && watched.Root != null ? watched.Root.transform.position
                    : local != null && local.Root != null     ? local.Root.transform.position
                    : localPlayer.transform.position;
-        spec.Activate(leader);
+        spec.Activate(lookAt);
     }
 
     //--------------------------------------------------------------
@@ -1595,19 +1595,19 @@ public sealed class RaceDirector : MonoBehaviour
             // it takes all of it, since the other will not move. The extra 0.05 leaves them just
             // clear, so the same pair does not touch again next frame. Overlap 1.2 with both local
             // gives 0.65 each.
-            float half = ((myA && myB) ? push * 0.5f : push) + 0.05f;
+            float share = ((myA && myB) ? push * 0.5f : push) + 0.05f;
             // Two racers on exactly the same line have no side to push towards, so one is picked
             // at random rather than always the same way.
             float dir = Mathf.Abs(across) < 0.01f ? (Random.value < 0.5f ? 1f : -1f) : Mathf.Sign(across);
 
             if (myA)
             {
-                a.Lateral -= dir * half;
+                a.Lateral -= dir * share;
                 a.Heading -= dir * 0.06f;
             }
             if (myB)
             {
-                b.Lateral += dir * half;
+                b.Lateral += dir * share;
                 b.Heading += dir * 0.06f;
             }
 
@@ -1867,16 +1867,16 @@ public sealed class RaceDirector : MonoBehaviour
         {
             // Rivals are field minus one, capped between 0 and 7, and place is capped to that
             // field. A field of 4 gives 3 rivals and a place from 1 to 4.
-            int bots = Mathf.Clamp(field - 1, 0, 7);
+            int rivals = Mathf.Clamp(field - 1, 0, 7);
             RaceReporter.Report(new RaceReporter.Result
             {
                 MapId = def.mapId,
                 Layout = def.layout,
                 Player = local.Name,
                 Laps = laps,
-                Rivals = bots,
+                Rivals = rivals,
                 Difficulty = rivalDifficulty.ToString(),
-                Place = Mathf.Clamp(position, 1, bots + 1),
+                Place = Mathf.Clamp(position, 1, rivals + 1),
                 Finished = local.Finished,
                 Time = local.Finished ? local.FinishTime : -1f,
                 BestLap = lap,
