@@ -950,9 +950,9 @@ public sealed class RaceDirector : MonoBehaviour
                     Slot = slot,
                     Name = p.PlayerName.Value,
                 };
-                var racer2 = AddRacer(entry);
+                var newcomer = AddRacer(entry);
                 // Joined spectating: hold the grid slot but stand parked.
-                if (!racer2.IsLocal && p.IsSpectating.Value) racer2.Park(true);
+                if (!newcomer.IsLocal && p.IsSpectating.Value) newcomer.Park(true);
                 this.people[id] = p;
                 Debug.Log($"[GrandPrix] {p.PlayerName.Value} joined the race" + (slot < 0 ? " after the start" : ""));
 
@@ -2305,8 +2305,8 @@ public sealed class RaceDirector : MonoBehaviour
         float sped = Mathf.Clamp01(viewed.Speed / RaceRacer.MaxSpeed);
         // Field of view is BaseFov plus up to SpeedFov at top speed, plus BoostFov while boosting:
         // 66+14+8 = 88 at most.
-        float target2 = BaseFov + SpeedFov * sped + (viewed.Boosting ? BoostFov : 0f);
-        fov = Mathf.Lerp(fov, target2, 1f - Mathf.Exp(-4f * dt));
+        float targetFov = BaseFov + SpeedFov * sped + (viewed.Boosting ? BoostFov : 0f);
+        fov = Mathf.Lerp(fov, targetFov, 1f - Mathf.Exp(-4f * dt));
         cam.fieldOfView = fov;
     }
 }
