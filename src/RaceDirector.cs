@@ -568,7 +568,7 @@ public sealed class RaceDirector : MonoBehaviour
 
 
         PlaceOnGrid(racer, e.Slot);
-        // Boost BEFORE the first UpdateVisual: that reads HasBoostReady.
+        // Every racer starts with StartingBoosts.
         racer.BoostsAvailable = StartingBoosts;
         racer.UpdateVisual(track, 0f, 0f);
         racers.Add(racer);
@@ -1012,7 +1012,7 @@ public sealed class RaceDirector : MonoBehaviour
     }
 
     //--------------------------------------------------------------
-    // The step out (shared logic; SpectatorMenu is the map-menu style entry point)
+    // The step out
     //--------------------------------------------------------------
 
     /// <summary>Stepping out follows the player's spectating state: spectating parks
