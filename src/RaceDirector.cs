@@ -1847,7 +1847,7 @@ public sealed class RaceDirector : MonoBehaviour
         for (int i = 0; i < bestLaps.Length; i++)
             if (bestLaps[i] > 0f && (lapHolder < 0 || bestLaps[i] < bestLaps[lapHolder])) lapHolder = i;
 
-        var bits = new System.Collections.Generic.List<string>();
+        var bits = new List<string>();
         if (local.Finished) bits.Add("Race " + GameOverUI.RaceTimeText(local.FinishTime));
         if (local.Finished) bits.Add("Best lap " + GameOverUI.RaceTimeText(lap));
 
@@ -1886,7 +1886,7 @@ public sealed class RaceDirector : MonoBehaviour
 
         var ui = GameOverUI.Instance;
         if (ui == null) return;
-        ui.ShowRaceResult(title, new System.Collections.Generic.List<GameOverUI.GauntletRankingRow>(rows), line, chains, local.Name);
+        ui.ShowRaceResult(title, new List<GameOverUI.GauntletRankingRow>(rows), line, chains, local.Name);
 
         var manager = GameManager.Instance;
         if (chains && manager != null) ui.ShowRestartCountdown(manager.RaceRestartDelay);
