@@ -1515,7 +1515,7 @@ public sealed class RaceDirector : MonoBehaviour
         if (headless) return;
 
         Vector3 at = r.FallPosition;
-        if (crashVfx != null) Object.Destroy(Object.Instantiate(crashVfx, at, Quaternion.identity), 6f);
+        if (crashVfx != null) Destroy(Instantiate(crashVfx, at, Quaternion.identity), 6f);
         if (crashClip != null)
         {
             // Your own wreck is heard up close; anyone else's where it happened.
@@ -2191,7 +2191,7 @@ public sealed class RaceDirector : MonoBehaviour
             fallbackCam.fieldOfView = BaseFov;
             fallbackCam.farClipPlane = 1000f;
             // An audio listener is added only if the scene has none, so there are never two.
-            if (Object.FindObjectOfType<AudioListener>() == null) go.AddComponent<AudioListener>();
+            if (FindObjectOfType<AudioListener>() == null) go.AddComponent<AudioListener>();
             originalFov = BaseFov;
             originalFarClip = fallbackCam.farClipPlane;
             fov = BaseFov;
