@@ -455,7 +455,7 @@ public static class RaceTrackBuilder
 
         Vector3[] edge = new Vector3[2], baseVert = new Vector3[2];
         float[] dropH = new float[2];
-        Vector3[] prevBase = new Vector3[2], prevSlopeBase = new Vector3[2];
+        Vector3[] prevEdge = new Vector3[2], prevBase = new Vector3[2];
         bool[] prevActive = new bool[2];
 
         // Smallest edge-to-ground drop at the previous sample, or -1 where no bank was considered there.
@@ -469,28 +469,28 @@ public static class RaceTrackBuilder
             int centreIdx = Mathf.Clamp(Mathf.RoundToInt(track.Wrap(s) / track.Spacing), 0, track.SampleCount - 1);
             // Ground level under the centre line, taken from the nearest raw sample's
             // HeightAboveGround, less the definition's roadTop.
-            float roadTop = f.Position.y - track.HeightAboveGround(centreIdx) - track.Def.roadTop;
-            bool noCanyon = f.Upness > 0.5f;
+            float groundLevel = f.Position.y - track.HeightAboveGround(centreIdx) - track.Def.roadTop;
+            bool fairlyLevel = f.Upness > 0.5f;
             Vector3 fwd = Vector3.ProjectOnPlane(f.Tangent, Vector3.up).normalized;
             Vector3 side = new Vector3(-fwd.z, 0f, fwd.x);
             float minDrop = float.MaxValue, maxDrop = float.MinValue;
             for (int sgn = 0; sgn < 2; sgn++)
             {
                 edge[sgn] = f.Position + f.Left * (sgn == 0 ? 1f : -1f) * latFade;
-                float drop = edge[sgn].y - roadTop;
+                float drop = edge[sgn].y - groundLevel;
                 minDrop = Mathf.Min(minDrop, drop);
                 maxDrop = Mathf.Max(maxDrop, drop);
             }
             // A bank is considered only on fairly level road (Upness > 0.5) where the lower edge
             // is under 4.9m above the estimated ground and the higher edge is above RailOffset.
-            bool visible = noCanyon && minDrop < 4.9f && maxDrop > RailOffset;
+            bool visible = fairlyLevel && minDrop < 4.9f && maxDrop > RailOffset;
 
             float nearestGround = float.MaxValue;
             for (int sgn = 0; sgn < 2; sgn++)
             {
-                float ground = roadTop;
+                float ground = groundLevel;
                 // The probe starts 2m above the edge and reaches CanyonSupportSpacing down. If
-                // there is no hit, the estimated roadTop stays as the ground.
+                // there is no hit, the estimated ground level stays as the ground.
                 if (visible && GroundBelow(edge[sgn] + Vector3.up * 2f, CanyonSupportSpacing, parent, out float g))
                     ground = g;
                 dropH[sgn] = edge[sgn].y - ground;
@@ -510,20 +510,20 @@ public static class RaceTrackBuilder
                 {
                     Vector3 n = side * (sgn == 0 ? 1f : -1f);
                     int v = mb.Count;
-                    mb.Add(prevSlopeBase[sgn], n, new Vector2(0f, 0f));
+                    mb.Add(prevBase[sgn], n, new Vector2(0f, 0f));
                     mb.Add(baseVert[sgn], n, new Vector2(1f, 0f));
                     mb.Add(edge[sgn], n, new Vector2(1f, 1f));
-                    mb.Add(prevBase[sgn], n, new Vector2(0f, 1f));
+                    mb.Add(prevEdge[sgn], n, new Vector2(0f, 1f));
                     mb.Quad(v, v + 1, v + 2, v + 3);
                 }
 
                 prevActive[sgn] = fadeActive;
-                prevBase[sgn] = edge[sgn];
-                prevSlopeBase[sgn] = baseVert[sgn];
+                prevEdge[sgn] = edge[sgn];
+                prevBase[sgn] = baseVert[sgn];
             }
 
             // The drop crossed EmbankmentTop since the previous sample: close the bank's end with a wall under the deck.
-            if (noCanyon && prevNearest >= 0f && nearestGround < float.MaxValue
+            if (fairlyLevel && prevNearest >= 0f && nearestGround < float.MaxValue
                 && (prevNearest - EmbankmentTop) * (nearestGround - EmbankmentTop) <= 0f && prevNearest != nearestGround)
             {
                 float lowBase = Mathf.Min(baseVert[0].y, baseVert[1].y);
