@@ -254,11 +254,11 @@ public static class RaceTrackBuilder
             if (openings.Count > 0)
                 Extrude(track, glow, lateral, 0.3f, 0.0f, 0.05f, side, coverPresent);
 
-            int posts_n = Mathf.CeilToInt(track.Length / PostSpacing);
-            float dPost = track.Length / posts_n;
+            int postCount = Mathf.CeilToInt(track.Length / PostSpacing);
+            float dPost = track.Length / postCount;
 
             List<float> postSs = new List<float>();
-            for (int i = 0; i < posts_n; i++)
+            for (int i = 0; i < postCount; i++)
                 if (railPresent(i * dPost)) postSs.Add(i * dPost);
             foreach (Vector2 gap in openings) { postSs.Add(gap.x); postSs.Add(gap.y); }
 
