@@ -79,12 +79,12 @@ public sealed class RaceTrack
         var groundM = new float[m];
         for (int i = 0; i < m; i++)
             groundM[i] = groundAt != null ? Mathf.Max(0, groundAt(raw[i].x, raw[i].z)) : 0;
-        var groundRaw = Smooth(groundM, 24);
+        var groundSmooth = Smooth(groundM, 24);
         for (int i = 0; i < m; i++)
         {
             // Smoothing can pull the ground below sharp bumps. Taking the max keeps the road from
             // cutting more than AttachUpness below the real ground.
-            float g = Mathf.Max(groundRaw[i], groundM[i] - AttachUpness);
+            float g = Mathf.Max(groundSmooth[i], groundM[i] - AttachUpness);
             var r = raw[i];
             // Any authored height (including loop heights) is stacked on top of the smoothed
             // ground plus roadTop.
@@ -104,7 +104,7 @@ public sealed class RaceTrack
         Spacing = Length / count;
         pos = new Vector3[count];
         ground = new float[count];
-        var raw_bank = new float[count];
+        var bank = new float[count];
         int j = 0;
         for (int i = 0; i < count; i++)
         {
@@ -117,7 +117,7 @@ public sealed class RaceTrack
             int a = (j + 1) % m;
             pos[i] = Vector3.Lerp(raw[j], raw[a], t);
             ground[i] = Mathf.Lerp(groundM[j], groundM[a], t);
-            raw_bank[i] = Mathf.Lerp(rawBank[j], rawBank[a], t);
+            bank[i] = Mathf.Lerp(rawBank[j], rawBank[a], t);
         }
 
         // ---- tangents -----------------------------------------------------
@@ -199,11 +199,11 @@ public sealed class RaceTrack
         var geoSmooth = Smooth(geo, 12);
         // The authored bank only takes its full angle when the smoothed curvature reaches 1/600.
         // The sign of the bend flips it, and straight road cancels it.
-        for (int i = 0; i < count; i++) raw_bank[i] *= Mathf.Clamp(geoSmooth[i] * 600f, -1f, 1f);
-        raw_bank = Smooth(raw_bank, 20);
+        for (int i = 0; i < count; i++) bank[i] *= Mathf.Clamp(geoSmooth[i] * 600f, -1f, 1f);
+        bank = Smooth(bank, 20);
         for (int i = 0; i < count; i++)
-            if (Mathf.Abs(raw_bank[i]) > 0.01f)
-                up[i] = Quaternion.AngleAxis(raw_bank[i], tan[i]) * up[i];
+            if (Mathf.Abs(bank[i]) > 0.01f)
+                up[i] = Quaternion.AngleAxis(bank[i], tan[i]) * up[i];
 
         // ---- dirt: lateral slots where the ground reaches the road -------------
         dirt = new int[count];
