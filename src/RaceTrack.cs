@@ -220,12 +220,12 @@ public sealed class RaceTrack
                 if (pos[i].y - ground[i] - def.roadTop > 2f) continue;
                 var left = Vector3.Cross(tan[i], up[i]);
                 int mask = 0;
-                for (int sI = 0; sI < slots; sI++)
+                for (int slot = 0; slot < slots; slot++)
                 {
-                    var c = pos[i] + left * (sI - (slots - 1) * 0.5f);
+                    var c = pos[i] + left * (slot - (slots - 1) * 0.5f);
                     // A slot counts as dirt when the ground comes within 0.02 of the road surface
                     // at that lateral offset.
-                    if (dirtGround(c.x, c.z) >= c.y - 0.02f) mask |= 1 << sI;
+                    if (dirtGround(c.x, c.z) >= c.y - 0.02f) mask |= 1 << slot;
                 }
                 if (mask != 0)
                 {
@@ -354,9 +354,9 @@ public sealed class RaceTrack
         {
             var left = Vector3.Cross(tan[i], up[i]);
             int mask = 0;
-            for (int sI = 0; sI < slots; sI++)
-                if (solidAt(i, pos[i] + left * (sI - (slots - 1) * 0.5f) + up[i] * height))
-                    mask |= 1 << sI;
+            for (int slot = 0; slot < slots; slot++)
+                if (solidAt(i, pos[i] + left * (slot - (slots - 1) * 0.5f) + up[i] * height))
+                    mask |= 1 << slot;
             if (mask != 0)
             {
                 blocks[i] = mask;
