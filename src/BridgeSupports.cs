@@ -62,10 +62,10 @@ public static class BridgeSupports
             // Probe from just below the deck
             float gy;
             // The 0.05 m drop starts the ray just under the deck's lowest point.
-            bool had = GroundBelow(pt + Vector3.down * 0.05f, bridge, out gy);
+            bool found = GroundBelow(pt + Vector3.down * 0.05f, bridge, out gy);
             // No ground found: let the pillars reach CloudDepth down
-            float top = had ? gy : botY - CloudDepth;
-            float h = botY - top;
+            float footY = found ? gy : botY - CloudDepth;
+            float h = botY - footY;
             // A station with less than 4 m of drop gets no pillars or beam.
             if (h < 4f) continue; // already near the ground
             foreach (int side in new[] { 1, -1 })
