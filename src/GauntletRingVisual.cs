@@ -144,8 +144,8 @@ public class GauntletRingVisual : MonoBehaviour
             yield return null;
         }
 
-        // Deactivating stops this coroutine, so nothing after this line runs in the same call; the
-        // scale reset and null assignment are not reached here.
+        // Deactivating stops this coroutine from being resumed, but the rest of this step still
+        // runs: the ring is back at full scale and the routine is cleared.
         gameObject.SetActive(false);
         transform.localScale = Vector3.one;
         clearedRoutine = null;
