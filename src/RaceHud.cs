@@ -372,9 +372,8 @@ public sealed class RaceHud
                     RectTransformUtility.ScreenPointToLocalPointInRectangle(canvasRect, s, null, out Vector2 lp))
                 {
                     tag.rectTransform.anchoredPosition = lp;
-                    // Uses a fixed 220 rather than TagRange, so raising TagRange lets tags shrink
-                    // below 15 via unclamped Lerp? No: Mathf.Lerp clamps t, so beyond 220 the size
-                    // stays 15.
+                    // Uses a fixed 220 rather than TagRange. Mathf.Lerp clamps t, so beyond 220 the
+                    // size stays 15.
                     tag.fontSize = Mathf.Lerp(26f, 15f, dist / 220f);   // smaller with distance
                     on = true;
                 }
