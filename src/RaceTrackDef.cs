@@ -8,7 +8,7 @@ public sealed class RaceTrackDef
     public string displayName;
     // Centreline points.
     public Vector3[] points;
-    // Bank per segment.
+    // Bank in degrees at each centreline point.
     public float[] banks;
     public float roadHalfWidth = 11f;
     public float roadTop = 0.25f;
