@@ -13,7 +13,7 @@ public static class RaceReporter
     public const string DefaultUrl = "https://stats.example/stats/api/race";
 
     // The address is a setting: RACE_STATS_URL, when set, points the reports elsewhere (such as
-    // the stats-page stand-in on loopback).
+    // a stats page on loopback).
     public static string Url =>
         System.Environment.GetEnvironmentVariable("RACE_STATS_URL") is { Length: > 0 } url ? url : DefaultUrl;
 
