@@ -266,8 +266,8 @@ public sealed class RaceDirector : MonoBehaviour
     }
 
     /// <summary>The key a new race's time is weighed against: the map and how
-    /// long it is. A parking lot of 5 laps and one of 8 never claim a record off
-    /// each other, and neither do the two sizes of the stadium.</summary>
+    /// long it is. A race of 5 laps and one of 8 on the same circuit never claim
+    /// a record off each other.</summary>
     public static string RaceRecordScope(string mapId, int laps) =>
         LapRecordScope(mapId) + "|" + laps + "laps";
 
