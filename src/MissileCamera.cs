@@ -47,7 +47,7 @@ public class MissileCamera : NetworkBehaviour
     private void LateUpdate()
     {
         // Only the owning client moves its camera.
-        if (!base.IsOwner) return;
+        if (!IsOwner) return;
         if (trackedMissile == null) return;
         if (!trackedMissile.IsSpawned) return;
 

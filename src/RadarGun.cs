@@ -349,7 +349,7 @@ public class RadarGun : NetworkBehaviour
 
         // Orphan case: the owner connection is no longer valid, so no
         // client will ask the server to return from the explosion.
-        bool wasOrphan = !base.Owner.IsValid;
+        bool wasOrphan = !Owner.IsValid;
 
         // Runs inline for the host, because the ObserversRpc below excludes the server; each call
         // no-ops unless this instance is the owner.
