@@ -134,7 +134,7 @@ public class RadarGun : NetworkBehaviour
                 return;
             }
 
-            // Left click while guiding a missile = fire proximity mine.
+            // Left click while guiding a missile = fire an interceptor shot.
             if (Input.GetMouseButtonDown(0) || PadInput.FireDown)
             {
                 if (localTrackedMissile != null)
@@ -224,7 +224,7 @@ public class RadarGun : NetworkBehaviour
         GameObject missileObj = Instantiate(missilePrefab, barrelTip.position, aimRotation);
         NetworkObject nob = missileObj.GetComponent<NetworkObject>();
         // Spawned with the shooter's connection as owner so that client can call the missile's
-        // boost, mine and self-destruct ServerRpcs.
+        // boost, interceptor and self-destruct ServerRpcs.
         ServerManager.Spawn(nob, ownerConn);
 
         activeMissile = missileObj.GetComponent<Missile>();
@@ -303,8 +303,9 @@ public class RadarGun : NetworkBehaviour
         activeMissile = null;
     }
 
-    // Called by the missile when it is destroyed (passed its lifetime),
-    // so the owning client can switch back to the player's view.
+    // Called by the missile when it is set off without an impact and hits
+    // nobody (a self-destruct or a forced detonation), so the owning client
+    // can switch back to the player's view.
     public void OnMissileFinished()
     {
         // Cleared first so CanFire is true even if the unlock below is skipped at game over.
