@@ -136,7 +136,7 @@ public class Missile : NetworkBehaviour
     /// <summary>The shooter's team as recorded at launch (server-side).</summary>
     public int ShooterTeam => shooterTeam;
 
-    /// <summary>True for the missiles a bot launches to hunt other missiles in the Missile Command game mode.</summary>
+    /// <summary>True for the missiles a bot launches to hunt an enemy missile coming for it.</summary>
     public bool IsBotMissileHunter => botMissileHunter;
 
     /// <summary>
@@ -150,8 +150,8 @@ public class Missile : NetworkBehaviour
     public PlayerController Target => target;
 
     /// <summary>
-    /// Marks this missile as one a bot launched specifically to hunt other missiles in
-    /// Missile Command; such missiles may fire interceptors. Server only.
+    /// Marks this missile as one a bot launched specifically to hunt an enemy missile coming
+    /// for it; such missiles may fire interceptors. Server only.
     /// </summary>
     public void MarkAsBotMissileHunter()
     {
