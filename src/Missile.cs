@@ -478,7 +478,7 @@ public class Missile : NetworkBehaviour
                 continue;
 
             float timeToReach = along / forwardSpeed;
-            if (!(timeToReach > warningLeadTime) && timeToReach < bestTime)
+            if (timeToReach <= warningLeadTime && timeToReach < bestTime)
             {
                 bestTime = timeToReach;
                 best = player;
