@@ -711,8 +711,8 @@ public class PlayerController : NetworkBehaviour
             if (RaceDirector.Active)
             {
                 RaceDirector.Instance.SpectatorOverview(
-                    out Vector3 anchor, out float yaw, out float pitch, out float zoomStart);
-                spectatorCameraController.Activate(anchor, yaw, pitch, zoomStart);
+                    out Vector3 anchor, out float yaw, out float distance, out float pitch);
+                spectatorCameraController.Activate(anchor, yaw, distance, pitch);
             }
             else
             {
