@@ -2296,10 +2296,10 @@ public class PlayerController : NetworkBehaviour
         }
         if (boostBarLabel != null) boostBarLabel.text = "";
 
-        bool missilesMode = GameManager.Instance != null
+        bool ringsMode = GameManager.Instance != null
             && GameManager.ModeUsesGauntletRings(GameManager.Instance.Mode.Value);
         Missile engagedMissile = gun != null ? gun.LocalTrackedMissile : null;
-        bool showBar = missilesMode && engagedMissile != null;
+        bool showBar = ringsMode && engagedMissile != null;
         if (boostBarRoot.activeSelf != showBar) boostBarRoot.SetActive(showBar);
         if (!showBar || boostBarFill == null) return;
 
@@ -2334,18 +2334,18 @@ public class PlayerController : NetworkBehaviour
     {
         if (interceptorStatusText == null) return;
 
-        bool localTrackedMissile = gun != null && gun.LocalTrackedMissile != null;
-        bool showsObjectives = true;
+        bool tracking = gun != null && gun.LocalTrackedMissile != null;
+        bool laserShown = true;
         if (GameManager.Instance != null)
         {
             GameManager.GameMode gameMode = GameManager.Instance.Mode.Value;
             if (gameMode == GameManager.GameMode.PracticeGauntlet)
-                showsObjectives = false;
+                laserShown = false;
             else if (gameMode == GameManager.GameMode.Juggernaut)
-                showsObjectives = IsJuggernaut.Value;
+                laserShown = IsJuggernaut.Value;
         }
 
-        if (!localTrackedMissile || !showsObjectives)
+        if (!tracking || !laserShown)
         {
             if (interceptorStatusText.text.Length > 0) interceptorStatusText.text = "";
             return;
