@@ -432,10 +432,10 @@ public class PlayerController : NetworkBehaviour
     public UnityEngine.UI.Image boostBarFill;
     public Color boostBarReadyColor = new Color(0.3f, 0.8f, 1f);
     public Color boostBarActiveColor = new Color(1f, 0.85f, 0.2f);
-    private TMPro.TMP_Text boostBarLabel;
+    private TMP_Text boostBarLabel;
 
     [Header("Interceptor Laser HUD")]
-    public TMPro.TMP_Text interceptorStatusText;
+    public TMP_Text interceptorStatusText;
     public Color interceptorReadyColor = new Color(0.4f, 1f, 0.4f);
     public Color interceptorCoolingColor = new Color(1f, 0.55f, 0.25f);
 
@@ -983,10 +983,10 @@ public class PlayerController : NetworkBehaviour
         textRt.offsetMin = new Vector2(SpectatorModeBannerPadX, SpectatorModeBannerPadY);
         textRt.offsetMax = new Vector2(-SpectatorModeBannerPadX, -SpectatorModeBannerPadY);
 
-        spectatorModeText = textGo.AddComponent<TMPro.TextMeshProUGUI>();
+        spectatorModeText = textGo.AddComponent<TextMeshProUGUI>();
         spectatorModeText.fontSize = 28f;
-        spectatorModeText.fontStyle = TMPro.FontStyles.Bold;
-        spectatorModeText.alignment = TMPro.TextAlignmentOptions.Top;
+        spectatorModeText.fontStyle = FontStyles.Bold;
+        spectatorModeText.alignment = TextAlignmentOptions.Top;
         spectatorModeText.color = new Color(1f, 0.72f, 0.28f);
         spectatorModeText.raycastTarget = false;
     }
@@ -1074,10 +1074,10 @@ public class PlayerController : NetworkBehaviour
         textRt.offsetMin = new Vector2(SpectatorModeBannerPadX, 4f);
         textRt.offsetMax = new Vector2(-SpectatorModeBannerPadX, -4f);
 
-        spectatorJoinHintText = textGo.AddComponent<TMPro.TextMeshProUGUI>();
+        spectatorJoinHintText = textGo.AddComponent<TextMeshProUGUI>();
         spectatorJoinHintText.fontSize = 26f;
-        spectatorJoinHintText.fontStyle = TMPro.FontStyles.Bold;
-        spectatorJoinHintText.alignment = TMPro.TextAlignmentOptions.Center;
+        spectatorJoinHintText.fontStyle = FontStyles.Bold;
+        spectatorJoinHintText.alignment = TextAlignmentOptions.Center;
         spectatorJoinHintText.color = new Color(1f, 0.84f, 0.2f);
         spectatorJoinHintText.raycastTarget = false;
         spectatorJoinHintShownFor = -1;
@@ -1099,10 +1099,10 @@ public class PlayerController : NetworkBehaviour
         rt.anchoredPosition = new Vector2(0f, -174f);
         rt.sizeDelta = new Vector2(220f, 34f);
 
-        spectatorMatchClockText = clockGo.AddComponent<TMPro.TextMeshProUGUI>();
+        spectatorMatchClockText = clockGo.AddComponent<TextMeshProUGUI>();
         spectatorMatchClockText.fontSize = 30f;
-        spectatorMatchClockText.fontStyle = TMPro.FontStyles.Bold;
-        spectatorMatchClockText.alignment = TMPro.TextAlignmentOptions.Center;
+        spectatorMatchClockText.fontStyle = FontStyles.Bold;
+        spectatorMatchClockText.alignment = TextAlignmentOptions.Center;
         spectatorMatchClockText.color = Color.white;
         spectatorMatchClockText.raycastTarget = false;
     }
@@ -2234,7 +2234,7 @@ public class PlayerController : NetworkBehaviour
         return true;
     }
 
-    private System.Collections.IEnumerator PlayShieldBlockSoundDelayed(float delaySeconds)
+    private IEnumerator PlayShieldBlockSoundDelayed(float delaySeconds)
     {
         yield return new WaitForSeconds(delaySeconds);
         PlayShieldBlockSoundObserversRpc(transform.position);
@@ -2274,14 +2274,14 @@ public class PlayerController : NetworkBehaviour
                 TMP_Text fontSource = GetComponentInChildren<TMP_Text>(true);
                 var labelGo = new GameObject("LaserBarLabel", typeof(RectTransform));
                 labelGo.transform.SetParent(boostBarRoot.transform, false);
-                boostBarLabel = labelGo.AddComponent<TMPro.TextMeshProUGUI>();
+                boostBarLabel = labelGo.AddComponent<TextMeshProUGUI>();
                 if (fontSource != null)
                 {
                     boostBarLabel.font = fontSource.font;
                     boostBarLabel.fontSharedMaterial = fontSource.fontSharedMaterial;
                 }
                 boostBarLabel.fontSize = 16f;
-                boostBarLabel.alignment = TMPro.TextAlignmentOptions.Center;
+                boostBarLabel.alignment = TextAlignmentOptions.Center;
                 boostBarLabel.raycastTarget = false;
                 var labelRt = (RectTransform)labelGo.transform;
                 labelRt.anchorMin = Vector2.zero;
