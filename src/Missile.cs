@@ -88,7 +88,7 @@ public class Missile : NetworkBehaviour
     public readonly SyncVar<int> ShooterObjectIdSync = new SyncVar<int>(0, new SyncTypeSettings(WritePermission.ServerOnly, ReadPermission.Observers));
     public readonly SyncVar<int> ShooterTeamSync = new SyncVar<int>(0, new SyncTypeSettings(WritePermission.ServerOnly, ReadPermission.Observers));
 
-    [Header("Nitro Boost (Precision Gauntlet only)")]
+    [Header("Nitro Boost (Gauntlet ring modes only)")]
     public float boostSpeedMultiplier = 2f;
     public float boostDrainPerSecond = 0.5f;
     public float boostRechargePerSecond = 0.12f;

@@ -424,7 +424,7 @@ public class PlayerController : NetworkBehaviour
     private readonly List<PlayerController> staleXRayKeys
         = new List<PlayerController>();
 
-    [Header("Nitro Boost HUD (Precision Gauntlet only)")]
+    [Header("Nitro Boost HUD (Gauntlet ring modes)")]
     // Purely local fill update off the locally tracked missile's own
     // BoostCharge/BoostActive, or the interceptor laser charge in Missile
     // Command.
