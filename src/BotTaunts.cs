@@ -551,7 +551,7 @@ public static class BotTaunts
     public static void OnBotKilledBot(PlayerController killer, PlayerController victim)
         => BotOnBot(killer, victim, KilledYou, YouKilledMe);
 
-    // Server-side only; victim/shooter are already resolved by the caller.
+    // Server-side only; winner and loser are already resolved by the caller.
     static void BotOnBot(PlayerController winner, PlayerController loser, string[] bragBank, string[] retortBank)
     {
         if (!NetworkBootstrap.BotTauntsEnabled) return;
