@@ -1112,7 +1112,7 @@ public class MinimapUI : NetworkBehaviour
         }
         foreach (PlayerController p in staleNameKeys)
         {
-            if (nameLabels.TryGetValue(p, out TMP_Text stale) && stale != null) GameObject.Destroy(stale.gameObject);
+            if (nameLabels.TryGetValue(p, out TMP_Text stale) && stale != null) Destroy(stale.gameObject);
             nameLabels.Remove(p);
         }
     }
@@ -1233,7 +1233,7 @@ public class MinimapUI : NetworkBehaviour
     {
         if (!pool.TryGetValue(key, out ThreatDot dot)) return;
         pool.Remove(key);
-        if (dot.rect != null) GameObject.Destroy(dot.rect.gameObject);
+        if (dot.rect != null) Destroy(dot.rect.gameObject);
     }
 
     void ApplyFlash(ThreatDot dot)
