@@ -1319,9 +1319,6 @@ public class MinimapUI : NetworkBehaviour
 
     Vector2 WorldToMapPoint(float worldX, float worldZ)
     {
-        float fx;
-        float fy;
-
         if (UsesWholeMapCoordinates)
         {
             MissileCommandDirector mc = MissileCommandDirector.Instance;
@@ -1337,10 +1334,9 @@ public class MinimapUI : NetworkBehaviour
                                      : Mathf.InverseLerp(FullZMax, FullZMin, worldZ);
             else
                 tZ = owner.Team.Value == 1 ? Mathf.InverseLerp(FullZMax, FullZMin, worldZ) : Mathf.InverseLerp(FullZMin, FullZMax, worldZ);
-            float resolvedZ = tZ;
             Vector2 sizePx = mapArea.rect.size;
             return new Vector2((resolvedX - 0.5f) * sizePx.x,
-                (resolvedZ - 0.5f) * sizePx.y);
+                (tZ - 0.5f) * sizePx.y);
         }
 
         float tX = Mathf.InverseLerp(XMin, XMax, worldX);
@@ -1348,8 +1344,8 @@ public class MinimapUI : NetworkBehaviour
         float tZ2 = owner.Team.Value == 1
             ? Mathf.InverseLerp(Team1ZCanyon, Team1ZBack, worldZ)
             : Mathf.InverseLerp(Team2ZCanyon, Team2ZBack, worldZ);
-        fx = owner.Team.Value == 1 ? 1f - tX : tX;
-        fy = 1f - tZ2; // canyon at the top
+        float fx = owner.Team.Value == 1 ? 1f - tX : tX;
+        float fy = 1f - tZ2; // canyon at the top
         Vector2 size = mapArea.rect.size;
         return new Vector2((fx - 0.5f) * size.x, (fy - 0.5f) * size.y);
     }
