@@ -100,7 +100,7 @@ public class MinimapUI : NetworkBehaviour
         if (mapArea == null || owner == null || GameManager.Instance == null) return;
 
         // Redrawn whenever the map layout or the player's side changes
-        string key = decorationsBuiltForMapId + "|" + owner.Team.Value;
+        string key = decorationsBuiltForLayoutId + "|" + owner.Team.Value;
         if (key != circuitKey) { circuitKey = key; circuitDrawn = false; nextCircuitCheck = 0f; ClearCircuitLines(); }
         if (circuitDrawn || Time.unscaledTime < nextCircuitCheck) return;
         nextCircuitCheck = Time.unscaledTime + 1f; // keep polling until the map root is up
@@ -222,7 +222,7 @@ public class MinimapUI : NetworkBehaviour
         bool missileCommand = IsMissileCommandMode;
         string layoutId = (GameManager.Instance != null ? GameManager.Instance.SelectedMap.Value : null)
             + (missileCommand ? "_mc" : gauntlet ? "_gauntlet" : IsFullPlayfieldMode ? "_full" : "_half");
-        if (decorationsBuiltForMapId != layoutId) ResetMapDecorations(layoutId);
+        if (decorationsBuiltForLayoutId != layoutId) ResetMapDecorations(layoutId);
 
         if (!gauntlet && !missileCommand && !builtBlockhouseDots) BuildBlockhouseDots();
         // The host's checkpoint count may arrive after the ring dots were stamped
@@ -300,9 +300,9 @@ public class MinimapUI : NetworkBehaviour
     }
 
     // Removes every stamped marker so the new layout rebuilds them
-    void ResetMapDecorations(string newMapId)
+    void ResetMapDecorations(string newLayoutId)
     {
-        decorationsBuiltForMapId = newMapId;
+        decorationsBuiltForLayoutId = newLayoutId;
         builtBlockhouseDots = false;
         builtStreetLines = false;
         builtBridgeLines = false;
@@ -327,7 +327,7 @@ public class MinimapUI : NetworkBehaviour
     }
     bool builtBlockhouseDots, builtStreetLines, builtBridgeLines, builtGauntletRingDots;
     int gauntletRingDotsBuiltForCount = -1;
-    string decorationsBuiltForMapId;
+    string decorationsBuiltForLayoutId;
 
     bool builtMissileCommandDots;
 
