@@ -563,8 +563,8 @@ public class MinimapUI : NetworkBehaviour
                 // Half-field modes show only this team's half
                 if (!IsFullPlayfieldMode)
                 {
-                    bool world1 = go.transform.position.z > splitZ;
-                    if ((owner.Team.Value == 1) != world1) continue;
+                    bool onTeam1Half = go.transform.position.z > splitZ;
+                    if ((owner.Team.Value == 1) != onTeam1Half) continue;
                 }
                 if (isBoulder) boulders.Add((go, FootprintOf(go)));
                 else if (isTemple)
