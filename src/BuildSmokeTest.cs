@@ -95,12 +95,12 @@ public class BuildSmokeTest : MonoBehaviour
             }
 
             // Did the winner screen come up? Remember which one.
-            var go = GameOverUI.Instance;
-            string result = go != null && go.winnerText != null && go.winnerText.gameObject.activeInHierarchy
-                ? go.winnerText.text : "";
+            var gameOver = GameOverUI.Instance;
+            string result = gameOver != null && gameOver.winnerText != null && gameOver.winnerText.gameObject.activeInHierarchy
+                ? gameOver.winnerText.text : "";
             // Each result screen is logged once, not every frame.
             if (result != lastResult && result.Length > 0)
-                Debug.Log($"[SmokeTest] result screen: {result} | {(go.finalScoreText != null ? go.finalScoreText.text.Replace("\n", " / ") : "")}");
+                Debug.Log($"[SmokeTest] result screen: {result} | {(gameOver.finalScoreText != null ? gameOver.finalScoreText.text.Replace("\n", " / ") : "")}");
             lastResult = result;
 
             if (Time.realtimeSinceStartup >= nextLog)
