@@ -392,12 +392,12 @@ public class QuitHandler : MonoBehaviour
     /// </summary>
     private bool hidBootstrapCanvas;
     [Header("Network Match Pause Dialog")] public GameObject networkPausePanel;
-    public UnityEngine.UI.Button networkPauseEnterGameButton;
-    public UnityEngine.UI.Button networkPauseSpectateButton;
+    public Button networkPauseEnterGameButton;
+    public Button networkPauseSpectateButton;
 
     [Header("Skip To Next Match (testing aid)")]
     public GameObject skipMatchPanel;
-    public TMPro.TMP_Text skipMatchNextUpText;
+    public TMP_Text skipMatchNextUpText;
     private bool castVoteThisRound;
     private bool lastVoteWasYes;
     /// <summary>
@@ -428,9 +428,9 @@ public class QuitHandler : MonoBehaviour
         new System.Collections.Generic.Dictionary<GameObject, Toggle>();
     private readonly System.Collections.Generic.Dictionary<GameObject, Slider> musicSliders =
         new System.Collections.Generic.Dictionary<GameObject, Slider>();
-    private TMPro.TMP_Text volumeValueLabel;
+    private TMP_Text volumeValueLabel;
     /// <summary>Control reminder under the pause window.</summary>
-    private TMPro.TMP_Text pauseHintText;
+    private TMP_Text pauseHintText;
     /// <summary>Set once the pause frame has been made tall enough for its hint row.</summary>
     private bool pauseFrameGrownForHint;
     private const float PauseHintExtraFrameHeight = 40f;
@@ -479,9 +479,9 @@ public class QuitHandler : MonoBehaviour
             // Pivot at the top, 124 units below centre, so the hint hangs under the window body.
             rt.anchoredPosition = new Vector2(0f, -124f);
             rt.sizeDelta = new Vector2(610f, 24f);
-            pauseHintText = go.AddComponent<TMPro.TextMeshProUGUI>();
+            pauseHintText = go.AddComponent<TextMeshProUGUI>();
             pauseHintText.fontSize = 16f;
-            pauseHintText.alignment = TMPro.TextAlignmentOptions.Center;
+            pauseHintText.alignment = TextAlignmentOptions.Center;
             pauseHintText.color = new Color(0.78f, 0.8f, 0.86f);
             pauseHintText.raycastTarget = false;
         }
@@ -667,8 +667,8 @@ public class QuitHandler : MonoBehaviour
         spectateRt.sizeDelta = new Vector2(240f, 44f);
         spectateRt.SetAsLastSibling();
 
-        TMPro.TMP_Text leaveLabel = leave.GetComponentInChildren<TMPro.TMP_Text>(true);
-        TMPro.TMP_Text specLabel = networkPauseSpectateButton.GetComponentInChildren<TMPro.TMP_Text>(true);
+        TMP_Text leaveLabel = leave.GetComponentInChildren<TMP_Text>(true);
+        TMP_Text specLabel = networkPauseSpectateButton.GetComponentInChildren<TMP_Text>(true);
         if (leaveLabel != null && specLabel != null)
         {
             // The leave label takes spectate's original size before spectate is set to 22, the
@@ -678,8 +678,8 @@ public class QuitHandler : MonoBehaviour
             specLabel.fontSize = 22f;
         }
 
-        UnityEngine.UI.Image specImg = networkPauseSpectateButton.GetComponent<UnityEngine.UI.Image>();
-        UnityEngine.UI.Image leaveImg = leave.GetComponent<UnityEngine.UI.Image>();
+        Image specImg = networkPauseSpectateButton.GetComponent<Image>();
+        Image leaveImg = leave.GetComponent<Image>();
         if (specImg != null && leaveImg != null)
         {
             leaveImg.sprite = specImg.sprite;
@@ -727,9 +727,9 @@ public class QuitHandler : MonoBehaviour
         rt.anchoredPosition = new Vector2(0f, 136f);
         rt.sizeDelta = new Vector2(240f, 44f);
 
-        UnityEngine.UI.Image img = go.AddComponent<UnityEngine.UI.Image>();
+        Image img = go.AddComponent<Image>();
         img.color = new Color(0.22f, 0.22f, 0.25f, 0.95f);
-        UnityEngine.UI.Button btn = go.AddComponent<UnityEngine.UI.Button>();
+        Button btn = go.AddComponent<Button>();
         btn.targetGraphic = img;
         btn.onClick.AddListener(OnLeaveGameClicked);
 
@@ -740,11 +740,11 @@ public class QuitHandler : MonoBehaviour
         labelRt.anchorMax = Vector2.one;
         labelRt.offsetMin = Vector2.zero;
         labelRt.offsetMax = Vector2.zero;
-        TMPro.TextMeshProUGUI label = labelGo.AddComponent<TMPro.TextMeshProUGUI>();
+        TextMeshProUGUI label = labelGo.AddComponent<TextMeshProUGUI>();
         label.text = "LEAVE GAME";
         label.fontSize = 22f;
-        label.fontStyle = TMPro.FontStyles.Bold;
-        label.alignment = TMPro.TextAlignmentOptions.Center;
+        label.fontStyle = FontStyles.Bold;
+        label.alignment = TextAlignmentOptions.Center;
         label.color = new Color(0.92f, 0.92f, 0.95f);
         label.raycastTarget = false;
 
@@ -822,9 +822,9 @@ public class QuitHandler : MonoBehaviour
         labelRt.pivot = new Vector2(0.5f, 1f);
         labelRt.anchoredPosition = Vector2.zero;
         labelRt.sizeDelta = new Vector2(0f, 22f);
-        TMPro.TextMeshProUGUI label = labelGo.AddComponent<TMPro.TextMeshProUGUI>();
+        TextMeshProUGUI label = labelGo.AddComponent<TextMeshProUGUI>();
         label.fontSize = 18f;
-        label.alignment = TMPro.TextAlignmentOptions.Center;
+        label.alignment = TextAlignmentOptions.Center;
         label.color = new Color(0.85f, 0.88f, 0.94f);
         label.raycastTarget = false;
         label.text = labelText;
@@ -842,7 +842,7 @@ public class QuitHandler : MonoBehaviour
         RectTransform bgRt = bgGo.transform as RectTransform;
         bgRt.SetParent(sliderRt, false);
         Stretch(bgRt);
-        bgGo.AddComponent<UnityEngine.UI.Image>().color = new Color(0.15f, 0.15f, 0.17f, 0.9f);
+        bgGo.AddComponent<Image>().color = new Color(0.15f, 0.15f, 0.17f, 0.9f);
 
         GameObject fillAreaGo = new GameObject("Fill Area", typeof(RectTransform));
         RectTransform fillAreaRt = fillAreaGo.transform as RectTransform;
@@ -853,7 +853,7 @@ public class QuitHandler : MonoBehaviour
         RectTransform fillRt = fillGo.transform as RectTransform;
         fillRt.SetParent(fillAreaRt, false);
         Stretch(fillRt);
-        fillGo.AddComponent<UnityEngine.UI.Image>().color = new Color(0.85f, 0.42f, 0.12f);
+        fillGo.AddComponent<Image>().color = new Color(0.85f, 0.42f, 0.12f);
 
         GameObject slideAreaGo = new GameObject("Handle Slide Area", typeof(RectTransform));
         RectTransform slideAreaRt = slideAreaGo.transform as RectTransform;
@@ -864,7 +864,7 @@ public class QuitHandler : MonoBehaviour
         RectTransform handleRt = handleGo.transform as RectTransform;
         handleRt.SetParent(slideAreaRt, false);
         handleRt.sizeDelta = new Vector2(14f, 0f);
-        UnityEngine.UI.Image handleImg = handleGo.AddComponent<UnityEngine.UI.Image>();
+        Image handleImg = handleGo.AddComponent<Image>();
         handleImg.color = new Color(0.95f, 0.95f, 0.95f);
 
         Slider slider = go.AddComponent<Slider>();
@@ -887,7 +887,7 @@ public class QuitHandler : MonoBehaviour
             return;
         }
         Transform labelTf = column.Find("VolumeLabel");
-        TMPro.TMP_Text label = labelTf != null ? labelTf.GetComponent<TMPro.TMP_Text>() : null;
+        TMP_Text label = labelTf != null ? labelTf.GetComponent<TMP_Text>() : null;
         if (label != null)
         {
             label.text = text;
@@ -902,7 +902,7 @@ public class QuitHandler : MonoBehaviour
         // Saved on every drag step so the value survives a crash or a forced quit.
         PlayerPrefs.Save();
 
-        foreach (System.Collections.Generic.KeyValuePair<UnityEngine.GameObject, Slider> kv in musicSliders)
+        foreach (System.Collections.Generic.KeyValuePair<GameObject, Slider> kv in musicSliders)
         {
             if (kv.Value == null)
             {
@@ -1026,7 +1026,7 @@ public class QuitHandler : MonoBehaviour
         // toggle.
         togRt.sizeDelta = new Vector2(28f + labelWidth, 26f);
         // A fully transparent image gives the whole toggle area something to receive clicks.
-        togGo.AddComponent<UnityEngine.UI.Image>().color = new Color(0f, 0f, 0f, 0f);
+        togGo.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0f);
 
         GameObject boxGo = new GameObject(id + "Box", typeof(RectTransform));
         RectTransform boxRt = boxGo.transform as RectTransform;
@@ -1036,7 +1036,7 @@ public class QuitHandler : MonoBehaviour
         boxRt.pivot = new Vector2(0.5f, 0.5f);
         boxRt.anchoredPosition = new Vector2(10f, 0f);
         boxRt.sizeDelta = new Vector2(20f, 20f);
-        UnityEngine.UI.Image boxImg = boxGo.AddComponent<UnityEngine.UI.Image>();
+        Image boxImg = boxGo.AddComponent<Image>();
         boxImg.color = new Color(0.15f, 0.15f, 0.17f, 0.95f);
 
         GameObject checkGo = new GameObject(id + "Check", typeof(RectTransform));
@@ -1046,7 +1046,7 @@ public class QuitHandler : MonoBehaviour
         checkRt.anchorMax = Vector2.one;
         checkRt.offsetMin = new Vector2(4f, 4f);
         checkRt.offsetMax = new Vector2(-4f, -4f);
-        UnityEngine.UI.Image checkImg = checkGo.AddComponent<UnityEngine.UI.Image>();
+        Image checkImg = checkGo.AddComponent<Image>();
         checkImg.color = new Color(0.85f, 0.42f, 0.12f);
 
         GameObject labelGo = new GameObject(id + "Label", typeof(RectTransform));
@@ -1057,10 +1057,10 @@ public class QuitHandler : MonoBehaviour
         labelRt.pivot = new Vector2(0f, 0.5f);
         labelRt.anchoredPosition = new Vector2(28f, 0f);
         labelRt.sizeDelta = new Vector2(labelWidth, 22f);
-        TMPro.TextMeshProUGUI label = labelGo.AddComponent<TMPro.TextMeshProUGUI>();
+        TextMeshProUGUI label = labelGo.AddComponent<TextMeshProUGUI>();
         label.text = text;
         label.fontSize = 16f;
-        label.alignment = TMPro.TextAlignmentOptions.Left;
+        label.alignment = TextAlignmentOptions.Left;
         label.color = new Color(0.85f, 0.88f, 0.94f);
         label.raycastTarget = false;
 
