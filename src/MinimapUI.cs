@@ -631,7 +631,7 @@ public class MinimapUI : NetworkBehaviour
             Mathf.Max(size.y, world.size.z * ptsPerWorldZ));
         PlaceDot(dot, world.center);
         Image img = dot.GetComponent<Image>();
-        if (img != null) { Color mask = img.color; mask.a *= alpha; img.color = mask; }
+        if (img != null) { Color tint = img.color; tint.a *= alpha; img.color = tint; }
     }
 
     // One dot per checkpoint of the active map root; retried until a root is found
