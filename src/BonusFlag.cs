@@ -71,7 +71,7 @@ public class BonusFlag : NetworkBehaviour
         if (player.Team.Value != Team.Value)
             return;
         PlayPickupSoundObserversRpc(transform.position); // every observer hears it
-        GameManager.Instance.AddScoreServerRpc(Team.Value, 1);
+        GameManager.Instance.AddScore(Team.Value, 1);
         GameManager.Instance.OnBonusFlagCollected(this);
     }
 

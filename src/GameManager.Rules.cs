@@ -734,7 +734,7 @@ public partial class GameManager : NetworkBehaviour
                                 playerRespawnObstructionCheckRadius, playerRespawnPlacementAttempts);
     }
 
-    public void AddScoreServerRpc(int team, int amount = 1)
+    public void AddScore(int team, int amount = 1)
     {
         // Score writes are dropped once the match is over, so a late kill cannot change the final
         // result.

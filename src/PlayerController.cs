@@ -1673,7 +1673,7 @@ public class PlayerController : NetworkBehaviour
             && GameManager.Instance.Mode.Value != GameManager.GameMode.Juggernaut)
         {
             int scoringTeam = Team.Value == 1 ? 2 : 1;
-            GameManager.Instance.AddScoreServerRpc(scoringTeam, pointValue);
+            GameManager.Instance.AddScore(scoringTeam, pointValue);
         }
         if (!isBot) GameManager.Instance.ReportPlayerDeath(Team.Value);
 

@@ -45,7 +45,7 @@ public class ModeTests
         GameManager gm = GameManager.Instance;
         GameRun.Run(1f);
         Assert.NotEmpty(gm.ActiveCanyonBridges);
-        gm.AddScoreServerRpc(2, 50);
+        gm.AddScore(2, 50);
         gm.RequestRestartServerRpc();
         Assert.True(gm.Team2Score.Value >= 50);
 
@@ -317,7 +317,7 @@ public class ModeTests
         Assert.False(victim.IsDying);
 
         // The shooter's own blast counts once the missile has flown far enough.
-        gm.AddScoreServerRpc(myTeam, 1);
+        gm.AddScore(myTeam, 1);
         Assert.True(GameRun.Until(() => me.Gun.CanFire && !me.IsLocked.Value, 10f));
         me.Gun.ServerFire(me.transform.rotation * Quaternion.Euler(-15f, 0f, 0f));
         Missile m = me.Gun.ActiveMissile;
@@ -331,7 +331,7 @@ public class ModeTests
 
         // The kill that wins the match is on the end screen.
         Assert.True(GameRun.Until(() => me.Gun.CanFire && !me.IsLocked.Value, 20f));
-        gm.AddScoreServerRpc(myTeam, 99 - Score());
+        gm.AddScore(myTeam, 99 - Score());
         Assert.Equal(1, Blast(Enemy()));
         string[] rows = GameOverUI.Instance.scoreboardContainer.GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToArray();
         Assert.Equal("1 kill", rows[Array.FindIndex(rows, t => t.Contains(me.PlayerName.Value)) + 1]);
