@@ -234,7 +234,7 @@ public partial class GameManager : NetworkBehaviour
         ServerEventLog.SkipVote("result", Mode.Value.ToString(), reason, passed);
         CancelSkipVote();
         BroadcastAnnouncement(passed ? "Vote passed — skipping to the next match" : "Skip vote failed");
-        if (passed) ForceEndMatchForTesting();
+        if (passed) ForceEndMatch();
     }
 
     /// <summary>Server: closes any open vote without an outcome.</summary>

@@ -859,9 +859,9 @@ public partial class GameManager : NetworkBehaviour
     /// Ends the current match right away through the mode's own finalize
     /// path. Used by the skip vote. Server only.
     /// </summary>
-    public void ForceEndMatchForTesting()
+    public void ForceEndMatch()
     {
-        Debug.Log($"[SkipVote] ForceEndMatchForTesting — server={IsServerInitialized}, " +
+        Debug.Log($"[SkipVote] ForceEndMatch — server={IsServerInitialized}, " +
                   $"gameOver={gameOver}, mode={Mode.Value}");
         if (!IsServerInitialized || gameOver) return;
         // The vote is cancelled first so Update does not resolve it on the same frame the match

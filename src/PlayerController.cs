@@ -2635,7 +2635,7 @@ public class PlayerController : NetworkBehaviour
     [ServerRpc]
     public void RequestForceEndMatchServerRpc()
     {
-        GameManager.Instance?.ForceEndMatchForTesting();
+        GameManager.Instance?.ForceEndMatch();
     }
 
     [ServerRpc]
